@@ -1,0 +1,4 @@
+namespace LearningTools
+{
+	public delegate string UncompressAction();
+}

@@ -1,0 +1,13 @@
+using System;
+using LearningTools.Telemetry;
+
+namespace Telemetry
+{
+	public class TelemetryFactory : ITelemetryFactory
+	{
+		ITelemetry ITelemetryFactory.CreateInstance(String name)
+		{
+			return new AriaTelemetry(null);
+		}
+	}
+}

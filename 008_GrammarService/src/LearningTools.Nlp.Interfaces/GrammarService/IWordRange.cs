@@ -1,0 +1,9 @@
+namespace LearningTools.Nlp.GrammarService
+{
+    public class WordRange : IWordRange
+    {
+        public int StartWordIndex { get; set; }
+
+        public int EndWordIndex { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace LearningTools.Nlp.GrammarService
+{
+    public enum PartOfSpeech
+    {
+        Unknown,
+        Noun,
+        Verb,
+        Adjective,
+        Preposition,
+    }
+}
