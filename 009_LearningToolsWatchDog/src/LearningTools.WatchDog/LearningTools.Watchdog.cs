@@ -44,6 +44,8 @@ namespace LearningToolsWatchdog
             try
             {
                 var process = Process.GetProcessById(processid);
+                // Mono's WaitForExit returns at once for a process it did not start: poll until it ends
+                while (!process.HasExited) Thread.Sleep(250);
                 process.WaitForExit();
             }
             catch

@@ -85,7 +85,7 @@ namespace LearningTools
                     if (!File.Exists(OneNotePath))
                     {
                         //Look up the registered COM server of OneNote.Application through its CLSID
-                        RegistryKey oneNoteCLInstallation = Registry.ClassesRoot.OpenSubKey(@"\OneNote.Application\");
+                        RegistryKey oneNoteCLInstallation = Registry.ClassesRoot.OpenSubKey(@"OneNote.Application\");
                         string oneNoteCurVer = oneNoteCLInstallation.OpenSubKey("CurVer", false).GetValue(string.Empty).ToString();
                         oneNoteCLInstallation = Registry.ClassesRoot.OpenSubKey(oneNoteCurVer + @"\CLSID");
                         string oneNoteCLSID = oneNoteCLInstallation.GetValue(string.Empty).ToString();

@@ -1,0 +1,30 @@
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using LearningTools;
+using Xunit;
+
+public class ModelDecompressorTests
+{
+    [Fact]
+    public void DecompressesEveryConfiguredFolder()
+    {
+        var root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        foreach (var folder in new[] { "en/CmmTagger", "en/SplitMergeParser" })
+        {
+            Directory.CreateDirectory(Path.Combine(root, "in", folder));
+            using (var file = File.Create(Path.Combine(root, "in", folder, "model")))
+            using (var gzip = new GZipStream(file, CompressionMode.Compress))
+            {
+                var text = Encoding.UTF8.GetBytes("model of " + folder);
+                gzip.Write(text, 0, text.Length);
+            }
+        }
+
+        ModelDecompressor.DecompressAllFiles(Path.Combine(root, "in"), Path.Combine(root, "out"));
+
+        Assert.Equal("model of en/CmmTagger", File.ReadAllText(Path.Combine(root, "out", "en/CmmTagger", "model")));
+        Assert.Equal("model of en/SplitMergeParser", File.ReadAllText(Path.Combine(root, "out", "en/SplitMergeParser", "model")));
+        Directory.Delete(root, true);
+    }
+}
