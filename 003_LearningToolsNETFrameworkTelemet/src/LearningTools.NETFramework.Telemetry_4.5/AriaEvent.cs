@@ -56,7 +56,7 @@ namespace Telemetry
 			}
 			else if (propType == typeof(Double) || propType == typeof(float))
 			{
-				this.SetProperty(propName, (Double)propValue);
+				this.SetProperty(propName, Convert.ToDouble(propValue));
 			}
 			else if (propType == typeof(String))
 			{
