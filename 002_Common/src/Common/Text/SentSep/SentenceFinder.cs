@@ -1,6 +1,4 @@
 using System;
-using Common.Interfaces;
-using Common.Text.Linguistics;
 
 namespace Common.Text.SentSep {
     public class SentenceFinder {
