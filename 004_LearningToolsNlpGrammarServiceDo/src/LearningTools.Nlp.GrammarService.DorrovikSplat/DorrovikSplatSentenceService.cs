@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Research.Nlp;
 using Newtonsoft.Json;
-using Microsoft.Research.Nlp.Tokenization;
+using static Microsoft.Research.Nlp.Tokenization;
 
 namespace LearningTools.Nlp.GrammarService
 {
