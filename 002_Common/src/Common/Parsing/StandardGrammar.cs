@@ -246,6 +246,14 @@ namespace Common.Parsing
         {
         }
 
+        public virtual Production ConstructFittedProduction(int iLeftChildLabel, int iRightChildLabel)
+        {
+            Production pResult = new Production(m_lProds.Count, FittedSymbol, iLeftChildLabel, iRightChildLabel,
+                FittedWeight, false);
+            m_lProds.Add(pResult);
+            return pResult;
+        }
+
         public int FittedSymbol
         {
             get { return m_iFittedSymbol; }
