@@ -11,7 +11,7 @@ namespace Common.Parsing
     /// In treebank form a word and its part of speech are one Terminal. The grammars work on the internal form:
     /// trees are binarized to the left (LeftBinarize; the added nodes are labeled "@" + the parent's label), each
     /// Terminal hangs under a preterminal Nonterminal of its own label, and the grammar symbol of a label is
-    /// "G_" + label (RebuildDecisionData). UnLeftBinarize and CollapsePreTerminals go back to treebank form.
+    /// "G_" + label, which RebuildDecisionData puts on the nodes. UnLeftBinarize and CollapsePreTerminals go back to treebank form.
     /// </summary>
     public class ParseTree
     {
@@ -230,7 +230,7 @@ namespace Common.Parsing
             }
         }
 
-        /// <summary>A preterminal over a single word becomes that word's Terminal again.</summary>
+        /// <summary>A preterminal over its own word (same label) becomes that word's Terminal again.</summary>
         public void CollapsePreTerminals()
         {
             Nonterminal root = m_root as Nonterminal;
@@ -250,14 +250,12 @@ namespace Common.Parsing
 
         private static bool IsPreterminal(Nonterminal nt)
         {
-            return nt.Children.Count == 1 && nt.Children[0] is Terminal;
+            return nt.Children.Count == 1 && nt.Children[0] is Terminal && nt.Children[0].Label == nt.Label;
         }
 
         private static Terminal Collapse(Nonterminal nt)
         {
-            Terminal t = (Terminal)nt.Children[0];
-            t.Label = nt.Label;
-            return t;
+            return (Terminal)nt.Children[0];
         }
 
         /// <summary>
@@ -286,16 +284,18 @@ namespace Common.Parsing
                     nt = new Nonterminal { Label = t.Label };
                     nt.Children.Add(t);
                 }
+                nt.Label = t.Label = Symbol(t.Label);
                 nt.Left = t.Left;
                 nt.Right = t.Right;
                 nt.Mid = -2;
-                nt.Prod = new Production(-1, voc.Encode(Symbol(nt.Label)), voc.Encode(t.Lex), -1, 0.0, true);
+                nt.Prod = new Production(-1, voc.Encode(nt.Label), voc.Encode(t.Lex), -1, 0.0, true);
                 nt.Prod.ProductionID = g.Add(nt.Prod);
                 return nt;
             }
 
             if (nt.Children.Count == 0 || nt.Children.Count > 2)
                 throw new Exception(String.Format("Node {0} has {1} children; binarize the tree first", nt.Label, nt.Children.Count));
+            nt.Label = Symbol(nt.Label);
             nt.Left = pos;
             for (int i = 0; i < nt.Children.Count; i++)
                 nt.Children[i] = Rebuild(nt.Children[i], voc, g, ref pos);
@@ -304,14 +304,13 @@ namespace Common.Parsing
             if (nt.Children.Count == 1)
             {
                 nt.Mid = -1;
-                nt.Prod = new Production(-1, voc.Encode(Symbol(nt.Label)), voc.Encode(Symbol(left.Label)), -1, 0.0, false);
+                nt.Prod = new Production(-1, voc.Encode(nt.Label), voc.Encode(left.Label), -1, 0.0, false);
             }
             else
             {
                 Nonterminal right = (Nonterminal)nt.Children[1];
                 nt.Mid = left.Right - left.Left;
-                nt.Prod = new Production(-1, voc.Encode(Symbol(nt.Label)), voc.Encode(Symbol(left.Label)),
-                    voc.Encode(Symbol(right.Label)), 0.0, false);
+                nt.Prod = new Production(-1, voc.Encode(nt.Label), voc.Encode(left.Label), voc.Encode(right.Label), 0.0, false);
             }
             nt.Prod.ProductionID = g.Add(nt.Prod);
             return nt;
