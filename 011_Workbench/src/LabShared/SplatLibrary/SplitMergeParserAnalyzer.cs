@@ -24,6 +24,7 @@ namespace Microsoft.Research.Nlp.Analyzers
                 get
                 {
                     yield return System.Tuple.Create("en", name);
+                    yield return System.Tuple.Create("en", scoresName);
 
                 }
             }
