@@ -1,0 +1,32 @@
+using System;
+
+namespace Common.Numeric
+{
+    public static class MathExt
+    {
+        /// <summary>
+        /// Log of the sum of the exponentials of the values: log(sum(exp(x[i]))).
+        /// </summary>
+        public static double SoftMax(this double[] rgd)
+        {
+            return SoftMax(rgd, rgd.Length);
+        }
+
+        /// <summary>
+        /// Log of the sum of the exponentials of the first n values.
+        /// </summary>
+        public static double SoftMax(double[] rgd, int n)
+        {
+            double max = double.NegativeInfinity;
+            for (int i = 0; i < n; i++)
+                if (rgd[i] > max)
+                    max = rgd[i];
+            if (double.IsNegativeInfinity(max) || double.IsPositiveInfinity(max))
+                return max;
+            double sum = 0;
+            for (int i = 0; i < n; i++)
+                sum += Math.Exp(rgd[i] - max);
+            return max + Math.Log(sum);
+        }
+    }
+}

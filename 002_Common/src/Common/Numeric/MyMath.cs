@@ -1,0 +1,30 @@
+using System;
+
+namespace Common.Numeric
+{
+    /// <summary>
+    /// Numeric helpers.
+    /// </summary>
+    public static class MyMath
+    {
+        /// <summary>log(exp(a) + exp(b)), without overflow.</summary>
+        public static double SoftMax(double a, double b)
+        {
+            double hi = Math.Max(a, b);
+            double lo = Math.Min(a, b);
+            if (double.IsNegativeInfinity(lo))
+                return hi;
+            return hi + Math.Log(1.0 + Math.Exp(lo - hi));
+        }
+
+        public static double DotProduct(double[] x, double[] y)
+        {
+            if (x.Length != y.Length)
+                throw new ArgumentException("Vectors differ in length.");
+            double sum = 0;
+            for (int i = 0; i < x.Length; i++)
+                sum += x[i] * y[i];
+            return sum;
+        }
+    }
+}

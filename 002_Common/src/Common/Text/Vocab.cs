@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+
+namespace Common.Text
+{
+    /// <summary>
+    /// Dictionary backed vocabulary. Ids are given out in the order strings are first encoded.
+    /// The default vocab starts with the unknown, sentence begin and sentence end symbols.
+    /// </summary>
+    public class Vocab : IVocab
+    {
+        public const string UnkSymbol = "<UNK>";
+        public const string BeginSymbol = "<s>";
+        public const string EndSymbol = "</s>";
+
+        private Dictionary<string, int> m_ids;
+        private List<string> m_strings;
+        private bool m_bLocked;
+        private int m_iUnk = -1;
+
+        public Vocab()
+            : this(true)
+        {
+        }
+
+        /// <param name="bAddSpecialSymbols">When true, the unknown, begin and end symbols are ids 0, 1, 2.</param>
+        public Vocab(bool bAddSpecialSymbols)
+            : this(bAddSpecialSymbols, 0)
+        {
+        }
+
+        public Vocab(bool bAddSpecialSymbols, int cItems)
+        {
+            m_ids = new Dictionary<string, int>(cItems);
+            m_strings = new List<string>(cItems);
+            if (bAddSpecialSymbols)
+            {
+                m_iUnk = Encode(UnkSymbol);
+                Encode(BeginSymbol);
+                Encode(EndSymbol);
+            }
+        }
+
+        public int Unk
+        {
+            get { return m_iUnk; }
+            set { m_iUnk = value; }
+        }
+
+        public int Lookup(string s)
+        {
+            int i;
+            if (s != null && m_ids.TryGetValue(s, out i))
+                return i;
+            return m_iUnk;
+        }
+
+        public bool IsInVocab(string s)
+        {
+            return s != null && m_ids.ContainsKey(s);
+        }
+
+        public int Encode(string s)
+        {
+            int i;
+            if (m_ids.TryGetValue(s, out i))
+                return i;
+            if (m_bLocked)
+                return m_iUnk;
+            i = m_strings.Count;
+            m_strings.Add(s);
+            m_ids.Add(s, i);
+            return i;
+        }
+
+        public void Lock()
+        {
+            m_bLocked = true;
+        }
+
+        public void Unlock()
+        {
+            m_bLocked = false;
+        }
+
+        public bool Locked
+        {
+            get { return m_bLocked; }
+        }
+
+        public void Clear()
+        {
+            m_ids.Clear();
+            m_strings.Clear();
+        }
+
+        public string this[int i]
+        {
+            get
+            {
+                if (i < 0 || i >= m_strings.Count)
+                    return i == m_iUnk || m_iUnk < 0 ? UnkSymbol : m_strings[m_iUnk];
+                return m_strings[i];
+            }
+        }
+
+        public int this[string s]
+        {
+            get { return Encode(s); }
+        }
+
+        public int VocabSize
+        {
+            get { return m_strings.Count; }
+        }
+
+        public int Count
+        {
+            get { return m_strings.Count; }
+        }
+
+        public override string ToString()
+        {
+            return String.Format("Vocab ({0} entries{1})", m_strings.Count, m_bLocked ? ", locked" : "");
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Common.Text
+{
+    public static class WhitespaceTokenize
+    {
+        private static readonly char[] s_rgchWhitespace = new char[] { ' ', '\t', '\r', '\n' };
+
+        /// <summary>
+        /// Splits the string into its tokens at runs of white space.
+        /// </summary>
+        public static string[] TokenizeToArray(string s)
+        {
+            return s.Split(s_rgchWhitespace, StringSplitOptions.RemoveEmptyEntries);
+        }
+    }
+}
