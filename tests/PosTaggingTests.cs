@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Common.Tagging;
+using LearningTools.Nlp;
+using LearningTools.Nlp.GrammarService;
 using Microsoft.Research.Nlp;
 using Xunit;
 
@@ -23,6 +26,26 @@ public class PosTaggingTests
         Assert.Equal(new[] { "DT", "NN", "VBZ", "DT", "JJ", "NN", "." }, tags[0]);
         Assert.Equal(new[] { "JJ", "NNS", "VBP", "IN", "DT", "JJ", "NN", "." }, tags[1]);
         Assert.Equal(2, tags.Count);
+    }
+
+    [Fact]
+    public async Task SentenceServiceGivesWordsTheirPartsOfSpeech()
+    {
+        const string text = "The students write short stories in the classroom. They like the new teacher.";
+        var service = new DorrovikSplatSentenceService();
+        service.Initialize(Languages.EnglishUnitedStates, ModelDir);
+
+        List<SentenceInText> sentences = await service.ExtractSentencesAsync(Languages.EnglishUnitedStates, text);
+
+        Assert.Equal(
+            new[]
+            {
+                PartOfSpeech.Unknown, PartOfSpeech.Noun, PartOfSpeech.Verb, PartOfSpeech.Adjective, PartOfSpeech.Noun,
+                PartOfSpeech.Preposition, PartOfSpeech.Unknown, PartOfSpeech.Noun, PartOfSpeech.Unknown,
+            },
+            sentences[0].Words.Select(w => w.PartOfSpeech).ToArray());
+        Assert.Equal(new[] { "students", "stories", "classroom", "teacher" },
+            sentences.FilterWordsByRole(PartOfSpeech.Noun).Select(w => w.RawToken));
     }
 
     [Fact]

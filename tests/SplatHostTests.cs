@@ -11,7 +11,7 @@ public class SplatHostTests
 {
     // models/ at the root of the repository (the Tokens analysis needs no model)
     static readonly string ModelDir = Path.Combine(
-        Path.GetDirectoryName(typeof(SplatHostTests).Assembly.Location), "..", "..", "..", "models");
+        Path.GetDirectoryName(new System.Uri(typeof(SplatHostTests).Assembly.CodeBase).LocalPath), "..", "..", "..", "models");
 
     [Fact]
     public void HostFindsExportedFactoriesAndRejectsUnknownAnalysesAndLanguages()
