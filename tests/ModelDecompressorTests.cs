@@ -10,7 +10,7 @@ public class ModelDecompressorTests
     public void DecompressesEveryConfiguredFolder()
     {
         var root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        foreach (var folder in new[] { "en/CmmTagger", "en/SplitMergeParser" })
+        foreach (var folder in new[] { "en/CmmTagger", "en/SplitMergeParser", "en/Syllabifier" })
         {
             Directory.CreateDirectory(Path.Combine(root, "in", folder));
             using (var file = File.Create(Path.Combine(root, "in", folder, "model")))
@@ -24,7 +24,7 @@ public class ModelDecompressorTests
         ModelDecompressor.DecompressAllFiles(Path.Combine(root, "in"), Path.Combine(root, "out"));
 
         Assert.Equal("model of en/CmmTagger", File.ReadAllText(Path.Combine(root, "out", "en/CmmTagger", "model")));
-        Assert.Equal("model of en/SplitMergeParser", File.ReadAllText(Path.Combine(root, "out", "en/SplitMergeParser", "model")));
+        Assert.Equal("model of en/Syllabifier", File.ReadAllText(Path.Combine(root, "out", "en/Syllabifier", "model")));
         Directory.Delete(root, true);
     }
 }

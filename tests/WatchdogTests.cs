@@ -3,11 +3,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using LearningTools;
 using LearningTools.Watchdog;
 using Microsoft.Win32;
 using Xunit;
 
+[Collection("Registry")]
 public class WatchdogTests
 {
     const string AddinKey = @"SOFTWARE\Microsoft\Office\OneNote\Addins\LearningTools.OneNoteLearningTools";
@@ -16,7 +18,7 @@ public class WatchdogTests
     static readonly string WatchdogExe = Path.Combine(Bin, "LearningTools.WatchDog.exe");
 
     // A last exit code left by an earlier run, written as the add-in's registry key holds it.
-    static void SetLastExitCode(int code) => SetValue(Registry.CurrentUser, AddinKey, "ExitCode", code);
+    internal static void SetLastExitCode(int code) => SetValue(Registry.CurrentUser, AddinKey, "ExitCode", code);
 
     // Mono writes a registry key to its file later unless it is flushed: the watchdog reads the file.
     static void SetValue(RegistryKey root, string name, string valueName, object value)
@@ -71,10 +73,7 @@ public class WatchdogTests
             Thread.Sleep(500);
             Assert.True(oneNote.HasExited);
             Assert.Single(OneNotes());
-            // Mono keeps registry keys in memory: what the watchdog wrote is read from Mono's registry file.
-            var values = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
-                ".mono/registry/CurrentUser", AddinKey.ToLowerInvariant().Replace('\\', '/'), "values.xml"));
-            Assert.Contains($">{LearningToolsExit.RestartOnenote}<", values);
+            Assert.Equal(LearningToolsExit.RestartOnenote, LastExitCodeOnDisk());
         }
         finally
         {
@@ -121,7 +120,15 @@ public class WatchdogTests
         Assert.Equal(Constants.NormalExitCode, WatchdogHelper.GetLastExitCode(7));
     }
 
-    static string CommandLine(int pid)
+    // Mono keeps registry keys in memory: what another process wrote is read from Mono's registry file.
+    internal static int LastExitCodeOnDisk()
+    {
+        var values = XDocument.Load(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
+            ".mono/registry/CurrentUser", AddinKey.ToLowerInvariant().Replace('\\', '/'), "values.xml"));
+        return int.Parse(values.Root.Elements().Single(v => (string)v.Attribute("name") == "ExitCode").Value);
+    }
+
+    internal static string CommandLine(int pid)
     {
         try { return File.ReadAllText($"/proc/{pid}/cmdline"); } catch { return ""; }
     }
