@@ -10,6 +10,15 @@ namespace Common.Collections
     {
         private List<ulong> m_words = new List<ulong>();
 
+        public Bitmask()
+        {
+        }
+
+        public Bitmask(Bitmask b)
+        {
+            m_words = new List<ulong>(b.m_words);
+        }
+
         public bool this[int i]
         {
             get

@@ -12,7 +12,7 @@ namespace Common.Collections
     {
         private readonly int m_iChunkSize;
         private readonly List<T[]> m_rgChunks = new List<T[]>();
-        private int m_iCount;
+        private long m_lCount;
 
         public ChunkedArray(int iChunkSize)
         {
@@ -23,42 +23,96 @@ namespace Common.Collections
 
         public int Count
         {
-            get { return m_iCount; }
+            get { return (int)m_lCount; }
+        }
+
+        public long LongCount
+        {
+            get { return m_lCount; }
+        }
+
+        public int NumChunks
+        {
+            get { return m_rgChunks.Count; }
         }
 
         public T this[int i]
         {
+            get { return this[(long)i]; }
+            set { this[(long)i] = value; }
+        }
+
+        public T this[long i]
+        {
             get
             {
-                if (i < 0 || i >= m_iCount)
+                if (i < 0 || i >= m_lCount)
                     throw new IndexOutOfRangeException();
-                return m_rgChunks[i / m_iChunkSize][i % m_iChunkSize];
+                return m_rgChunks[(int)(i / m_iChunkSize)][i % m_iChunkSize];
             }
             set
             {
-                if (i < 0 || i >= m_iCount)
+                if (i < 0 || i >= m_lCount)
                     throw new IndexOutOfRangeException();
-                m_rgChunks[i / m_iChunkSize][i % m_iChunkSize] = value;
+                m_rgChunks[(int)(i / m_iChunkSize)][i % m_iChunkSize] = value;
             }
         }
 
         public void Add(T t)
         {
-            if (m_iCount == m_rgChunks.Count * m_iChunkSize)
+            if (m_lCount == (long)m_rgChunks.Count * m_iChunkSize)
                 m_rgChunks.Add(new T[m_iChunkSize]);
-            m_rgChunks[m_iCount / m_iChunkSize][m_iCount % m_iChunkSize] = t;
-            m_iCount++;
+            m_rgChunks[(int)(m_lCount / m_iChunkSize)][m_lCount % m_iChunkSize] = t;
+            m_lCount++;
+        }
+
+        public void Clear()
+        {
+            m_rgChunks.Clear();
+            m_lCount = 0;
+        }
+
+        /// <summary>
+        /// Sorts each chunk in place and returns an enumerator over each, for a merge.
+        /// </summary>
+        public IEnumerator<T>[] SortChunks()
+        {
+            IEnumerator<T>[] rge = new IEnumerator<T>[m_rgChunks.Count];
+            for (int c = 0; c < m_rgChunks.Count; c++)
+            {
+                int iLen = (int)Math.Min(m_iChunkSize, m_lCount - (long)c * m_iChunkSize);
+                Array.Sort(m_rgChunks[c], 0, iLen);
+                rge[c] = ChunkItems(m_rgChunks[c], iLen).GetEnumerator();
+            }
+            return rge;
+        }
+
+        private static IEnumerable<T> ChunkItems(T[] chunk, int iLen)
+        {
+            for (int i = 0; i < iLen; i++)
+                yield return chunk[i];
         }
 
         public IEnumerator<T> GetEnumerator()
         {
-            for (int i = 0; i < m_iCount; i++)
-                yield return m_rgChunks[i / m_iChunkSize][i % m_iChunkSize];
+            for (long i = 0; i < m_lCount; i++)
+                yield return m_rgChunks[(int)(i / m_iChunkSize)][i % m_iChunkSize];
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
+        }
+    }
+
+    /// <summary>
+    /// The name under which some callers use a chunked array of more items than an int counts.
+    /// </summary>
+    public class ChunkedList<T> : ChunkedArray<T>
+    {
+        public ChunkedList(int iChunkSize)
+            : base(iChunkSize)
+        {
         }
     }
 }

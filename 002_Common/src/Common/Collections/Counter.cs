@@ -6,26 +6,26 @@ namespace Common.Collections
     /// <summary>
     /// Counts of items; an item never counted has count 0.
     /// </summary>
-    public class Counter<T> : Dictionary<T, double>
+    public class Counter<T> : Dictionary<T, int>
     {
-        public new double this[T item]
+        public new int this[T item]
         {
             get
             {
-                double d;
-                return TryGetValue(item, out d) ? d : 0.0;
+                int i;
+                return TryGetValue(item, out i) ? i : 0;
             }
             set { base[item] = value; }
         }
 
-        public void Increment(T item)
+        public int Increment(T item)
         {
-            Increment(item, 1.0);
+            return Increment(item, 1);
         }
 
-        public void Increment(T item, double d)
+        public int Increment(T item, int i)
         {
-            this[item] = this[item] + d;
+            return this[item] = this[item] + i;
         }
     }
 }

@@ -17,7 +17,7 @@ namespace Common.Collections
             m_cells = new T[n * (n + 1) / 2];
         }
 
-        public int Length
+        public int MaxLen
         {
             get { return m_n; }
         }

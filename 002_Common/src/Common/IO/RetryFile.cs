@@ -17,6 +17,11 @@ namespace Common.IO
         {
         }
 
+        public RetryFile(int tryCount, TimeSpan tryInterval)
+            : base(tryCount, (int)tryInterval.TotalMilliseconds)
+        {
+        }
+
         public StreamReader OpenText(string path, Encoding encoding, bool detectEncodingFromByteOrderMarks)
         {
             return Open(() => new StreamReader(path, encoding, detectEncodingFromByteOrderMarks));

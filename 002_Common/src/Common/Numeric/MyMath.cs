@@ -17,6 +17,12 @@ namespace Common.Numeric
             return hi + Math.Log(1.0 + Math.Exp(lo - hi));
         }
 
+        /// <summary>The Euclidean length of the vector.</summary>
+        public static double Norm(double[] x)
+        {
+            return Math.Sqrt(DotProduct(x, x));
+        }
+
         public static double DotProduct(double[] x, double[] y)
         {
             if (x.Length != y.Length)

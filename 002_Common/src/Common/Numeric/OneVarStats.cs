@@ -7,7 +7,7 @@ namespace Common.Numeric
     /// </summary>
     public class OneVarStats
     {
-        private int m_iCount;
+        private long m_lCount;
         private double m_dSum;
         private double m_dSumSquares;
         private double m_dMin = double.PositiveInfinity;
@@ -15,7 +15,7 @@ namespace Common.Numeric
 
         public void AddItem(double d)
         {
-            m_iCount++;
+            m_lCount++;
             m_dSum += d;
             m_dSumSquares += d * d;
             if (d < m_dMin)
@@ -26,7 +26,20 @@ namespace Common.Numeric
 
         public int Count
         {
-            get { return m_iCount; }
+            get { return (int)m_lCount; }
+        }
+
+        public long LongCount
+        {
+            get { return m_lCount; }
+        }
+
+        public void Clear()
+        {
+            m_lCount = 0;
+            m_dSum = m_dSumSquares = 0;
+            m_dMin = double.PositiveInfinity;
+            m_dMax = double.NegativeInfinity;
         }
 
         public double Min
@@ -41,17 +54,17 @@ namespace Common.Numeric
 
         public double Mean
         {
-            get { return m_iCount == 0 ? 0 : m_dSum / m_iCount; }
+            get { return m_lCount == 0 ? 0 : m_dSum / m_lCount; }
         }
 
         public double Stdev
         {
             get
             {
-                if (m_iCount == 0)
+                if (m_lCount == 0)
                     return 0;
                 double mean = Mean;
-                double variance = m_dSumSquares / m_iCount - mean * mean;
+                double variance = m_dSumSquares / m_lCount - mean * mean;
                 return variance > 0 ? Math.Sqrt(variance) : 0;
             }
         }
