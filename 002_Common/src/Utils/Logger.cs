@@ -90,6 +90,14 @@ namespace Common.Utils
       }
     }
 
+    // progress of long reads and writes: iDone of iTotal, in percent
+    public static readonly Logger Instance = new Logger();
+
+    public void Write(int iDone, int iTotal)
+    {
+      Write("\r{0,3}%{1}", iTotal == 0 ? 100 : iDone * 100L / iTotal, iDone >= iTotal ? System.Environment.NewLine : "");
+    }
+
     public static void LogStat(string name, object value)
     {
       WriteLine("## {0,-30} {1,20} {2}", name, value, value.GetType().Name);

@@ -60,7 +60,7 @@ namespace Microsoft.MT.Common.Tokenization
                 var dependencies = new List<string>();
                 for (var i = 2; i < mb.Length; i++)
                     dependencies.Add(mb[i]);
-                var ci = Common.LanguageMapper.Mapper.Instance.FindLanguageByInternalAbbreviation(name).Culture;
+                var ci = global::Common.LanguageMapper.Mapper.Instance.FindLanguageByInternalAbbreviation(name).Culture;
                 tokInfo = new WBInfo(ci, name, t, dependencies, isDefault);
             }
             catch (Exception ee)

@@ -104,9 +104,17 @@ namespace Common.Text
             }
         }
 
+        /// <summary>The id of s (encoding it); setting it gives s that id.</summary>
         public int this[string s]
         {
             get { return Encode(s); }
+            set
+            {
+                m_ids[s] = value;
+                while (m_strings.Count <= value)
+                    m_strings.Add(null);
+                m_strings[value] = s;
+            }
         }
 
         public int VocabSize

@@ -13,5 +13,10 @@ namespace Common.Text
         {
             return s.Split(s_rgchWhitespace, StringSplitOptions.RemoveEmptyEntries);
         }
+
+        public static System.Collections.Generic.IEnumerable<string> Tokens(string s)
+        {
+            return TokenizeToArray(s);
+        }
     }
 }

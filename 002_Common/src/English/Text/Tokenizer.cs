@@ -8,7 +8,7 @@ namespace Common.Text
     using Common.Collections;
     using Common.Utils;
 
-	public class EuroparlToker
+	public class EuroparlToker : ITokenizer
 	{
         protected TransducerSet m_ts;
 

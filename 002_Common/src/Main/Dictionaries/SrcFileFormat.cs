@@ -1,6 +1,6 @@
 using System;
 using System.Collections;
-using MachineTranslation.Utilities;
+using Common.Utils;
 
 namespace MachineTranslation.Dictionaries
 {
