@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using Microsoft.Research.Nlp;
 using Microsoft.Research.Nlp.Analyzers;
 using System.IO;
-using ClassifierLib;
 using Common.Indexing;
 using System.Collections.Concurrent;
-using Microsoft.Research.Nlp.Extractors;
 using System.ComponentModel.Composition;
 using Common; 
 

@@ -350,7 +350,8 @@ namespace MachineTranslation.Dictionaries
 			
             public bool Read(SrcFileStreamReader reader, ref string strNextToken)
             {
-                strNextToken = reader.GetNextToken();
+                if (strNextToken != "{") // the pair before read this one's opening bracket
+                    strNextToken = reader.GetNextToken();
                 if (!strNextToken.Equals("{"))
                     return false;
 
