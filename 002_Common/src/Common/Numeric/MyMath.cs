@@ -23,6 +23,19 @@ namespace Common.Numeric
             return Math.Sqrt(DotProduct(x, x));
         }
 
+        /// <summary>result = x + alpha * d.</summary>
+        public static void AffineTransform(double[] x, double[] d, double alpha, double[] result)
+        {
+            for (int i = 0; i < x.Length; i++)
+                result[i] = x[i] + alpha * d[i];
+        }
+
+        public static void Fill(double[] x, double value)
+        {
+            for (int i = 0; i < x.Length; i++)
+                x[i] = value;
+        }
+
         public static double DotProduct(double[] x, double[] y)
         {
             if (x.Length != y.Length)

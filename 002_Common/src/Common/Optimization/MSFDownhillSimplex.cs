@@ -29,7 +29,7 @@ namespace Common.Optimization
         {
             try
             {
-                Assembly sfDlg = Assembly.Load(OptimaDllName);
+                Assembly sfDlg = Assembly.Load(System.IO.Path.GetFileNameWithoutExtension(OptimaDllName));
                 Console.WriteLine("Loaded: {0}", sfDlg.GetName());
                 Type nmdType = sfDlg.GetType("Microsoft.SolverFoundation.Solvers.NelderMeadSolver");
                 m_solveMethod = nmdType.GetMethod("Solve", new Type[] { typeof(Func<double[], double>), typeof(double[]) });
