@@ -42,11 +42,11 @@ namespace Common.MachineLearning
 
 						foreach (string sFeat in bfe.Features)
 						{
-							int iFeat = m_vocabFeatures[sFeat];
+							int iFeature = m_vocabFeatures[sFeat];
 							// save for training:
-							m_liFeatures.Add(iFeat);
+							m_liFeatures.Add(iFeature);
 							// for sorting and accumulating
-							sw.WriteLine(iFeat + " " + ce.Target);
+							sw.WriteLine(iFeature + " " + ce.Target);
 						}
 
 						m_lce.Add(ce);

@@ -1,6 +1,6 @@
 using System;
 using Common.IO;
-using Common.Math.LinearAlgebra;
+using Common.LinearAlgebra;
 
 namespace Common.MachineLearning.SemiMarkovConditionalRandomField
 {

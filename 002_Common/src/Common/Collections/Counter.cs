@@ -18,6 +18,11 @@ namespace Common.Collections
             set { base[item] = value; }
         }
 
+        public int GetCount(T item)
+        {
+            return this[item];
+        }
+
         public int Increment(T item)
         {
             return Increment(item, 1);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using Common.Collections;
 using Common.Numeric;
+using Common.Optimization;
 using Common.Utils;
 
 namespace Common.MachineLearning

@@ -12,6 +12,11 @@ namespace Common.Numeric
             return SoftMax(rgd, rgd.Length);
         }
 
+        public static double SoftMax(System.Collections.Generic.List<double> l)
+        {
+            return SoftMax(l.ToArray());
+        }
+
         /// <summary>
         /// Log of the sum of the exponentials of the first n values.
         /// </summary>

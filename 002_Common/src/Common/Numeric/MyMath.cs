@@ -23,6 +23,38 @@ namespace Common.Numeric
             return Math.Sqrt(DotProduct(x, x));
         }
 
+        /// <summary>log(sum(exp(x[i]))), without overflow.</summary>
+        public static double SoftMax(double[] x)
+        {
+            return MathExt.SoftMax(x);
+        }
+
+        public static double SoftMax(System.Collections.Generic.List<double> l)
+        {
+            return MathExt.SoftMax(l);
+        }
+
+        public static double Max(double[] x)
+        {
+            return x[ArgMax(x)];
+        }
+
+        /// <summary>The index of the greatest value (the first of equal ones).</summary>
+        public static int ArgMax(double[] x)
+        {
+            int iBest = 0;
+            for (int i = 1; i < x.Length; i++)
+                if (x[i] > x[iBest])
+                    iBest = i;
+            return iBest;
+        }
+
+        public static void ScaleBy(double[] x, double d)
+        {
+            for (int i = 0; i < x.Length; i++)
+                x[i] *= d;
+        }
+
         /// <summary>result = x + alpha * d.</summary>
         public static void AffineTransform(double[] x, double[] d, double alpha, double[] result)
         {

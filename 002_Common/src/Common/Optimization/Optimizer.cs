@@ -15,6 +15,12 @@ namespace Common.Optimization
 
         private readonly int m_iMemory;
 
+        /// <summary>Keeps the last 5 updates.</summary>
+        public Optimizer()
+            : this(5)
+        {
+        }
+
         /// <param name="iMemory">The number of past updates kept to approximate the inverse Hessian.</param>
         public Optimizer(int iMemory)
         {

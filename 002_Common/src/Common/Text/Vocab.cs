@@ -41,6 +41,15 @@ namespace Common.Text
             }
         }
 
+        /// <summary>A copy of v, locked if v is.</summary>
+        public Vocab(Vocab v)
+        {
+            m_ids = new Dictionary<string, int>(v.m_ids);
+            m_strings = new List<string>(v.m_strings);
+            m_iUnk = v.m_iUnk;
+            m_bLocked = v.m_bLocked;
+        }
+
         public int Unk
         {
             get { return m_iUnk; }
@@ -125,6 +134,22 @@ namespace Common.Text
         public int Count
         {
             get { return m_strings.Count; }
+        }
+
+        /// <summary>Writes the strings in the order of their ids.</summary>
+        public void SaveBinary(Common.IO.SerializationBuffer sb)
+        {
+            sb.WriteInt(m_strings.Count);
+            foreach (string s in m_strings)
+                sb.WriteString(s ?? "");
+        }
+
+        /// <summary>Reads strings written by SaveBinary, each with the id it had.</summary>
+        public void LoadBinary(Common.IO.SerializationBuffer sb)
+        {
+            int c = sb.ReadInt();
+            for (int i = 0; i < c; i++)
+                this[sb.ReadString()] = i;
         }
 
         public override string ToString()

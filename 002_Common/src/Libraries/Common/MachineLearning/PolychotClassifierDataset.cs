@@ -6,6 +6,7 @@ using System.Threading;
 using Common.Collections;
 using Common.Text;
 using Common.Numeric;
+using Common.Optimization;
 using Common.Utils;
 
 /// <summary>

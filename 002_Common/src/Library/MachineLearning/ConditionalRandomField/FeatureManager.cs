@@ -24,7 +24,7 @@ namespace Common.MachineLearning.ConditionalRandomField
         public Predicate EnsureNodePredicate(string value)
         {
             if (nodePredicatesMap.ContainsKey(value)) return nodePredicatesMap[value];
-            Predicate pred = new Predicate() { Value = value, Index = NumNodePredicates, Type = PredicateType.NODE };
+            Predicate pred = new Predicate() { Value = value, Index = NumNodePredicates, Type = PredicateType.Node };
             NodePredicates.Add(pred);
             nodePredicatesMap[pred.Value] = pred;
             return pred;
@@ -33,7 +33,7 @@ namespace Common.MachineLearning.ConditionalRandomField
         public Predicate EnsureEdgePredicate(string value)
         {
             if (edgePredicatesMap.ContainsKey(value)) return edgePredicatesMap[value];
-            Predicate pred = new Predicate() { Value = value, Index = NumEdgePredicates, Type = PredicateType.EDGE };
+            Predicate pred = new Predicate() { Value = value, Index = NumEdgePredicates, Type = PredicateType.Edge };
             EdgePredicates.Add(pred);
             edgePredicatesMap[pred.Value] = pred;
             return pred;

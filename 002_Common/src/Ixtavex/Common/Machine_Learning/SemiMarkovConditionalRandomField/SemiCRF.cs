@@ -6,7 +6,6 @@ using System.IO;
 using System.Text;
 using Common;
 using Common.Collections;
-using Common.Graph;
 using Common.Optimization;
 using Common.Numeric;
 using Common.Text;
