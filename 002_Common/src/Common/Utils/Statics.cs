@@ -23,9 +23,9 @@ namespace Common.Utils
                 yield return f(t);
         }
 
-        public static string Join(IEnumerable<string> e, string sSeparator)
+        public static string Join(this IEnumerable<string> e, string sSeparator)
         {
-            return e.Join(sSeparator);
+            return ArrayExtensions.Join(e, sSeparator);
         }
     }
 }
