@@ -83,7 +83,7 @@ namespace Common.FiniteStateAutomata
             {
                 id = _states.Count;
                 _machineStateCache[key] = id;
-                _states.Add(new PairClass<int, StateId>(machineId, sid));
+                _states.Add(new Pair<int, StateId>(machineId, sid));
             }
             return new StateId(id);
         }
@@ -167,7 +167,7 @@ namespace Common.FiniteStateAutomata
             }
             else
             {
-                PairClass<int, StateId> tmp = (PairClass<int, StateId>)obj;
+                Pair<int, StateId> tmp = (Pair<int, StateId>)obj;
                 StateWrapper result = new StateWrapper();
                 result._parent = this;
                 result._machineid = tmp.First;
