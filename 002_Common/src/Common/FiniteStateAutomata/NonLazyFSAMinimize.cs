@@ -99,7 +99,9 @@ namespace Common.FiniteStateAutomata
             ns._weight = s.FinalWeight;
             foreach (Arc arc in s.Arcs)
             {
-                if (reachesAccept[p.ClassId(arc.Target)])
+                // an arc into a dead state stays where an 'Other' arc would read its label instead
+                if (reachesAccept[p.ClassId(arc.Target)] ||
+                    s.Arcs.Any(a => a.Input == LabelId.Other && reachesAccept[p.ClassId(a.Target)]))
                 {
                     StateId nstarg = Capture(ta, arc.Target, p, statemapping, reachesAccept);
                     ns._arcs.Add(new Arc()
@@ -131,8 +133,8 @@ namespace Common.FiniteStateAutomata
                 if (s.Final) accepting.Add(sid);
                 else rejecting.Add(sid);
             }
-            basicPartition.Classes.Add(rejecting);
-            basicPartition.Classes.Add(accepting);
+            if (rejecting.Count > 0) basicPartition.Classes.Add(rejecting);
+            if (accepting.Count > 0) basicPartition.Classes.Add(accepting);
             return basicPartition;
         }
 
