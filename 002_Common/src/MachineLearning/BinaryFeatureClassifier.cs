@@ -116,7 +116,7 @@ namespace Common.MachineLearning
 				System.Array.Clear(rgdScores, 0, rgdScores.Length);
 				for (int j = ce0.FirstFeature; j < ce1.FirstFeature; j++)
 				{
-					for (int k = m_liTargetsForFeature[j]; k < m_liTargetsForFeature[j + 1]; k++)
+					for (int k = m_liTargetsForFeature[m_liFeatures[j]]; k < m_liTargetsForFeature[m_liFeatures[j] + 1]; k++)
 					{
 						int iTarget = m_liTargets[k];
 						rgdScores[iTarget] += rgdParams[k];
@@ -137,7 +137,7 @@ namespace Common.MachineLearning
 				// compute gradient
 				for (int j = ce0.FirstFeature; j < ce1.FirstFeature; j++)
 				{
-					for (int k = m_liTargetsForFeature[j]; k < m_liTargetsForFeature[j + 1]; k++)
+					for (int k = m_liTargetsForFeature[m_liFeatures[j]]; k < m_liTargetsForFeature[m_liFeatures[j] + 1]; k++)
 					{
 						int iTarget = m_liTargets[k];
 						rgdGradient[k] += rgdScores[iTarget];
