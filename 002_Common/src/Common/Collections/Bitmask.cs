@@ -37,5 +37,14 @@ namespace Common.Collections
                     m_words[w] &= ~(1UL << (i & 63));
             }
         }
+
+        /// <summary>Whether the bits 0 to n - 1 are all on.</summary>
+        public bool AllBitsOn(int n)
+        {
+            for (int i = 0; i < n; i++)
+                if (!this[i])
+                    return false;
+            return true;
+        }
     }
 }

@@ -27,5 +27,13 @@ namespace Common.Collections
         {
             return this[item] = this[item] + i;
         }
+
+        /// <summary>Raises each count to the count of the same item in c, where that is larger.</summary>
+        public void CombineMax(Counter<T> c)
+        {
+            foreach (KeyValuePair<T, int> kvp in c)
+                if (kvp.Value > this[kvp.Key])
+                    this[kvp.Key] = kvp.Value;
+        }
     }
 }

@@ -7,7 +7,7 @@ namespace Common.Collections
     /// Keeps the best (greatest, by the comparer or by IComparable) items enqueued, at most the given
     /// number: when it is full, the worst item is dropped.
     /// </summary>
-    public class FixedSizePrioQueue<T>
+    public class FixedSizePrioQueue<T> : IEnumerable<T>
     {
         private readonly int m_iSize;
         private readonly IComparer<T> m_comparer;
@@ -22,7 +22,7 @@ namespace Common.Collections
         public FixedSizePrioQueue(int iSize, IComparer<T> comparer)
         {
             m_iSize = iSize;
-            m_comparer = comparer;
+            m_comparer = comparer ?? Comparer<T>.Default;
         }
 
         public int Count
@@ -65,6 +65,37 @@ namespace Common.Collections
             T best = m_items[m_items.Count - 1];
             m_items.RemoveAt(m_items.Count - 1);
             return best;
+        }
+
+        public T PeekAtBest()
+        {
+            if (m_items.Count == 0)
+                throw new InvalidOperationException("The queue is empty");
+            return m_items[m_items.Count - 1];
+        }
+
+        public T PeekAtWorst()
+        {
+            if (m_items.Count == 0)
+                throw new InvalidOperationException("The queue is empty");
+            return m_items[0];
+        }
+
+        public void Clear()
+        {
+            m_items.Clear();
+        }
+
+        /// <summary>The items, the best first.</summary>
+        public IEnumerator<T> GetEnumerator()
+        {
+            for (int i = m_items.Count - 1; i >= 0; i--)
+                yield return m_items[i];
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
     }
 }

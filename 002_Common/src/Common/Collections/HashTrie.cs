@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using Common.IO;
 
 namespace Common.Collections
 {
@@ -10,7 +12,23 @@ namespace Common.Collections
     public class HashTrie
     {
         private readonly Dictionary<long, int> m_children = new Dictionary<long, int>();
+        // parent and label of each node below Max (Nil for the root and for numbers never given out)
+        private readonly List<int> m_parents = new List<int>();
+        private readonly List<int> m_labels = new List<int>();
         private int m_iMax = 1;
+
+        public HashTrie()
+        {
+        }
+
+        /// <summary>A copy of ht.</summary>
+        public HashTrie(HashTrie ht)
+        {
+            m_children = new Dictionary<long, int>(ht.m_children);
+            m_parents = new List<int>(ht.m_parents);
+            m_labels = new List<int>(ht.m_labels);
+            m_iMax = ht.m_iMax;
+        }
 
         public int Root
         {
@@ -41,8 +59,94 @@ namespace Common.Collections
             long key = Key(iNode, iLabel);
             int iChild;
             if (!m_children.TryGetValue(key, out iChild))
+            {
                 m_children[key] = iChild = m_iMax++;
+                SetNode(iChild, iNode, iLabel);
+            }
             return iChild;
+        }
+
+        /// <summary>The parent of iNode; Nil for the root.</summary>
+        public int Parent(int iNode)
+        {
+            return iNode < m_parents.Count ? m_parents[iNode] : Nil;
+        }
+
+        /// <summary>The label of the arc into iNode; Nil for the root.</summary>
+        public int Label(int iNode)
+        {
+            return iNode < m_labels.Count ? m_labels[iNode] : Nil;
+        }
+
+        /// <summary>Numbers the next node added iNext.</summary>
+        public void SetNext(int iNext)
+        {
+            m_iMax = iNext;
+        }
+
+        /// <summary>Leaves the root alone.</summary>
+        public void Clear()
+        {
+            m_children.Clear();
+            m_parents.Clear();
+            m_labels.Clear();
+            m_iMax = 1;
+        }
+
+        /// <summary>Writes Max, then the parent and label of each node, one node a line.</summary>
+        public void Save(TextWriter tw)
+        {
+            tw.WriteLine(m_iMax);
+            for (int i = 0; i < m_iMax; i++)
+                tw.WriteLine("{0} {1}", Parent(i), Label(i));
+        }
+
+        /// <summary>Reads a trie written by Save in place of this one.</summary>
+        public void Load(TextReader tr)
+        {
+            Clear();
+            int iMax = int.Parse(tr.ReadLine());
+            for (int i = 0; i < iMax; i++)
+            {
+                string[] rgs = tr.ReadLine().Split(' ');
+                SetNode(i, int.Parse(rgs[0]), int.Parse(rgs[1]));
+            }
+            m_iMax = iMax;
+        }
+
+        public void SaveBinary(SerializationBuffer sb)
+        {
+            sb.WriteInt(m_iMax);
+            for (int i = 0; i < m_iMax; i++)
+            {
+                sb.WriteInt(Parent(i));
+                sb.WriteInt(Label(i));
+            }
+        }
+
+        public void LoadBinary(SerializationBuffer sb)
+        {
+            Clear();
+            int iMax = sb.ReadInt();
+            for (int i = 0; i < iMax; i++)
+            {
+                int iParent = sb.ReadInt();
+                SetNode(i, iParent, sb.ReadInt());
+            }
+            m_iMax = iMax;
+        }
+
+        private void SetNode(int iNode, int iParent, int iLabel)
+        {
+            while (m_parents.Count <= iNode)
+            {
+                m_parents.Add(Nil);
+                m_labels.Add(Nil);
+            }
+            m_parents[iNode] = iParent;
+            m_labels[iNode] = iLabel;
+            if (iParent != Nil)
+                m_children[Key(iParent, iLabel)] = iNode;
         }
 
         private static long Key(int iNode, int iLabel)

@@ -94,6 +94,14 @@ namespace Common.Text
             m_strings.Clear();
         }
 
+        /// <summary>Reads a vocab file in place of the entries: one string a line, its id the line's number from 0.</summary>
+        public void Read(string sFile)
+        {
+            Clear();
+            foreach (string s in System.IO.File.ReadLines(sFile))
+                this[s] = m_strings.Count;
+        }
+
         public string this[int i]
         {
             get

@@ -18,5 +18,11 @@ namespace Common.Text
         {
             return TokenizeToArray(s);
         }
+
+        /// <summary>Refills xls with the tokens of s.</summary>
+        public static void Tokenize(string s, Common.Collections.XList<string> xls)
+        {
+            xls.Set(TokenizeToArray(s));
+        }
     }
 }

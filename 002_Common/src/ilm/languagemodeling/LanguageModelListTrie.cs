@@ -405,6 +405,10 @@ P(w1w2*) = ------------------- + --------------- P(w2*)
             // do nothing
         }
 
+        public void FlushVocabMap()
+        {
+        }
+
         public IVocab Vocab { get { return m_vocab; } }
 
         public double VerboseProbability(int[] rgi, int iOffset, int iLength, TextWriter tw)
