@@ -289,7 +289,7 @@ namespace Common.LanguageModeling
             Logger.WriteLine("LM VQ {0}({1}) read.", VQCodebook, res);
           }
             m_vocabOutside = vOutside;
-            m_vocabInside = new Vocab();
+            m_vocabInside = new Vocab(false);
             m_vmap = new VocabMapper(m_vocabOutside, m_vocabInside);
 
             using (var sr = new System.IO.StreamReader(sFilename))
@@ -571,7 +571,7 @@ namespace Common.LanguageModeling
                 }
             }
 
-            return LastResortLogprob;
+            return logprob + LastResortLogprob;
         }
         #endregion
 
@@ -616,7 +616,7 @@ namespace Common.LanguageModeling
             int i = 0;
             foreach (string s in ngram)
             {
-                rgi[i++] = m_vocabOutside.Lookup(s);
+                rgi[i++] = m_vocabOutside.Encode(s);
             }
             return NGramLogprob(rgi);
         }
@@ -806,7 +806,7 @@ namespace Common.LanguageModeling
               if(m_vq == null)
               {
                 m_rgfBackoffs = new List<float>(iBackoffTotal);
-                for (int i = 0; i < iBackoffTotal; ++i)
+                for (int i = 0; i <= iBackoffTotal; ++i)
                 {
                   m_rgfBackoffs.Add(0.0f);
                 }
@@ -820,7 +820,7 @@ namespace Common.LanguageModeling
               else
               {
                 m_iBackoffs = new List<byte>(iBackoffTotal);
-                for (int i = 0; i < iBackoffTotal; ++i)
+                for (int i = 0; i <= iBackoffTotal; ++i)
                 {
                   m_iBackoffs.Add(0);
                 }

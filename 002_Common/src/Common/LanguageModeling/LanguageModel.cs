@@ -179,7 +179,7 @@ namespace Common.LanguageModeling
                 sw.WriteLine(@"\{0}-grams:", iOrder);
                 for (int i = 0; i < rgniSorted.Length; ++i)
                 {
-                    if (rgniSorted[i].Depth == 0 && fToCount == ArpaFormat.count)
+                    if (rgniSorted[i].Depth == 0)
                         continue; // Root node.
                     while (iOrder < rgniSorted[i].Depth)
                     {
