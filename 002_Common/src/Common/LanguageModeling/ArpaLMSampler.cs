@@ -32,7 +32,7 @@ namespace Common.LanguageModeling
 		protected List<int> m_liCounts = new List<int>();
 
 		public ArpaLMSampler(string sFilename, int iSeed) {
-			m_vocab = new Vocab();
+			m_vocab = new Vocab(false); m_vocab.Encode(Common.Text.Vocab.UnkSymbol); // id 0; the unigrams are 1, 2, ...
 			m_random = new Random(iSeed);
 			using (StreamReader sr = new StreamReader(sFilename)) {
 				ChompHeader(sr);
