@@ -12,6 +12,7 @@ namespace Microsoft.Research.Nlp.Analyzers
     using Common.IO;
     using Common.Text;
     using Common.Text.SentSep;
+    using SentenceSeparator = Common.Text.SentSep.SentenceSeparator;
 
     public class NlpwinAmrAnalyzer : IAnalyzer
     {
