@@ -85,6 +85,10 @@ static const char *tag_of(const char *token)
         token = found->tag;
     else if (!alnum)
         ; /* punctuation is its own tag, as in the Penn Treebank */
+    else if (strcmp(lower, "n't") == 0)
+        token = "RB";
+    else if (lower[0] == '\'')
+        token = strcmp(lower, "'s") == 0 ? "POS" : strcmp(lower, "'ll") == 0 || strcmp(lower, "'d") == 0 ? "MD" : "VBP";
     else if (isdigit((unsigned char)lower[0]))
         token = "CD";
     else if (ends_with(lower, "ing"))

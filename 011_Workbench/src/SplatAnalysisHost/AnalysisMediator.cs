@@ -28,8 +28,10 @@ namespace Microsoft.Research.Nlp
 
         internal void Demand(IAnalysisBag b, AnalysisName n)
         {
-            if (GetAnalysis(b, n)) return;
-            if (InstantiateAnalyzers(n) && GetAnalysis(b, n)) return;
+            // a request that a factory answers goes to that factory's analyzer, not to one that gives the same kind on the side
+            var made = m_factories.Where(f => f.Key.IsInstantiationOf(n)).Select(f => f.Key).FirstOrDefault() ?? n;
+            if (GetAnalysis(b, made)) return;
+            if (InstantiateAnalyzers(made) && GetAnalysis(b, made)) return;
             throw new UndefinedAnalyzerException("Can't find analyzer to match request " + n);
         }
 
