@@ -63,11 +63,15 @@ public class NativeAnalysesTests
         var host = HostFactory.CreateHost(ModelDir);
         Assert.Contains("AMR/LDC2014T12/NlpwinLfConversion", host.Analyzers("en"));
         Assert.Contains("Chunker/SpecializedChunks/ChunkerC++", host.Analyzers("en"));
-        host.CreateAnalysis("en", Text).Demand(new AnalysisName("AMR"));
+        var bag = host.CreateAnalysis("en", Text);
+        bag.Demand(new AnalysisName("AMR"));
 
-        // the AMR analyzer of this host also gives Tokens/NLPWIN (Anna's); a new request for Tokens still goes to the treebank tokenizer
-        var tokens = StringSerialization.Deserialize<Tokenization>(host.CreateAnalysis("en", Text).Demand(new AnalysisName("Tokens")));
-        Assert.Equal(new[] { "Anna", "'s", "friend", "reads", "this", "book", "!" }, tokens[1].Tokens.Select(t => t.RawToken));
+        // the AMR analyzer also gives Tokens/NLPWIN (Anna's); a request for Tokens, in this bag or another, still goes to the treebank tokenizer
+        foreach (var tokensBag in new[] { bag, host.CreateAnalysis("en", Text) })
+        {
+            var tokens = StringSerialization.Deserialize<Tokenization>(tokensBag.Demand(new AnalysisName("Tokens")));
+            Assert.Equal(new[] { "Anna", "'s", "friend", "reads", "this", "book", "!" }, tokens[1].Tokens.Select(t => t.RawToken));
+        }
 
         var service = new DorrovikSplatSentenceService();
         service.Initialize(Languages.EnglishUnitedStates, ModelDir);

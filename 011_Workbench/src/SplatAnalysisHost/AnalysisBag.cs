@@ -17,6 +17,7 @@ namespace Microsoft.Research.Nlp
         }
         public string Demand(AnalysisName n, out AnalysisName implementation)
         {
+            n = m_med.Answering(n);
 
             foreach (var analysis in m_analyses)
             {

@@ -26,12 +26,17 @@ namespace Microsoft.Research.Nlp
             m_factories.Sort((a, b) => a.Key.CompareTo(b.Key));
         }
 
+        // The name a request goes to: that of the first factory that answers it, so that an analyzer giving the same
+        // kind on the side (Tokens/NLPWIN beside AMR) does not take it; the request itself when no factory answers it.
+        internal AnalysisName Answering(AnalysisName n)
+        {
+            return m_factories.Where(f => f.Key.IsInstantiationOf(n)).Select(f => f.Key).FirstOrDefault() ?? n;
+        }
+
         internal void Demand(IAnalysisBag b, AnalysisName n)
         {
-            // a request that a factory answers goes to that factory's analyzer, not to one that gives the same kind on the side
-            var made = m_factories.Where(f => f.Key.IsInstantiationOf(n)).Select(f => f.Key).FirstOrDefault() ?? n;
-            if (GetAnalysis(b, made)) return;
-            if (InstantiateAnalyzers(made) && GetAnalysis(b, made)) return;
+            if (GetAnalysis(b, n)) return;
+            if (InstantiateAnalyzers(n) && GetAnalysis(b, n)) return;
             throw new UndefinedAnalyzerException("Can't find analyzer to match request " + n);
         }
 
