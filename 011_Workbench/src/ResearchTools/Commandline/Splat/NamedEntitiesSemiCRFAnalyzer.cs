@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.ComponentModel.Composition;
 using Common.MachineLearning.SemiMarkovConditionalRandomField;
 using Common.Utils;
 
@@ -9,8 +11,25 @@ namespace Microsoft.Research.Nlp.Analyzers
     class NamedEntitiesSemiCRFAnalyzer : IAnalyzer
     {
         SemiCRFNER m_tagger;
-        AnalysisName name = new AnalysisName("Named_Entities_Wiki", "Wiki", "SemiCRF");
+        static AnalysisName name = new AnalysisName("Named_Entities_Wiki", "Wiki", "SemiCRF");
         string m_lang;
+
+        [Export(typeof(IAnalyzerFactory))]
+        class Factory : IAnalyzerFactory
+        {
+            public IEnumerable<Tuple<string, AnalysisName>> Analyses
+            {
+                get
+                {
+                    yield return Tuple.Create("en", name);
+                }
+            }
+
+            public IAnalyzer CreateAnalyzer(string language, string modelDir)
+            {
+                return new NamedEntitiesSemiCRFAnalyzer(Path.Combine(modelDir, "NamedEntitiesWiki"));
+            }
+        }
 
         public NamedEntitiesSemiCRFAnalyzer(string modelDir)
         {
