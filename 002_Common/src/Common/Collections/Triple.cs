@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Common.Collections
 {
@@ -16,6 +17,24 @@ namespace Common.Collections
             First = first;
             Second = second;
             Third = third;
+        }
+
+        public override bool Equals(object obj)
+        {
+            Triple<T, U, V> other = obj as Triple<T, U, V>;
+            if (other == null)
+                return false;
+            return EqualityComparer<T>.Default.Equals(First, other.First)
+                && EqualityComparer<U>.Default.Equals(Second, other.Second)
+                && EqualityComparer<V>.Default.Equals(Third, other.Third);
+        }
+
+        public override int GetHashCode()
+        {
+            int h1 = First == null ? 0 : First.GetHashCode();
+            int h2 = Second == null ? 0 : Second.GetHashCode();
+            int h3 = Third == null ? 0 : Third.GetHashCode();
+            return (h1 * 37 + h2) * 37 + h3;
         }
     }
 }
