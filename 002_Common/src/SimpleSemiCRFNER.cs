@@ -42,8 +42,23 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
 			this.m_semiCRf = new SemiCRF<String, String, Sentence>(fe, tfe, m_factory, "<sos>");
 			
 
+			if (modelFile == null) return; // untrained, for Train
 			Console.WriteLine(" - Reading in model");
 			m_semiCRf.ReadModel(modelFile);
+		}
+		/// <summary>
+		/// Trains the model on tagged sentences, one a line of word:tag (B-tag on the first word
+		/// of an entity, tag on the next ones, nothing after the colon outside), and saves it
+		/// </summary>
+		public void Train(string trainFile, string modelFile)
+		{
+			List<Sentence> sentences = new List<Sentence>();
+			foreach (string line in File.ReadAllLines(trainFile))
+			{
+				sentences.Add(new Sentence(line, null, m_globalTagger));
+			}
+			m_semiCRf.Train(new List<Pair<List<Segment<String>>, SemiCRFGlobalContext<String, Sentence>>>(m_testing.Data(sentences)));
+			m_semiCRf.SaveModel(modelFile);
 		}
 		public List<Triple<int, int, string>> ExtractNamedEntityChunks(List<String> words)
 		{
