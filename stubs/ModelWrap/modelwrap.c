@@ -10,6 +10,7 @@
 #include <math.h>
 #include <stdint.h>
 #include "../NgramLMAPI/arpa.h"
+#include "../NativeAnalyses/bstr.h" /* the UTF-8 and UTF-16 conversions */
 
 #define S_OK 0
 #define E_NOTIMPL ((int)0x80004001)
@@ -29,45 +30,16 @@ static int s_useShared;
 
 static char *utf8_from_utf16(const uint16_t *s)
 {
-    size_t n = 0;
+    uint32_t n = 0;
     while (s[n])
         n++;
-    char *out = malloc(4 * n + 1), *o = out;
-    for (size_t i = 0; i < n; i++)
-    {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n)
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80)
-            *o++ = (char)c;
-        else if (c < 0x800)
-            *o++ = 0xC0 | (c >> 6), *o++ = 0x80 | (c & 63);
-        else if (c < 0x10000)
-            *o++ = 0xE0 | (c >> 12), *o++ = 0x80 | ((c >> 6) & 63), *o++ = 0x80 | (c & 63);
-        else
-            *o++ = 0xF0 | (c >> 18), *o++ = 0x80 | ((c >> 12) & 63), *o++ = 0x80 | ((c >> 6) & 63), *o++ = 0x80 | (c & 63);
-    }
-    *o = 0;
-    return out;
+    return utf16_to_utf8(s, n);
 }
 
 static uint16_t *utf16_from_utf8(const char *s)
 {
-    const unsigned char *p = (const unsigned char *)s;
-    uint16_t *out = malloc(2 * (strlen(s) + 1)), *o = out;
-    while (*p)
-    {
-        uint32_t c = *p++;
-        int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-        c &= more == 3 ? 7 : more == 2 ? 15 : more == 1 ? 31 : 127;
-        while (more-- > 0 && (*p & 0xC0) == 0x80)
-            c = (c << 6) | (*p++ & 63);
-        if (c >= 0x10000)
-            *o++ = (uint16_t)(0xD800 + ((c - 0x10000) >> 10)), c = 0xDC00 + ((c - 0x10000) & 0x3FF);
-        *o++ = (uint16_t)c;
-    }
-    *o = 0;
-    return out;
+    size_t n;
+    return utf8_to_utf16(s, 0, &n);
 }
 
 static loaded_model *model_at(int iModel)

@@ -1,6 +1,6 @@
 /* BSTRs as Mono makes and frees them off Windows (its default COM provider): a malloc'ed block of a
  * 32-bit byte length followed by the UTF-16 characters and a terminating 0; the BSTR points at the
- * characters. Shared by the native stand-ins of this folder, which read and write UTF-8 inside. */
+ * characters. Shared by the native stand-ins of this folder and ../ModelWrap, which read and write UTF-8 inside. */
 #ifndef STANDIN_BSTR_H
 #define STANDIN_BSTR_H
 
@@ -16,10 +16,10 @@ static inline void bstr_free(BSTR s)
         free((char *)s - 4);
 }
 
-/* The UTF-8 text of a BSTR (NULL reads as ""), malloc'ed. */
-static inline char *bstr_to_utf8(const BSTR s)
+/* The UTF-8 text of n UTF-16 characters, malloc'ed. */
+static inline char *utf16_to_utf8(const uint16_t *s, uint32_t n)
 {
-    uint32_t n = s ? *(uint32_t *)((char *)s - 4) / 2 : 0, i;
+    uint32_t i;
     char *out = malloc(3 * n + 1), *o = out;
     for (i = 0; i < n; i++) {
         uint32_t c = s[i];
@@ -39,13 +39,13 @@ static inline char *bstr_to_utf8(const BSTR s)
     return out;
 }
 
-/* A new BSTR holding UTF-8 text. */
-static inline BSTR bstr_from_utf8(const char *u)
+/* UTF-8 text as 0-terminated UTF-16 characters, which start `prefix` bytes into a malloc'ed block;
+ * *pn gets how many characters there are. */
+static inline uint16_t *utf8_to_utf16(const char *u, size_t prefix, size_t *pn)
 {
     size_t len = strlen(u), n = 0;
     const unsigned char *p = (const unsigned char *)u, *end = p + len;
-    char *block = malloc(4 + 2 * (len + 1));
-    BSTR s = (BSTR)(block + 4);
+    uint16_t *s = (uint16_t *)((char *)malloc(prefix + 2 * (len + 1)) + prefix);
     while (p < end) {
         uint32_t c = *p++;
         int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
@@ -61,7 +61,22 @@ static inline BSTR bstr_from_utf8(const char *u)
         s[n++] = (uint16_t)c;
     }
     s[n] = 0;
-    *(uint32_t *)block = (uint32_t)(2 * n);
+    *pn = n;
+    return s;
+}
+
+/* The UTF-8 text of a BSTR (NULL reads as ""), malloc'ed. */
+static inline char *bstr_to_utf8(const BSTR s)
+{
+    return utf16_to_utf8(s, s ? *(uint32_t *)((char *)s - 4) / 2 : 0);
+}
+
+/* A new BSTR holding UTF-8 text. */
+static inline BSTR bstr_from_utf8(const char *u)
+{
+    size_t n;
+    BSTR s = utf8_to_utf16(u, 4, &n);
+    *(uint32_t *)((char *)s - 4) = (uint32_t)(2 * n);
     return s;
 }
 
