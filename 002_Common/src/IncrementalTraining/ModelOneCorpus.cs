@@ -150,6 +150,7 @@ namespace Common.MT.WordAlignment
             Pair<int, int> p = default(Pair<int, int>);
             for (int i = 0; i < iCount; ++i)
             {
+                p = new Pair<int, int>();
                 p.First = int.Parse(rgs[(i * 2) + 1]);
                 p.Second = int.Parse(rgs[(i * 2) + 2]);
                 lp[i] = p;

@@ -32,5 +32,11 @@ namespace Common.Collections
             Initialized = true;
             return true;
         }
+
+        /// <summary>Takes the value and item of other (when it holds any) if its value beats the best so far.</summary>
+        public bool Update(Argmax<TValue, TItem> other)
+        {
+            return other != null && other.Initialized && Update(other.Value, other.Backtrace);
+        }
     }
 }

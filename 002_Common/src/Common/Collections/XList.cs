@@ -14,5 +14,20 @@ namespace Common.Collections
             Clear();
             AddRange(e);
         }
+
+        /// <summary>The items, in order.</summary>
+        public IEnumerable<T> Items()
+        {
+            return this;
+        }
+
+        /// <summary>Cuts the list to n items, or pads it with default items up to n.</summary>
+        public void Resize(int n)
+        {
+            if (n < Count)
+                RemoveRange(n, Count - n);
+            while (Count < n)
+                Add(default(T));
+        }
     }
 }

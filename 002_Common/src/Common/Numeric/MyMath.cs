@@ -29,6 +29,12 @@ namespace Common.Numeric
             return MathExt.SoftMax(x);
         }
 
+        /// <summary>log(sum(exp(x[i]))) over the first n values.</summary>
+        public static double SoftMax(double[] x, int n)
+        {
+            return MathExt.SoftMax(x, n);
+        }
+
         public static double SoftMax(System.Collections.Generic.List<double> l)
         {
             return MathExt.SoftMax(l);

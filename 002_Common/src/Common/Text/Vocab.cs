@@ -111,6 +111,12 @@ namespace Common.Text
                 this[s] = m_strings.Count;
         }
 
+        /// <summary>Writes the strings one a line in the order of their ids, as Read reads them.</summary>
+        public void Write(string sFile)
+        {
+            System.IO.File.WriteAllLines(sFile, m_strings.ConvertAll(s => s ?? ""));
+        }
+
         public string this[int i]
         {
             get

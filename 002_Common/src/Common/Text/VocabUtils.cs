@@ -21,13 +21,25 @@ namespace Common.Text
             return rgi;
         }
 
+        /// <summary>The ids of the space separated tokens of s, encoded in v.</summary>
+        public static IEnumerable<int> Tokenize(string s, IVocab v)
+        {
+            return TokenizeToArray(s, v);
+        }
+
         /// <summary>Joins the strings of the ids with single spaces.</summary>
-        public static string Untokenize(IList<int> rgi, IVocab v)
+        public static string Untokenize(this IList<int> rgi, IVocab v)
+        {
+            return UntokenizeSublist(rgi, 0, rgi.Count, v);
+        }
+
+        /// <summary>Joins the strings of the c ids from iStart on with single spaces.</summary>
+        public static string UntokenizeSublist(IList<int> rgi, int iStart, int c, IVocab v)
         {
             StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < rgi.Count; i++)
+            for (int i = iStart; i < iStart + c; i++)
             {
-                if (i > 0)
+                if (i > iStart)
                     sb.Append(' ');
                 sb.Append(v[rgi[i]]);
             }

@@ -19,6 +19,12 @@ namespace Common.Text
             return TokenizeToArray(s);
         }
 
+        /// <summary>Joins the tokens with the separator.</summary>
+        public static string Join(System.Collections.Generic.IEnumerable<string> e, string sSeparator)
+        {
+            return String.Join(sSeparator, e);
+        }
+
         /// <summary>Refills xls with the tokens of s.</summary>
         public static void Tokenize(string s, Common.Collections.XList<string> xls)
         {

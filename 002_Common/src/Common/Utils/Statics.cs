@@ -23,6 +23,28 @@ namespace Common.Utils
                 yield return f(t);
         }
 
+        /// <summary>Adds f to location atomically.</summary>
+        public static void ThreadSafeAdd(ref float location, float f)
+        {
+            float fOld, fNew;
+            do
+            {
+                fOld = location;
+                fNew = fOld + f;
+            }
+            while (System.Threading.Interlocked.CompareExchange(ref location, fNew, fOld) != fOld);
+        }
+
+        /// <summary>i with all but its cBits highest bits (from its highest set bit down) cleared.</summary>
+        public static int TopBits(int i, int cBits)
+        {
+            int cSignificant = 0;
+            for (uint u = (uint)i; u != 0; u >>= 1)
+                cSignificant++;
+            int iShift = System.Math.Max(0, cSignificant - cBits);
+            return (int)(((uint)i >> iShift) << iShift);
+        }
+
         public static string Join(this IEnumerable<string> e, string sSeparator)
         {
             return ArrayExtensions.Join(e, sSeparator);

@@ -2260,7 +2260,7 @@ namespace Common.MT.WordAlignment
 
         private void RenormalizeLattice(Lattice l, RenormalizationAlgorithm alg)
         {
-            var atomizer = new Atomizer<Pair<int, int>>();
+            var atomizer = new Index<Pair<int, int>>();
             // Make the start state special
             int startState = atomizer[new Pair<int, int>(-1, -1)];
             l.StartState = startState;

@@ -7,7 +7,6 @@ using Common.IO;
 using Common.Collections;
 using Microsoft.MT.Common.Tokenization;
 using System.Text.RegularExpressions;
-using Common.Diagnostics;
 using System.Linq;
 
 namespace Common.MT.WordAlignment

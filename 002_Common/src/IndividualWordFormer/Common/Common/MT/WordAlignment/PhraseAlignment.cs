@@ -36,7 +36,7 @@ namespace Common.MT.WordAlignment
 			DisjointSetForest dsf = new DisjointSetForest(cSource + cTarget);
 			foreach (WordAlignedPair.Association a in wap.Associations)
 			{
-				if (a.Type == WordAlignedPair.AssociationType.Sure && a.Source != -1 && a.Target != -1)
+				if (a.Type == WordAlignedPair.AssociationType.Bidi && !a.Probable && a.Source != -1 && a.Target != -1)
 				{
 					dsf.Union(a.Source, a.Target + cSource);
 				}
