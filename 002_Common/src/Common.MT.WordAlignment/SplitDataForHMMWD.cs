@@ -100,7 +100,7 @@ namespace Common.MT.WordAlignment
                     WriteSentPair(foreWriters[arrayidx], sp, true);
                     WriteSentPair(backWriters[arrayidx], sp, false);
                     sentidx++;
-                    if (sentidx > modNumber)
+                    if (sentidx >= modNumber)
                     {
                         if (arrayidx < (NumParts-1))
                         {
