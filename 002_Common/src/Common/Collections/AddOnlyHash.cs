@@ -13,7 +13,7 @@ namespace Common.Collections
         private readonly List<K> m_lKeys = new List<K>();
         private readonly List<V> m_lValues = new List<V>();
 
-        /// <param name="iCapacity">the number of keys expected (the table grows past it)</param>
+        /// <param name="iCapacity">the number of keys expected: room is made for up to 65536 of them, the table grows past that</param>
         public AddOnlyHash(int iCapacity)
         {
             m_dictIndex = new Dictionary<K, int>(Math.Min(iCapacity, 1 << 16));
