@@ -46,7 +46,7 @@ TOP l";
         /// </summary>
         public void IdentifyHeads(ParseTree pt)
         {
-            IdentifyHeads(pt.Root);
+            IdentifyHeads((ParseTree.Nonterminal)pt.Root);
         }
 
         /// <summary>

@@ -174,7 +174,7 @@ namespace Common.DependencyParsing
 		        }
 	        }
 	
-	        ISemiring<Double> logSemiring = new LogSemiring();
+	        IField<Double> logSemiring = new LogSemiring();
 	        EisnerFirstOrder.Chart<Double> chart = null;
 	        EisnerFirstOrder.Chart<Double> alpha = null;
 

@@ -4,6 +4,12 @@ namespace Common.Numeric
 {
     public static class MathExt
     {
+        /// <summary>log(exp(a) + exp(b)).</summary>
+        public static double SoftMax(double a, double b)
+        {
+            return MyMath.SoftMax(a, b);
+        }
+
         /// <summary>
         /// Log of the sum of the exponentials of the values: log(sum(exp(x[i]))).
         /// </summary>

@@ -28,6 +28,9 @@ namespace Common.Parsing
         /// <summary>The root symbol.</summary>
         int TopSymbol { get; }
 
+        /// <summary>One more than the largest nonterminal symbol.</summary>
+        int MaxNonterm { get; }
+
         /// <summary>The symbol that joins pieces of a sentence the grammar can't cover.</summary>
         int FittedSymbol { get; }
 

@@ -25,6 +25,8 @@ namespace Common.Parsing
             public string Label;
             public int Left;
             public int Right;
+            /// <summary>The nodes under this one (none under a Terminal).</summary>
+            public List<Node> Children = new List<Node>();
         }
 
         /// <summary>
@@ -33,8 +35,9 @@ namespace Common.Parsing
         /// </summary>
         public class Nonterminal : Node
         {
-            public List<Node> Children = new List<Node>();
             public int Mid;
+            /// <summary>The index of the head child among Children (CollinsHeads sets it); -1 while unknown.</summary>
+            public int HeadPosition = -1;
             public Production Prod;
         }
 
@@ -141,6 +144,12 @@ namespace Common.Parsing
                 foreach (Node c in nt.Children)
                     foreach (Node d in Descendants(c))
                         yield return d;
+        }
+
+        /// <summary>The inner nodes in document order, parents before their children.</summary>
+        public IEnumerable<Nonterminal> Nonterminals
+        {
+            get { return Descendants(m_root).OfType<Nonterminal>(); }
         }
 
         /// <summary>The inner nodes, children before their parent.</summary>

@@ -97,7 +97,7 @@ namespace Common
                                             firstOne.isPoss = tools.IsPossessive(n);
                                             firstOne.isCoord = tools.IsCoord(n);
                                             if (firstOne.isSubj) firstOne.Anim = Animate.unk;
-                                            AddMention(ref curId, node2NP, NPs, NPNodes, nn, firstOne, curTokens, sentOffset);
+                                            AddMention(ref curId, node2NP, NPs, NPNodes, (ParseTree.Nonterminal)nn, firstOne, curTokens, sentOffset);
                                         } 
                                         else if (idxNP==2)
                                         {
@@ -106,7 +106,7 @@ namespace Common
                                             appositionNP.Length = tools.GetLength(nn);
                                             appositionNP.sentId = p;
                                             appositionNP.appositionTo = firstOne.id;
-                                            AddMention(ref curId, node2NP, NPs, NPNodes, nn, appositionNP, curTokens, sentOffset);
+                                            AddMention(ref curId, node2NP, NPs, NPNodes, (ParseTree.Nonterminal)nn, appositionNP, curTokens, sentOffset);
 
                                             maskFrom = firstOne.offset;
                                             maskTo = appositionNP.offset + appositionNP.Length - 1;
@@ -232,7 +232,7 @@ namespace Common
                     {
                         int prednomIndex = -1;
                         NP curNP;
-                        if (node2NP.TryGetValue(c, out curNP))
+                        if (node2NP.TryGetValue((ParseTree.Nonterminal)c, out curNP))
                         {
                             prednomIndex = curNP.id;
                         }
@@ -243,7 +243,7 @@ namespace Common
                                 if (cc.Label == "NP")
                                 {
                                     NP curNP2;
-                                    if (node2NP.TryGetValue(cc, out curNP2))
+                                    if (node2NP.TryGetValue((ParseTree.Nonterminal)cc, out curNP2))
                                     {
                                         prednomIndex = curNP2.id;
                                         break;
@@ -271,7 +271,7 @@ namespace Common
                             if (c.Label == "NP")
                             {
                                 NP curNP;
-                                if (node2NP.TryGetValue(c, out curNP))
+                                if (node2NP.TryGetValue((ParseTree.Nonterminal)c, out curNP))
                                 {
                                     NPs[prednomIndex].PrednomTo = curNP.id;
                                 }
@@ -282,7 +282,7 @@ namespace Common
                                         if (cc.Label == "NP")
                                         {
                                             NP curNP2;
-                                            if (node2NP.TryGetValue(cc, out curNP2))
+                                            if (node2NP.TryGetValue((ParseTree.Nonterminal)cc, out curNP2))
                                             {
                                                 NPs[prednomIndex].PrednomTo = curNP2.id;
                                                 break;
