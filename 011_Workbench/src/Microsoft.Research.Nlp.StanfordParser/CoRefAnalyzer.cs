@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Research.Nlp.ExtractorLib;
-using Microsoft.Research.Nlp.Extractors;
 using System.IO;
 using System.ComponentModel.Composition;
 using Microsoft.Research.Nlp.Analyzers;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
 using System.Text;
-using Common.Text.TreebankToker;
+using Common.Text;
 using Microsoft.Research.Nlp;
 using Microsoft.Research.Nlp.Analyzers;
 using SemanticRoleLabeler;
