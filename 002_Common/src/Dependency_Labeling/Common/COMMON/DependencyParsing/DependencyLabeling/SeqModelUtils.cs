@@ -37,7 +37,7 @@ namespace Common.DependencyParsing.DependencyLabeling {
                     int sig = a.Sig.CompareTo(b.Sig);
                     if (sig != 0)
                        return sig;
-                    return Math.Sign(a.Score - b.Score);
+                    return Math.Sign(b.Score - a.Score);
                 });
                 for (i = 0, j = 0; i < newCurrent.Count; j++) {
                     newCurrent[j] = newCurrent[i];
@@ -46,7 +46,7 @@ namespace Common.DependencyParsing.DependencyLabeling {
                         ++i;
                 }
                 newCurrent.RemoveRange(j, i - j);
-                newCurrent.Sort((a,b)=>Math.Sign(a.Score-b.Score));
+                newCurrent.Sort((a,b)=>Math.Sign(b.Score-a.Score));
                 if (newCurrent.Count > histogram)
                     newCurrent.RemoveRange(histogram, newCurrent.Count - histogram);
 
