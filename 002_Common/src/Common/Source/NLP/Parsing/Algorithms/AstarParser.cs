@@ -295,7 +295,7 @@ namespace Common.Parsing
 			if (e.Midpoint == -2)
 			{
 				ParseTree.Terminal t = new ParseTree.Terminal();
-				t.Lex = n.Label;
+				t.Label = n.Label;
 				t.Lex = this.m_grammar.Vocab[rgiTerminals[iStart]];
 
 				n.Children = new List<ParseTree.Node>();
