@@ -207,6 +207,7 @@ namespace Common.Parsing
             _Root = new DepTree.Node("#ROOT#", "", 0, -1);
             _Sequence[output - 1].AttachTo(_Root);
             this._Sequence[output - 1].parentIndex = 0;
+            foreach (Node n in _Sequence) n.children.Sort((a, b) => a.Index.CompareTo(b.Index));
             _Root.CollectSubtreeBoundaries();
         }
 
