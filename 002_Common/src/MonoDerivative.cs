@@ -13,7 +13,7 @@ using Common.Utils;
 
 namespace Common.Morph
 {
-	public class MonoDerivative : Numeric.IDifferentiableFunction
+	public class MonoDerivative : Optimization.IDifferentiableFunction
 	{
 		FeatureHandler m_featureHandler;
 		ITranslationTable m_ttable;

@@ -24,6 +24,13 @@ namespace Common.Collections
             return result;
         }
 
+        /// <summary>The rows of a two-column array as pairs (column 0, column 1).</summary>
+        public static IEnumerable<Pair<T, T>> PairsFrom2DArray<T>(this T[,] rg)
+        {
+            for (int i = 0; i < rg.GetLength(0); i++)
+                yield return new Pair<T, T>(rg[i, 0], rg[i, 1]);
+        }
+
         public static string Join<T>(this IEnumerable<T> e, string sSeparator)
         {
             return string.Join(sSeparator, e.Select(t => Convert.ToString(t)));

@@ -181,6 +181,8 @@ namespace Common.Morph {
       sb.Close ();
     }
 
+    public void Save (string sFile) { Save (new SerializationBuffer (sFile, System.IO.FileAccess.Write)); }
+
     public MLE_Handler (SerializationBuffer sb, IVocab v) {
       m_voc = v;
       m_phraseProbs = LoadDictionary (sb);

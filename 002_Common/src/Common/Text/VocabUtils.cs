@@ -12,7 +12,7 @@ namespace Common.Text
         private static readonly char[] s_rgcSpace = new char[] { ' ', '\t' };
 
         /// <summary>Encodes each space separated token of s.</summary>
-        public static int[] TokenizeToArray(string s, IVocab v)
+        public static int[] TokenizeToArray(this string s, IVocab v)
         {
             string[] rgs = s.Split(s_rgcSpace, StringSplitOptions.RemoveEmptyEntries);
             int[] rgi = new int[rgs.Length];

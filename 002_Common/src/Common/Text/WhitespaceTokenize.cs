@@ -14,7 +14,8 @@ namespace Common.Text
             return s.Split(s_rgchWhitespace, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        public static System.Collections.Generic.IEnumerable<string> Tokens(string s)
+        /// <summary>The tokens of s, split at runs of white space.</summary>
+        public static System.Collections.Generic.IEnumerable<string> Tokens(this string s)
         {
             return TokenizeToArray(s);
         }

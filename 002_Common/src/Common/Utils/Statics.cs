@@ -45,6 +45,12 @@ namespace Common.Utils
             return (int)(((uint)i >> iShift) << iShift);
         }
 
+        /// <summary>Moves every element one place to the left (the last keeps its value).</summary>
+        public static void ShiftLeft<T>(T[] rg)
+        {
+            ArrayExtensions.ShiftLeft(rg);
+        }
+
         public static string Join(this IEnumerable<string> e, string sSeparator)
         {
             return ArrayExtensions.Join(e, sSeparator);

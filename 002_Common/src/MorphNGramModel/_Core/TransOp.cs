@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using Common.NLP.Synthesis;
 using Common.Text;
 
 namespace Common.Morph

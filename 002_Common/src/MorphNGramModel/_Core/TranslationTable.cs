@@ -5,8 +5,6 @@ using System.IO;
 using Common.IO;
 using Common.Text;
 using Common.Collections;
-using Common.NLP.Synthesis;
-using Common.NLP.Feedback;
 
 namespace Common.Morph
 {

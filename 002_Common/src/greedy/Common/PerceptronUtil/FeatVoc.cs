@@ -5,7 +5,10 @@ using Common.Text;
 
 namespace Common.PerceptronUtil
 {
-    public class FeatVoc
+    /// <summary>
+    /// Codes of features; as an IVocab a feature's string is its symbol ids written out.
+    /// </summary>
+    public class FeatVoc : IVocab
     {
         /*
          * Locking
@@ -116,5 +119,27 @@ namespace Common.PerceptronUtil
                 dFeatCodes[f] = value;
             }
         }
+
+        #region IVocab
+        private static readonly NumberVocab s_ids = new NumberVocab();
+        int IVocab.Unk { get { return iUnk; } set { iUnk = value; } }
+        public int Lookup(string s)
+        {
+            int i;
+            return dFeatCodes.TryGetValue(new Feature(s, s_ids), out i) ? i : iUnk;
+        }
+        public bool IsInVocab(string s) { return dFeatCodes.ContainsKey(new Feature(s, s_ids)); }
+        int IVocab.Encode(string s) { return bLocked ? Lookup(s) : this[new Feature(s, s_ids)]; }
+        bool IVocab.Locked { get { return bLocked; } }
+        public void Clear()
+        {
+            dFeatCodes.Clear();
+            lCodeFeats.Clear();
+            qReleasedCodes.Clear();
+            dReleashedHash.Clear();
+        }
+        string IVocab.this[int i] { get { return this[i].PrettyPrint(s_ids); } }
+        int IVocab.this[string s] { get { return ((IVocab)this).Encode(s); } }
+        #endregion
     }
 }
