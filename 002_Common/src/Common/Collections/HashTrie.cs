@@ -6,16 +6,16 @@ using Common.IO;
 namespace Common.Collections
 {
     /// <summary>
-    /// A trie over int labels whose nodes are numbered 0 (the root), 1, 2, ... in the order they are added;
-    /// each child is found by hashing its parent and label. Walking to a missing child gives Nil.
+    /// A trie over int labels whose root is -1 and whose nodes are numbered 0, 1, 2, ... in the order they are added;
+    /// each child is found by hashing its parent and label. Walking to a missing child gives Nil (-2).
     /// </summary>
     public class HashTrie
     {
         private readonly Dictionary<long, int> m_children = new Dictionary<long, int>();
-        // parent and label of each node below Max (Nil for the root and for numbers never given out)
+        // parent and label of each node below Max (Nil for numbers never given out)
         private readonly List<int> m_parents = new List<int>();
         private readonly List<int> m_labels = new List<int>();
-        private int m_iMax = 1;
+        private int m_iMax = 0;
 
         public HashTrie()
         {
@@ -32,15 +32,15 @@ namespace Common.Collections
 
         public int Root
         {
-            get { return 0; }
+            get { return -1; }
         }
 
         public int Nil
         {
-            get { return -1; }
+            get { return -2; }
         }
 
-        /// <summary>The number of nodes, the root included: every node is below Max.</summary>
+        /// <summary>The number of nodes, the root left out: every node is below Max.</summary>
         public int Max
         {
             get { return m_iMax; }
@@ -69,13 +69,13 @@ namespace Common.Collections
         /// <summary>The parent of iNode; Nil for the root.</summary>
         public int Parent(int iNode)
         {
-            return iNode < m_parents.Count ? m_parents[iNode] : Nil;
+            return iNode >= 0 && iNode < m_parents.Count ? m_parents[iNode] : Nil;
         }
 
         /// <summary>The label of the arc into iNode; Nil for the root.</summary>
         public int Label(int iNode)
         {
-            return iNode < m_labels.Count ? m_labels[iNode] : Nil;
+            return iNode >= 0 && iNode < m_labels.Count ? m_labels[iNode] : Nil;
         }
 
         /// <summary>Numbers the next node added iNext.</summary>
@@ -90,7 +90,7 @@ namespace Common.Collections
             m_children.Clear();
             m_parents.Clear();
             m_labels.Clear();
-            m_iMax = 1;
+            m_iMax = 0;
         }
 
         /// <summary>Writes Max, then the parent and label of each node, one node a line.</summary>
