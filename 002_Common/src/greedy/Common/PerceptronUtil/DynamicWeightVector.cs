@@ -181,6 +181,7 @@ namespace Common.PerceptronUtil
 
         public IWeightVector GetAverageWV()
         {
+            while (m_totalFeatWeights.Count < m_featureWeights.Count) { m_totalFeatWeights.Add(0); m_lastUpdated.Add(0); }
             IWeightVector wvRtn = new StaticWeightVector(m_totalFeatWeights.Count);
             for (int i = 0; i < m_totalFeatWeights.Count; i++)
             {
