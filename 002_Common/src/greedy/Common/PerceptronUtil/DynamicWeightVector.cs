@@ -188,7 +188,7 @@ namespace Common.PerceptronUtil
                 int iAddCts = (m_iNumUpdates - this.m_lastUpdated[i] - 1);
                 if (iAddCts > 0)
                 {
-                    m_totalFeatWeights[i] += iAddCts * m_featureWeights[i];
+                    m_totalFeatWeights[i] += iAddCts * FWeight(i);
                 }
                 m_lastUpdated[i] = (m_iNumUpdates - 1);
                 wvRtn.AddWeightedFeat(i, m_totalFeatWeights[i] / m_iNumUpdates);
