@@ -252,7 +252,7 @@ namespace Common.Morph
 
             jnh.BuildModels(ldTrain);
 
-            MonoDecoder dec = new MonoDecoder(iMaxPhrase, m_ttable, jnh, m_iBeam, v);
+            MonoDecoder dec = m_dec = new MonoDecoder(iMaxPhrase, m_ttable, jnh, m_iBeam, v);
 
             // Testing
             int iCorrectlyPred = 0, iNumTrainEx = 0;
