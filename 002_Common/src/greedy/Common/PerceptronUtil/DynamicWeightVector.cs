@@ -181,13 +181,14 @@ namespace Common.PerceptronUtil
 
         public IWeightVector GetAverageWV()
         {
+            while (m_totalFeatWeights.Count < m_featureWeights.Count) { m_totalFeatWeights.Add(0); m_lastUpdated.Add(0); }
             IWeightVector wvRtn = new StaticWeightVector(m_totalFeatWeights.Count);
             for (int i = 0; i < m_totalFeatWeights.Count; i++)
             {
                 int iAddCts = (m_iNumUpdates - this.m_lastUpdated[i] - 1);
                 if (iAddCts > 0)
                 {
-                    m_totalFeatWeights[i] += iAddCts * m_featureWeights[i];
+                    m_totalFeatWeights[i] += iAddCts * FWeight(i);
                 }
                 m_lastUpdated[i] = (m_iNumUpdates - 1);
                 wvRtn.AddWeightedFeat(i, m_totalFeatWeights[i] / m_iNumUpdates);
