@@ -6,12 +6,12 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 namespace Common.Text {
-    public class StringExtras {
+    public static class StringExtras {
 
         public static Regex s_A0Tag;
         public static Regex s_space;
 
-        protected static readonly Dictionary<char, char> m_map = new Dictionary<char, char>();
+        private static readonly Dictionary<char, char> m_map = new Dictionary<char, char>();
         public static readonly Regex escHex = new Regex(@"\\0[xX]([0-9a-fA-F]{4,4})", RegexOptions.Compiled);
         public static readonly string szEscapeChars = "\\|/ \"";
 
@@ -48,7 +48,7 @@ namespace Common.Text {
             return sOutput;
         }
 
-        public static string NormalizeTLA(string TLA) {
+        public static string NormalizeTLA(this string TLA) {
             TLA = TLA.ToUpperInvariant();
 
             if (TLA.Equals("ZHI"))

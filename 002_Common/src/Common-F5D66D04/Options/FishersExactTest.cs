@@ -1,4 +1,5 @@
 using System;
+using Common.Collections;
 
 namespace Common.Numeric
 {
@@ -9,6 +10,25 @@ namespace Common.Numeric
 	{
 		public FishersExactTest()
 		{
+		}
+
+		private readonly int m_nEvents;
+		private readonly double m_dThreshold;
+
+		/// <summary>A test over nEvents events (e.g. sentence pairs).</summary>
+		public FishersExactTest(int nEvents)
+		{
+			m_nEvents = nEvents;
+			m_dThreshold = LogprobOfNullHyp(nEvents, 1, 1, 1);
+		}
+
+		/// <summary>
+		/// Whether (source count, target count, joint count) is no more significant than a pair seen once on
+		/// each side and once together: its p-value under independence is at least 1 / nEvents.
+		/// </summary>
+		public bool isFisherRareEvent(Triple<int, int, int> counts)
+		{
+			return LogprobOfNullHyp(m_nEvents, counts.First, counts.Second, counts.Third) >= m_dThreshold - 1e-9;
 		}
 
 		public static double LogprobOfNullHyp(int totalEvents, int sourceMarginalCount, int targetMarginalCount, int jointCount)

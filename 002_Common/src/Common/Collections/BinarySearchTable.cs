@@ -12,7 +12,7 @@ namespace Common.Collections
         private readonly int[] m_rgiFirst;
         private readonly Pair<int, T>[] m_rgItems;
 
-        public BinarySearchTable(List<Triple<int, int, T>> items)
+        public BinarySearchTable(IEnumerable<Triple<int, int, T>> items)
         {
             List<Triple<int, int, T>> sorted = new List<Triple<int, int, T>>(items);
             sorted.Sort((x, y) => x.First != y.First ? x.First.CompareTo(y.First) : x.Second.CompareTo(y.Second));
@@ -40,6 +40,24 @@ namespace Common.Collections
         public Pair<int, int> MatchedRange(int iFirst)
         {
             return new Pair<int, int>(LowerBound(iFirst), LowerBound(iFirst + 1L));
+        }
+
+        /// <summary>The value under (iFirst, iSecond), if there is one.</summary>
+        public bool TryGetValue(int iFirst, int iSecond, out T value)
+        {
+            Pair<int, int> range = MatchedRange(iFirst);
+            int lo = range.First, hi = range.Second;
+            while (lo < hi)
+            {
+                int mid = (lo + hi) / 2;
+                if (m_rgItems[mid].First < iSecond)
+                    lo = mid + 1;
+                else
+                    hi = mid;
+            }
+            bool found = lo < range.Second && m_rgItems[lo].First == iSecond;
+            value = found ? m_rgItems[lo].Second : default(T);
+            return found;
         }
 
         private int LowerBound(long key)

@@ -22,6 +22,11 @@ namespace Common.IO
         {
         }
 
+        public bool Exists(string path)
+        {
+            return File.Exists(path);
+        }
+
         public StreamReader OpenText(string path, Encoding encoding, bool detectEncodingFromByteOrderMarks)
         {
             return Open(() => new StreamReader(path, encoding, detectEncodingFromByteOrderMarks));

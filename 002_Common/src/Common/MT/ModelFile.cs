@@ -323,7 +323,7 @@ namespace Common.MT
             {
                 SdChange sdCh = new SdChange(vpath, F, SdChange.sd_action.add);
                 all.Add(F.SGUniqName, sdCh);
-                if (sdCh.action != SdChange.sd_action.noaction)
+                if (sdCh.action != SdChange.sd_action.none)
                 {
                     iChange++;
                     Logger.WriteLine("{0,-10} {1}...", sdCh.action + "ing", F.SGUniqName);

@@ -9,9 +9,15 @@ namespace Common.Text
         /// <summary>
         /// Splits the string into its tokens at runs of white space.
         /// </summary>
-        public static string[] TokenizeToArray(string s)
+        public static string[] TokenizeToArray(this string s)
         {
             return s.Split(s_rgchWhitespace, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>The number of tokens of s.</summary>
+        public static int TokenCount(string s)
+        {
+            return TokenizeToArray(s).Length;
         }
 
         public static System.Collections.Generic.IEnumerable<string> Tokens(string s)

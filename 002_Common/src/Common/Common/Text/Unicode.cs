@@ -117,7 +117,7 @@ namespace Common.Text
         /// <param name="phrase">The string to check for script matching</param>
         /// <param name="slist">Script list to check whether the phrase is of any of the scripts</param>
         /// <param name="fAllowIfAllUniversal">The some of the characters in the given string are all unversal (Script.Common - punctutations, digits, pre-composed characters), determine whether to allow or deny</param>
-        public static bool IsThisScript(string phrase, HashSet<Script> slist, bool fAllowIfAllUniversal = true)
+        public static bool IsThisScript(this string phrase, HashSet<Script> slist, bool fAllowIfAllUniversal = true)
         {
             for (int i = 0; i < phrase.Length; i++)
             {

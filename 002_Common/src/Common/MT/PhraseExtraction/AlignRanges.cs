@@ -37,7 +37,7 @@ namespace Common.MT.PhraseExtraction
 
 			foreach (WordAlignedPair.Association a in wap.Associations)
 			{
-				if (a.Type == WordAlignedPair.AssociationTypes.Alignment && a.Source != -1 && a.Target != -1)
+				if (a.Type == WordAlignedPair.AssociationType.Bidi && a.Source != -1 && a.Target != -1)
 				{
 					Source[a.Source].Add(a.Target);
 					Target[a.Target].Add(a.Source);

@@ -25,7 +25,7 @@ namespace Common.MT.PhraseExtraction
 							bool someAlignmentWithBoundaryTargetEnd = false, someAlignmentWithBoundarySourceEnd = false;
 							foreach (WordAlignedPair.Association ass in a.Associations)
 							{
-								if (ass.Type == WordAlignedPair.AssociationTypes.Alignment && ass.Source != -1 && ass.Target != -1)
+								if (ass.Type == WordAlignedPair.AssociationType.Bidi && ass.Source != -1 && ass.Target != -1)
 								{
 									if ((ass.Source >= iSourceStart && ass.Source <= iSourceEnd) || (ass.Target >= iTargetStart && ass.Target <= iTargetEnd))
 									{

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using Common.IO;
 using Common.Numeric;
 using Common.MT.PhrasalDecoder;
-using Common.MT.Alignment;
+using Common.Parallel;
 using Common.Text;
 using Common.Utils;
 

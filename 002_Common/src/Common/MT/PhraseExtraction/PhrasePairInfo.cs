@@ -5,8 +5,6 @@
 using System;
 using Common.IO;
 using Common.Text;
-using Common.MT.Alignment;
-using Common.MT.Trie;
 
 namespace Common.MT.PhraseExtraction
 {

@@ -6,7 +6,7 @@ using System.Text;
 using Common.IO;
 using Common.Collections;
 using System.IO;
-using Common.MT.Alignment;
+using Common.Numeric;
 using Common.Text;
 using Common.Utils;
 using Common.MT.PhrasalDecoder;
@@ -19,7 +19,7 @@ namespace Common.MT.PhraseExtraction
 
         private static System.Text.Encoding m_enc = PhraseTableBuilder.ptEncoding;
 
-        private FisherExactTest FisherTester;
+        private FishersExactTest FisherTester;
 
         readonly int ConfidenceCount;
         readonly double PruneThreshold;
@@ -42,7 +42,7 @@ namespace Common.MT.PhraseExtraction
             if (this.PruneFisher)
             {
                 Logger.WriteLine("Init Fisher Exact test   ..");
-                this.FisherTester = new FisherExactTest(nSents);
+                this.FisherTester = new FishersExactTest(nSents);
                 Logger.WriteLine("Done init Fisher exact test ");
             }
         }

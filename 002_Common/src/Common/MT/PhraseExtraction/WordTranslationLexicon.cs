@@ -76,7 +76,7 @@ namespace Common.MT.PhraseExtraction
                     {
                         if (assn.Source != -1 &&
                             assn.Target != -1 &&
-                            assn.Type == WordAlignedPair.LinkType.DIRECT)
+                            assn.Type == WordAlignedPair.AssociationType.Bidi)
                         {
                             rgfSourceAligned[assn.Source] = rgfTargetAligned[assn.Target] = true;
                             Pair<string, string> paTrans = new Pair<string, string>(wap.Source(assn.Source), wap.Target(assn.Target));

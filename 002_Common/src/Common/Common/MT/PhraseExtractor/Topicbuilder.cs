@@ -194,7 +194,7 @@ namespace Common.MT.PhraseExtraction
             List<Pair<int,int>> lp = new List<Pair<int, int>>();
             foreach (WordAlignedPair.Association ass in a.Associations)
             {
-                if (ass.Type != WordAlignedPair.AssociationType.Surface)
+                if (ass.Type != WordAlignedPair.AssociationType.Bidi)
                 {
                     continue;
                 }

@@ -38,7 +38,7 @@ namespace Common.Text
             return s_AllowedScripts.TryGetValue(TLA, out s);
         }
 
-        public static string IsAnyScript(string phrase)
+        public static string IsAnyScript(this string phrase)
         {
             // Until Win7 gets all Unicode 6.0 in general chars, there are some characters which are still considered "unknown".
             //  Among them, many of the 39 "Middle dot specials", which are sometimes left floating on their own by the caseconv.  So to make sure we don't mistake
@@ -57,7 +57,7 @@ namespace Common.Text
             return null;
         }
 
-        public static HashSet<Unicode.Script> GetAllowedScripts(string tla)
+        public static HashSet<Unicode.Script> GetAllowedScripts(this string tla)
         {
             HashSet<Unicode.Script> ret;
             // defaulting to null is intentional

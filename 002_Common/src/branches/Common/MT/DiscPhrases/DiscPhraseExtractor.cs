@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 
 using Common.MT.WordAlignment;
-using Common.Util;
 using Common.MT.PhraseExtraction;
 using Common.Collections;
 using Common.LinearAlgebra;
@@ -329,7 +328,7 @@ namespace Common.MT.DiscPhrases
                 List<Pair<int, int>> ai = new List<Pair<int, int>>();
                 foreach (WordAlignedPair.Association assoc in wap.Associations)
                 {
-                    if (assoc.Type == WordAlignedPair.AssociationType.BOTH_REGULAR
+                    if (assoc.Type == WordAlignedPair.AssociationType.Bidi
                         && assoc.Source >= ps.Src.Min() && assoc.Target >= ps.Tgt.Min()
                         && assoc.Source < ps.Src.Max() && assoc.Target < ps.Tgt.Max())
                         ai.Add(new Pair<int, int>(assoc.Source - SrcShift, assoc.Target - TgtShift));
