@@ -99,6 +99,7 @@ namespace Common.MT.PhraseExtraction
                 SourceWords = SourcePhrase.Split(new char[] { ' ' });
                 TargetWords = TargetPhrase.Split(new char[] { ' ' });
                	Counts=getFloatVector(rgs[2]);
+               	for (int i=0;i<Counts.Length;i++) Counts[i]*=iCount;
             }
             
             public bool UpdateThisPhrase(string s, float[] iCounts)
@@ -127,7 +128,7 @@ namespace Common.MT.PhraseExtraction
                     continue;
                 }
 
-                if (ppiCurrent.UpdateThisPhrase(ss.First, ss.Second))
+                if (ppiCurrent.UpdateThisPhrase(ss.First, new WeightedPhrasePairInfo(ss.First, ss.Second).Counts))
                 {
                     continue;
                 }
