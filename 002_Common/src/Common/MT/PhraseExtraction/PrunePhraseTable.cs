@@ -328,7 +328,7 @@ namespace Common.MT.PhraseExtraction
 
             public int CompareTo(SimplePhraseEntry other)
             {
-                return -score.CompareTo(other.score);
+                return score.CompareTo(other.score);
             }
         }
         #endregion
