@@ -152,7 +152,7 @@ namespace Common.MT.BLEU
             int nWords = 0;
             int[] MaxCount = (int[])this.MaxCountVector.Clone();
             BleuFeatures bf = new BleuFeatures(this.N);
-            State gRootState = GetState(-1);
+            State gRootState = GetState(new HashTrie().Root);
             State currentState = gRootState;
             foreach (int tok in e)
             {
