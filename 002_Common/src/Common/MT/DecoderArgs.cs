@@ -142,6 +142,7 @@ namespace Common.MT
                     m_param[key] = value;
 
                     input_line = new Tuple<string, string>(input_line.Item1, key);
+                    this.m_input_lines[this.m_input_lines.Count - 1] = input_line;
 
                     switch (key)
                     {

@@ -117,7 +117,7 @@ namespace Common.MT
             {
                 Tuple<string, string> input_line = m_input_lines[i];
                 string line = input_line.Item1;
-                string key = input_line.Item2;
+                string key = m_param.FirstOrDefault(kv => kv.Value == i).Key;
                 string newline;
                 if (!String.IsNullOrEmpty(key) && new_param != null && new_param.TryGetValue(key, out newline)) args.Add(newline);
                 else args.Add(line);
