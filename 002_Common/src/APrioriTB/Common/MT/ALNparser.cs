@@ -146,7 +146,6 @@ namespace Common.MT.TreeletExtraction
             {
                 pair.treelet1 = new Treelet(rgstr[0].Trim(), rgstr[1].Trim());
                 pair.treelet2 = new Treelet(rgstr[2].Trim(), rgstr[3].Trim());
-                pair.FromList.Add(rgstr[4]);
             }
             else
             {
@@ -401,7 +400,7 @@ namespace Common.MT.TreeletExtraction
             }
             public void AddToGroup(TreeletPair t, TreeletPruner pruner)
             {
-                if (t.Count2 != 0 && pruner.SingletonCheckKeep(t))
+                if (t.Count2 == 0 || pruner.SingletonCheckKeep(t))
                     listTreeletPairs.Add(t);
 
                 Count1 += t.JointCount;
