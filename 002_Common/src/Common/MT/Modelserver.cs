@@ -106,7 +106,7 @@ namespace Common.MT
                 string keyword = serve_keyword[(int)t];
                 string args = string.Format("-z {0} serve {1} {2}", sSyncFile, keyword, full_model_name);
                 Logger.WriteLine("{0} {1}", Path.GetFileName(m_sExe), args);
-                Process proc = Process.Start(new ProcessStartInfo(m_sExe, args) { WorkingDirectory = m_exedir, UseShellExecute = false });
+                Process proc = Process.Start(new ProcessStartInfo(fullExe, args) { WorkingDirectory = m_exedir, UseShellExecute = false });
 
                 int port = SyncThruFile(sSyncFile, full_model_name);
 
