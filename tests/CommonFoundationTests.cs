@@ -13,18 +13,12 @@ using Common.Numeric;
 using Common.ShellWrapper;
 using Common.Utils;
 using Xunit;
+using static TestFiles;
 
 // Common's foundations (area A1): sorting files, binary files, linear algebra, Huffman coding and
 // quantization, command lines and configs, sampling, the interactive shell and the controller/leaf drivers.
 public class CommonFoundationTests
 {
-    static string NewFile(params string[] lines)
-    {
-        string file = Path.GetTempFileName();
-        File.WriteAllLines(file, lines);
-        return file;
-    }
-
     class IntSerializer : ISerializer<int>
     {
         public int Read(SerializationBuffer sb) => sb.ReadInt();

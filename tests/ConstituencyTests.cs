@@ -8,13 +8,10 @@ using LearningTools.Nlp;
 using LearningTools.Nlp.GrammarService;
 using Microsoft.Research.Nlp;
 using Xunit;
+using static TestFiles;
 
 public class ConstituencyTests
 {
-    static readonly string RepoDir = Path.GetFullPath(Path.Combine(
-        Path.GetDirectoryName(new System.Uri(typeof(ConstituencyTests).Assembly.CodeBase).LocalPath), "..", "..", ".."));
-    static readonly string ModelDir = Path.Combine(RepoDir, "models");
-
     const string Because = "The children stayed inside because it rained.";
 
     [Fact]

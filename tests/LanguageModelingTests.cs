@@ -12,6 +12,7 @@ using Common.LanguageModeling;
 using Common.Text;
 using Common.Utils;
 using Xunit;
+using static TestFiles;
 
 // Language modeling (area A6): training n-gram models and writing them out, ARPA models and the scores of
 // sentences, n-gram counts, sampling, ordering words, and the native, remote and cached models.
@@ -27,13 +28,6 @@ public class LanguageModelingTests
     };
 
     const string Sentence = "the cat sat on the mat";
-
-    static string NewFile(params string[] lines)
-    {
-        string file = Path.GetTempFileName();
-        File.WriteAllLines(file, lines);
-        return file;
-    }
 
     static readonly Lazy<string> Corpus = new Lazy<string>(() => NewFile(Sentences));
 

@@ -10,22 +10,13 @@ using Common.PerceptronUtil;
 using Common.Tagging;
 using Microsoft.Research.Nlp;
 using Xunit;
+using static TestFiles;
 
 // Common's machine learning and sequence labeling (area A4): maximum entropy, HMMs, CRFs, taggers,
 // perceptrons and clustering; and the Sentiment and Named_Entities analyses over them.
 public class MachineLearningTests
 {
-    static readonly string Root = Path.Combine(
-        Path.GetDirectoryName(new Uri(typeof(MachineLearningTests).Assembly.CodeBase).LocalPath), "..", "..", "..");
-    static readonly string ModelDir = Path.Combine(Root, "models");
     static readonly string PosCorpus = Path.Combine(ModelDir, "corpora", "en_pos_treebank.txt");
-
-    static string NewFile(params string[] lines)
-    {
-        string file = Path.GetTempFileName();
-        File.WriteAllLines(file, lines);
-        return file;
-    }
 
     // points on a line, labelled by the side of 0 they are on
     class Side : IPolychotFeatures<double>, IPolychotGenerator<double>

@@ -8,15 +8,13 @@ using Common.Optimization;
 using Common.Text;
 using Microsoft.Research.Nlp;
 using Xunit;
+using static TestFiles;
 
 // Morphology, transliteration and letter-to-phoneme (area A9): the katakana transliterator (models/corpora/katakana)
 // and the Katakana_Transliterator analysis, the morphological analyzer and letter-to-phoneme decoding (MorphologyData),
 // the monotone phrase decoder and the gradient that trains its weights.
 public class MorphologyTests
 {
-    static readonly string Root = Path.Combine(
-        Path.GetDirectoryName(new Uri(typeof(MorphologyTests).Assembly.CodeBase).LocalPath), "..", "..", "..");
-    static readonly string ModelDir = Path.Combine(Root, "models");
     static readonly string DataDir = Path.Combine(Root, "tests", "MorphologyData");
 
     // a new folder with copies of the files: the trainers write beside their input

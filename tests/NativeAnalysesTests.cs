@@ -7,13 +7,11 @@ using LearningTools.Nlp;
 using LearningTools.Nlp.GrammarService;
 using Microsoft.Research.Nlp;
 using Xunit;
+using static TestFiles;
 
 // The Chunker and AMR analyses, whose native libraries are the stand-ins of stubs/NativeAnalyses built beside the tests.
 public class NativeAnalysesTests
 {
-    static readonly string ModelDir = Path.Combine(
-        Path.GetDirectoryName(new Uri(typeof(NativeAnalysesTests).Assembly.CodeBase).LocalPath), "..", "..", "..", "models");
-
     const string Text = "The little cat sat on the warm mat. Anna's friend reads this book!";
 
     // a model folder holding en/<folder>/<file> with the given lines

@@ -8,13 +8,12 @@ using Common.Parsing;
 using Common.Parsing.SplitMerge;
 using Microsoft.Research.Nlp;
 using Xunit;
+using static TestFiles;
 
 // Common's parsing, dependency parsing and coreference (area A5), and the Splat analyses over them:
 // Dependency_Tree, Triples, Labeled_Dependency_Tree, CoRef and Semantic_Roles.
 public class ParsingTests
 {
-    static readonly string ModelDir = Path.Combine(
-        Path.GetDirectoryName(new Uri(typeof(ParsingTests).Assembly.CodeBase).LocalPath), "..", "..", "..", "models");
     static readonly string CoarseGrammar = Path.Combine(ModelDir, "en", "SplitMergeParser", "SplitMerge.1.grammar");
     const string TwoSentences = "The dog chased the cat. The teacher gave the students a book.";
 

@@ -8,13 +8,10 @@ using LearningTools.Nlp;
 using LearningTools.Nlp.GrammarService;
 using Microsoft.Research.Nlp;
 using Xunit;
+using static TestFiles;
 
 public class PosTaggingTests
 {
-    // models/ at the root of the repository (CodeBase: the test DLL where it was built, not its shadow copy)
-    static readonly string ModelDir = Path.Combine(
-        Path.GetDirectoryName(new Uri(typeof(PosTaggingTests).Assembly.CodeBase).LocalPath), "..", "..", "..", "models");
-
     [Fact]
     public void PosTagsGivesOneTagPerTokenOfEachSentence()
     {

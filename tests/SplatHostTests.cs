@@ -6,13 +6,10 @@ using LearningTools.Nlp;
 using LearningTools.Nlp.GrammarService;
 using Microsoft.Research.Nlp;
 using Xunit;
+using static TestFiles;
 
 public class SplatHostTests
 {
-    // models/ at the root of the repository (the Tokens analysis needs no model)
-    static readonly string ModelDir = Path.Combine(
-        Path.GetDirectoryName(new System.Uri(typeof(SplatHostTests).Assembly.CodeBase).LocalPath), "..", "..", "..", "models");
-
     [Fact]
     public void HostFindsExportedFactoriesAndRejectsUnknownAnalysesAndLanguages()
     {

@@ -12,20 +12,12 @@ using MachineTranslation.Dictionaries;
 using Microsoft.Research.Nlp;
 using Microsoft.Research.Nlp.Analyzers;
 using Xunit;
+using static TestFiles;
 
 // Common's text and language resources (area A2), and the Splat analyses over them:
 // ContentWords, Base Forms, Lemmas, Stemmer, and the summarizer.
 public class TextResourcesTests
 {
-    static readonly string ModelDir = Path.Combine(
-        Path.GetDirectoryName(new Uri(typeof(TextResourcesTests).Assembly.CodeBase).LocalPath), "..", "..", "..", "models");
-
-    static string NewFile(params string[] lines)
-    {
-        string file = Path.GetTempFileName();
-        File.WriteAllLines(file, lines);
-        return file;
-    }
 
     [Fact]
     public void TokenizesEuroparlStyle()

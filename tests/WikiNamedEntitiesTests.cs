@@ -5,14 +5,12 @@ using System.Linq;
 using Common.MachineLearning.SemiMarkovConditionalRandomField;
 using Microsoft.Research.Nlp;
 using Xunit;
+using static TestFiles;
 
 // Named_Entities_Wiki: Common's semi-Markov CRF tagger (SemiCRFNER) with the model of models/en/NamedEntitiesWiki,
 // trained from models/corpora/en_ner_wiki.txt.
 public class WikiNamedEntitiesTests
 {
-    static readonly string ModelDir = Path.Combine(
-        Path.GetDirectoryName(new Uri(typeof(WikiNamedEntitiesTests).Assembly.CodeBase).LocalPath), "..", "..", "..", "models");
-
     // the chunks of each sentence, as "label offset length text"
     static List<string[]> Chunks(string text)
     {
