@@ -44,6 +44,12 @@ public class CommonFoundationTests
         File.WriteAllLines(input, new[] { "10 b", "9 a", "10 a", "-2 c" });
         SortFile.Sort(input, output, false, true, false);
         Assert.Equal(new[] { "-2 c", "9 a", "10 a", "10 b" }, File.ReadAllLines(output));
+        // usort.exe is not beside the tests: it is found on the PATH, in the stand-in's own folder
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "SortPrograms", "bin", "Debug") + Path.PathSeparator + path);
+        try { SortFile.Sort(input, output, true, false, true); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Equal(new[] { "9 a", "10 b", "10 a", "-2 c" }, File.ReadAllLines(output));
 
         // items through a serializer, in buffers of 50
         var items = Enumerable.Range(0, 300).Select(i => rnd.Next(1000)).ToList();

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace Common.Utils
 {
@@ -15,8 +16,10 @@ namespace Common.Utils
         /// </summary>
         public static int Run(string sExe, string sArgs)
         {
-            string sBeside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sExe);
-            ProcessStartInfo psi = new ProcessStartInfo(File.Exists(sBeside) ? sBeside : sExe, sArgs);
+            string sFound = new[] { AppDomain.CurrentDomain.BaseDirectory }
+                .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
+                .Select(sDir => Path.Combine(sDir, sExe)).FirstOrDefault(File.Exists);
+            ProcessStartInfo psi = new ProcessStartInfo(sFound ?? sExe, sArgs);
             psi.UseShellExecute = false;
             using (Process p = Process.Start(psi))
             {
