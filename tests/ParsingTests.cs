@@ -157,6 +157,10 @@ public class ParsingTests
         var mle = grammar.BinaryProductionsFromLeft(grammar.Vocab["G_NP"]).ToDictionary(p => p.Print(grammar.Vocab), p => p.Weight);
         Assert.Equal(mle.Keys.OrderBy(k => k), scored.Keys.OrderBy(k => k));
         Assert.All(mle, kv => Assert.Equal(kv.Value, scored[kv.Key], 9));
+        // and each preterminal production of a word it has seen often
+        Func<IBinaryGrammar, string, double> determiner = (g, word) =>
+            g.PreterminalProductions(g.Vocab[word], 0, 1, new List<int>()).Single(p => g.Vocab[p.ParentLabel] == "G_DT").Weight;
+        Assert.All(new[] { "the", "The" }, word => Assert.Equal(determiner(grammar, word), determiner(featureGrammar, word), 9));
         Assert.Throws<NotImplementedException>(() => featureGrammar.UnaryProductions(np));
         File.Delete(features);
 

@@ -28,7 +28,16 @@ namespace Common.Parsing
             m_unaryMap = new UnaryMapper(voc);
             List<WeightedRule> lRules = new List<WeightedRule>();
             Dictionary<int, double> didSingles = new Dictionary<int, double>();
-            WeightedRule.LoadRules(grammar, lRules, didSingles, m_vocab);
+            // number the nonterminals (and __FITTED) before the words, so that MaxNonterm counts nonterminals only
+            Vocab vocFile = new Vocab();
+            Dictionary<int, double> didFile = new Dictionary<int, double>();
+            WeightedRule.LoadRules(grammar, lRules, didFile, vocFile);
+            foreach (WeightedRule rule in lRules)
+                foreach (string sSymbol in rule.nts[1] == PRETERM ? rule.nts.Take(1) : rule.nts)
+                    voc.Encode(sSymbol);
+            voc.Encode("__FITTED");
+            foreach (KeyValuePair<int, double> kv in didFile)
+                didSingles[voc.Encode(vocFile[kv.Key])] = kv.Value;
             string sTop = WeightedRule.FindTop(lRules);
             Init(voc.Encode(sTop));
 
