@@ -267,6 +267,7 @@ public class LanguageModelingTests
         {
             Assert.Equal(2, lm.NGramOrder);
             Assert.Equal(expected, LanguageModelUtils.SentenceLogprob(lm, ids.Take(6)), 5);
+            Assert.Equal(expected, Log10Score(lm, Sentence), 5);
             lm.OOVPenalty = 1e-3;
             Assert.Equal(ArpaValue("the", 2) - 102, Math.Log10(lm.NGramProbability(new[] { v["the"], v["zebra"] })), 5);
         }
@@ -276,6 +277,7 @@ public class LanguageModelingTests
         using (var lm = new ModelWrapLM(Arpa.Value, null, true, 2, 0.7, v2, true, "</s>"))
         {
             Assert.Equal(expected, LanguageModelUtils.SentenceLogprob(lm, ids2.Take(6)), 5);
+            Assert.Equal(expected, LanguageModelUtils.SentenceLogprob(lm, ids2.Take(6), true), 5);
             Assert.Equal(expected, Log10Score(lm, Sentence), 5);
             Assert.Equal(1.0, lm.OOVPenalty);
             lm.OOVPenalty = 1e-3;

@@ -168,7 +168,7 @@ namespace Common.LanguageModeling {
             int[] xs = new int[ngram.Count];
             int i = 0;
             foreach (string s in ngram) {
-                xs[i++] = m_LMVocab.Lookup(s);
+                xs[i++] = (m_Vocab ?? m_LMVocab).Lookup(s);
             }
             return NGramLogprob(xs);
         }
@@ -240,7 +240,7 @@ namespace Common.LanguageModeling {
             int[] xs = new int[ngram.Count];
             int i = 0;
             foreach (string s in ngram) {
-                xs[i++] = m_LMVocab.Lookup(s);
+                xs[i++] = (m_Vocab ?? m_LMVocab).Lookup(s);
             }
             int[] context = new int[this.NGramOrder];
             double logprob_sum = 0f;

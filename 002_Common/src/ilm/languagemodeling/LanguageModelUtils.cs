@@ -310,7 +310,7 @@ namespace Common.LanguageModeling
                 ilm.bulkLoad(ngramList, out probs);
                 foreach (double pr in probs)
                 {
-                    double pr10 = pr;
+                    double pr10 = pr / Math.Log(10);
                     dLogprob += pr10;
                 }
             }
