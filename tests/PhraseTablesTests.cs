@@ -103,6 +103,8 @@ public class PhraseTablesTests
         Assert.Equal("1 1 3", disc["das X klein ||| that X small"]);
         Assert.Equal("4 4 5", disc["das ||| the"]);
         Assert.Equal("1 1 1", disc["ich X gern ||| i like"]);
+        // with the links of the pair's own words, counted from the first word of each side
+        Assert.Contains("das X ist ||| the X is ||| 3:0-0,2-2 ||| 3 3 3", File.ReadLines(Path.Combine(dir, "disc.counts")));
     }
 
     [Fact]

@@ -329,8 +329,7 @@ namespace Common.MT.DiscPhrases
                 foreach (WordAlignedPair.Association assoc in wap.Associations)
                 {
                     if (assoc.Type == WordAlignedPair.AssociationType.Bidi
-                        && assoc.Source >= ps.Src.Min() && assoc.Target >= ps.Tgt.Min()
-                        && assoc.Source < ps.Src.Max() && assoc.Target < ps.Tgt.Max())
+                        && ps.Src.Contains(assoc.Source) && ps.Tgt.Contains(assoc.Target))
                         ai.Add(new Pair<int, int>(assoc.Source - SrcShift, assoc.Target - TgtShift));
                 }
                 ai.Sort(new PairCompare<int, int>());
