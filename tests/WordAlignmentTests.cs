@@ -119,6 +119,9 @@ public class WordAlignmentTests
         HMMAligner two = HMMAligner.ComputeHMM(de, en, Path.Combine(dir, "two"), 3, 1, 0, 1e-4f, false, null);
         Assert.Equal(one.Iterate(de, en, null, 1e-4, 1e-4f, false, null, 0.0, 1), two.Iterate(de, en, null, 1e-4, 1e-4f, false, null, 0.0, 2), 4);
         Assert.Throws<ArgumentException>(() => two.Iterate(de, en, Path.Combine(dir, "out"), 1e-4, 1e-4f, true, null, 0.0, 2));
+        // on one thread, the alignment of each pair is written as AlignFile writes it
+        one.Iterate(de, en, Path.Combine(dir, "out"), 1e-4, 1e-4f, true, null, 0.0);
+        Assert.Equal(German, WordAlignedPair.Alignments(Path.Combine(dir, "out")).Select(a => a.SourceSentence.Trim()));
     }
 
     [Fact]

@@ -453,6 +453,8 @@ namespace Common.MT.WordAlignment
                 WordAlignedPair ap = this.AlignAndUpdate(liObsrv, liState,
                     dSmoothingValue, fThreshold, fAlignPair,
                     dm.Init, dm.Steady, dm.Final, out dLogProbCur);
+                if (fAlign)
+                    ap.WriteAlignment(swDump);
                 dTotalLogprob += dLogProbCur;
                 int iEMEnd = Environment.TickCount;
                 iEMTime += (iEMEnd - iEMStart);
