@@ -111,6 +111,11 @@ namespace Common.MT.TreeletExtraction
             {
                 if (sLine[i] == '|')
                 {
+                    if (nStart == -1)
+                    {
+                        Logger.WriteLine("Bad line1: {0}", sLine);
+                        return null;
+                    }
                     if (pair.treelet1 == null)
                         pair.treelet1 = new Treelet(null, sLine.Substring(nStart, nEnd - nStart + 1));
                     else
@@ -126,6 +131,11 @@ namespace Common.MT.TreeletExtraction
                 }
             }
 
+            if (nStart == -1)
+            {
+                Logger.WriteLine("Bad line1: {0}", sLine);
+                return null;
+            }
             pair.FromList.Add(sLine.Substring(nStart, nEnd - nStart + 1));
             return pair;
         }
