@@ -242,7 +242,7 @@ namespace Common.LanguageModeling
     {
       if(m_vocabMapper == null || m_vocabMapper.TargetVocab==null)
         throw new Exception("Vocab mapper is not initialized when looking for OOVs");
-      return (m_vocabMapper.TargetVocab.Lookup(s) != m_vocabMapper.TargetVocab.Unk);
+      return (m_vocabMapper.TargetVocab.Lookup(s) == m_vocabMapper.TargetVocab.Unk);
     }
 
     public double NGramProbability(ICollection<string> isToks)
@@ -328,10 +328,10 @@ namespace Common.LanguageModeling
         iSuffix = Math.Min(m_iOrder - 1, iLength);
       else
       {
-        int[] rgiLM = new int[rgi.Length];
+        int[] rgiLM = new int[iLength];
 
-        for (int iNgram = 0; iNgram < rgi.Length; iNgram++)
-          rgiLM[iNgram] = m_vocabMapper[rgi[iNgram]];
+        for (int iNgram = 0; iNgram < iLength; iNgram++)
+          rgiLM[iNgram] = m_vocabMapper[rgi[iOffset + iNgram]];
 
 
         iSuffix = LongestKnownContextSuffixIds(m_iLMIndex, rgiLM, iLength);
