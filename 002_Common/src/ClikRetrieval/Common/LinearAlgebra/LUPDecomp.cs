@@ -50,7 +50,7 @@ namespace Common.LinearAlgebra
             }            
             for (int j = 0; j < n; j++)
             {
-                double d_max = -1;
+                double d_max = 0;
                 int i_max = -1;
                 for (int i = j; i < n; i++)
                     if (Math.Abs(A[i, j]) > d_max)
