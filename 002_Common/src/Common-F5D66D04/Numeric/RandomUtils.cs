@@ -186,10 +186,10 @@ namespace Common.Numeric
 		/// Sample from a Gamma distribution with shape parameter dShape and scale parameter dScale.
 		/// </summary>
 		/// <param name="dShape">the shape parameter for the gamma function</param>
-		/// <param name="dScale">the scale parameter for the gamma function (inverse of the rate hence the division in this method)</param>
+		/// <param name="dScale">the scale parameter for the gamma function (inverse of the rate hence the multiplication in this method)</param>
 		public static double NextGammaDouble(IRandom r, double dShape, double dScale)
 		{
-			return NextGammaDouble(r, dShape) / dScale;
+			return NextGammaDouble(r, dShape) * dScale;
 		}
 
 		//from Numerical Methods for Bayesian Data analysis and Machine learning
