@@ -19,7 +19,7 @@ namespace Common.Numeric
             }
             if( p == 0.0 && k == 0.0 )
             {
-                return 1.0;
+                return 0.0;
             }
             if( ( p == 0.0 ) || ( p == 1.0 ) )
             {
