@@ -140,9 +140,7 @@ namespace Common.BRARATIA.Numeric
             }
             else 
             { 
-                if (scaleManipulator == null)
-                    scaleManipulator = new ParallelManipulator(delegate(int ind, double argVal, ref double myVal) { myVal *= argVal; });
-                ApplyWith(v, scaleManipulator);
+                ApplyInto(this, v, delegate(int ind, double myVal, double argVal) { return myVal * argVal; });
             }
         }
         static ParallelManipulator scaleManipulator;
