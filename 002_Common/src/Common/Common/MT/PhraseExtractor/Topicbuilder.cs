@@ -398,6 +398,7 @@ namespace Common.MT.PhraseExtraction
             wp.target = sb.ReadString();
             wp.ForwLexProb = sb.ReadDouble();
             wp.BackwLexProb = sb.ReadDouble();
+            wp.iJoint = sb.ReadInt();
             WPSortKey k = (WPSortKey)sb.ReadByte();
             wp.sKey = k;
             return wp;
@@ -410,6 +411,7 @@ namespace Common.MT.PhraseExtraction
             sb.WriteString(target);
             sb.WriteDouble(ForwLexProb);
             sb.WriteDouble(BackwLexProb);
+            sb.WriteInt(iJoint);
        
             byte k = (byte)sKey;
             sb.WriteByte(k);
