@@ -133,7 +133,7 @@ namespace Common.Text
                 Script s;
                 if (char.IsSurrogate(c1))
                 {
-                    s = GetScript(c1, phrase[i + 1]);
+                    s = i + 1 < phrase.Length ? GetScript(c1, phrase[i + 1]) : Script.None;
                     i++;
                 }
                 else
