@@ -41,6 +41,8 @@ namespace Common.Compression
 			if (m_bCurBit != 128)
 			{
 				m_sb.WriteByte(m_bCur);
+				m_bCur = 0;
+				m_bCurBit = 128;
 			}
 		}
 
