@@ -100,6 +100,8 @@ namespace Common.FiniteStateAutomata
 
             foreach (Arc a in state.Arcs)
             {
+                if (a.Target.Equals(first.InitialState) || arcStack.Any(s => s.Target.Equals(a.Target)))
+                    continue;
                 arcStack.Push(a);
                 if (PrintSinglePathHelper(first, a.Target, arcStack, ref path))
                 {
