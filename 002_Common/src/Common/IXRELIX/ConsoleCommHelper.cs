@@ -62,8 +62,9 @@ namespace Common.IXRELIX
 				return sResult;
 			}
 			public string ExtractAsString(Encoding e) {
+				string sResult = e.GetString(m_rgb, 0, m_iCount);
 				m_iCount = 0;
-				return e.GetString(m_rgb);
+				return sResult;
 			}
 
 			public int ByteIndex(byte b) {
