@@ -420,7 +420,7 @@ namespace Common.LanguageModeling
                         break;
                     }
                 }
-                if (iNode != m_ht.Nil && iNode <= m_rgfBackoffs.Count)
+                if (iNode != m_ht.Nil && iNode <= (m_vq == null ? m_rgfBackoffs.Count : m_iBackoffs.Count))
                 {
                     return (iLen - i);
                 }
@@ -987,7 +987,7 @@ namespace Common.LanguageModeling
               {
                 throw new Exception("Bug 1");
               }
-              if(iN < m_liCounts.Count && m_iBackoffs[iNode] != byte.Parse(xls[xls.Count - 1]))
+              if(iN < m_liCounts.Count && m_iBackoffs[iNode] != ((xls.Count == iN + 2) ? byte.Parse(xls[xls.Count - 1]) : (byte)m_vq.ComputeVQ(0.0)))
               {
                 throw new Exception("Bug 2");
               }
@@ -1017,7 +1017,7 @@ namespace Common.LanguageModeling
             m_iLogprobs[iNode] = byte.Parse(xls[0]);
             if (iN < m_liCounts.Count)
             {
-              m_iBackoffs[iNode] = byte.Parse(xls[xls.Count - 1]);
+              m_iBackoffs[iNode] = (xls.Count == iN + 2) ? byte.Parse(xls[xls.Count - 1]) : (byte)m_vq.ComputeVQ(0.0);
             }
           }
         }
