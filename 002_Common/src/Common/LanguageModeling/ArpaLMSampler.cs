@@ -55,8 +55,10 @@ namespace Common.LanguageModeling
 				if (iNext == m_vocab["</s>"])
 					break;
 				li.Add(iNext);
-				ngram.ShiftLeft();
-				ngram[ngram.Length - 1] = iNext;
+				if (ngram.Length > 0) {
+					ngram.ShiftLeft();
+					ngram[ngram.Length - 1] = iNext;
+				}
 			}
 			return li;
 		}
