@@ -230,6 +230,7 @@ namespace Common.LanguageModeling {
             m_pLM = LoadLM(sLMFileName, nOrder);
             m_LMVocab = new Vocab();
             m_LMVocab.Read(sVocab);
+            m_Vocab = m_LMVocab;
             m_Voc2LMVoc = new List<int>();
             for (int i = 0; i < m_LMVocab.Count; ++i) {
                 m_Voc2LMVoc.Add(i);
