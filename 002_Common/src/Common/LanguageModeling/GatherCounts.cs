@@ -205,7 +205,7 @@ namespace Common.LanguageModeling
 				s.WriteByte((byte)(ui >> 8 | 128));
 				s.WriteByte((byte)(ui & 255));
 			}
-			else if (ui < 14680064) {
+			else if (ui < 4063232) {
 				s.WriteByte((byte)(ui >> 16 | 128 + 64));
 				s.WriteByte((byte)(ui >> 8 & 255));
 				s.WriteByte((byte)(ui & 255));
