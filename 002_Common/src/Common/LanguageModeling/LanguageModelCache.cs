@@ -456,6 +456,7 @@ namespace Common.LanguageModeling
             double logProb;
 
             int PrefetchRetryCount = 0;
+            int iRemainingPrefetchWait = TotalPrefetchMaxWait;
 
             // positive infinity marks an ngram that is still being prefetched
             while (double.PositiveInfinity == (logProb = m_ldLogprobs[iNodeId]))
@@ -471,8 +472,8 @@ namespace Common.LanguageModeling
                 }
                 else
                 {
-                    TotalPrefetchMaxWait -= MAX_PREFETCH_WAIT_TIME;
-                    if (TotalPrefetchMaxWait <= 0)
+                    iRemainingPrefetchWait -= MAX_PREFETCH_WAIT_TIME;
+                    if (iRemainingPrefetchWait <= 0)
                     {
                         throw new TimeoutException(string.Format("NGramLookup Timeout after {0} PrefetchDone events. Prefetch ThreadId: {1}", PrefetchRetryCount, m_prefetchThread.ManagedThreadId));
                     }
@@ -514,7 +515,7 @@ namespace Common.LanguageModeling
         {
             if (this.SimpleLongestContext)
             {
-                return Math.Min(this.NGramOrder - 1, rgi.Length);
+                return Math.Min(this.NGramOrder - 1, iLen);
             }
             int iOldLen, iNewStart;
 
