@@ -413,6 +413,10 @@ namespace Common.MT.WordAlignment
 				for (int j = i; j < liSource.Count; ++j) // first we iterate over all potential source words, producing a sequence including the <del/ins> symbol 
 				{
 					id = m_ht.Walk(id, liSource[j]);
+					if (id == m_ht.Nil)
+					{
+						break;
+					}
 					tb[i, j-i+1] = ta[i,j-i+1] = m_lni[id].Prob;
 				}
 			}
