@@ -322,6 +322,7 @@ namespace Common.MT
                  || ParseWeights(pd_lambdas, "ChannelModel.1.", spl, ref lsSecondaryChannelWeights)
                  || ParseWeights(pd_lambdas, "ChannelModel", spl, ref lsChannelWeights)
                  || ParseWeights(pd_lambdas, "ConfusionNetwork", spl, ref lsConfusionNetworkWeights)
+                 || ParseWeights(pd_lambdas, "LanguageModelOOVCount", spl, ref lsLanguageModelOOVCountWeights)
                  || ParseWeights(pd_lambdas, "LanguageModel", spl, ref lsLanguageModelWeights))
                 {
                     continue;
