@@ -90,8 +90,9 @@ namespace Common.MT.DiscPhrases
 
         void Merge1(string sPass1Sorted, string sTgtSorted, string sPass2)
         {
-            var e = PredomAlign(CountMarginal(FileEnum.GetLines(sPass1Sorted, m_enc))).GetEnumerator();
-            var et = CountMarginal(FileEnum.GetLines(sTgtSorted, m_enc)).GetEnumerator();
+            using (var e = PredomAlign(CountMarginal(FileEnum.GetLines(sPass1Sorted, m_enc))).GetEnumerator())
+            using (var et = CountMarginal(FileEnum.GetLines(sTgtSorted, m_enc)).GetEnumerator())
+            {
             if (!et.MoveNext())
             {
                 throw new Exception("empty tgt sides!");
@@ -116,6 +117,7 @@ namespace Common.MT.DiscPhrases
                     sw.WriteLine("{0} ||| {1} ||| {2} ||| {3} {4}",
                                 s2, s1, s3, e.Current.Second, et.Current.Second);
                 }
+            }
             }
         }
 
@@ -295,8 +297,9 @@ namespace Common.MT.DiscPhrases
 
         void Merge2(string sPass2Sorted, string sSrcSorted, string sPhrasePairFile)
         {
-            var e = FileEnum.GetLines(sPass2Sorted, m_enc).GetEnumerator();
-            var e1 = CountMarginal(FileEnum.GetLines(sSrcSorted, m_enc)).GetEnumerator();
+            using (var e = FileEnum.GetLines(sPass2Sorted, m_enc).GetEnumerator())
+            using (var e1 = CountMarginal(FileEnum.GetLines(sSrcSorted, m_enc)).GetEnumerator())
+            {
             if (!e1.MoveNext())
             {
                 throw new Exception("empty src sides!");
@@ -315,6 +318,7 @@ namespace Common.MT.DiscPhrases
                     }
                     sw.WriteLine("{0} {1}", e.Current, e1.Current.Second);
                 }
+            }
             }
         }
 
