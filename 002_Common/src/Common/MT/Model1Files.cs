@@ -126,7 +126,7 @@ namespace Common.MT
             //  cultures that have the same TLW designator.
             if (!exact)
             {
-                foreach (string langPairDir in RetryDirectory.Default.GetDirectories(directory, "???_???_general"))
+                foreach (string langPairDir in RetryDirectory.Default.GetDirectories(directory, string.Format(_kstrModelPathFormat, "???", "???", domain)))
                 {
                     string dirName = Path.GetFileName(langPairDir);
                     // First, short-cut: if the neutral culture TLWs don't match, don't bother testing
