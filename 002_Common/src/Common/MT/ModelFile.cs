@@ -261,6 +261,8 @@ namespace Common.MT
                     string szerr = string.Format("There should be only one folder under {0}", Folder);
                     Logger.WriteLine(szerr);
                     List<string> dirs = new List<string>(ArchiveDateFolders);
+                    if (dirs.Count == 0)
+                        continue;
                     dirs.Sort();
                     ArchiveDateFolders[0] = dirs[dirs.Count - 1];
                 }
