@@ -49,7 +49,7 @@ namespace Common.MT
                 {
                     foreach (Process p in m_procs)
                     { 
-                        p.Kill();
+                        try { p.Kill(); } catch { }
                     }
                     m_procs.Clear();
                 }
@@ -104,7 +104,7 @@ namespace Common.MT
             using (DirectoryHold hold = new DirectoryHold(m_exedir))
             {
                 string keyword = serve_keyword[(int)t];
-                string args = string.Format("-z {0} serve {1} {2}", sSyncFile, keyword, full_model_name);
+                string args = string.Format("-z \"{0}\" serve {1} \"{2}\"", sSyncFile, keyword, full_model_name);
                 Logger.WriteLine("{0} {1}", Path.GetFileName(m_sExe), args);
                 Process proc = Process.Start(new ProcessStartInfo(fullExe, args) { WorkingDirectory = m_exedir, UseShellExecute = false });
 
