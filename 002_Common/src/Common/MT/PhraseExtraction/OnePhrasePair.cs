@@ -515,19 +515,19 @@ namespace Common.MT.PhraseExtraction
             else
             {
                 //quantizing with pre-trained quantization boundaries.
-                double p = LogProb(dFwdMLE, fLoadingwithFloor);
+                double p = LogProb(dump.Fwd ? dFwdMLE : dRevMLE, fLoadingwithFloor);
                 int iVal = vq.ComputeVQ(p);
                 stringArray[0] = iVal.ToString();
 
-                p = LogProb(dRevMLE, fLoadingwithFloor);
+                p = LogProb(dump.Fwd ? dRevMLE : dFwdMLE, fLoadingwithFloor);
                 iVal = vq.ComputeVQ(p);
                 stringArray[1] = iVal.ToString();
 
-                p = LogProb(dFwdModel1, fLoadingwithFloor);
+                p = LogProb(dump.Fwd ? dFwdModel1 : dRevModel1, fLoadingwithFloor);
                 iVal = vq.ComputeVQ(p);
                 stringArray[2] = iVal.ToString();
 
-                p = LogProb(dRevModel1, fLoadingwithFloor);
+                p = LogProb(dump.Fwd ? dRevModel1 : dFwdModel1, fLoadingwithFloor);
                 iVal = vq.ComputeVQ(p);
                 stringArray[3] = iVal.ToString();
 
