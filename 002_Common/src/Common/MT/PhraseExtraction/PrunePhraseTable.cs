@@ -243,7 +243,7 @@ namespace Common.MT.PhraseExtraction
                 dirFactor = bidirDiff;
             }
 
-            dirFactor += phrase.iSource > phrase.iTarget ? Math.Log((double)(phrase.iSource / phrase.iTarget)) : Math.Log((double)(phrase.iTarget / phrase.iSource));
+            dirFactor += phrase.iSource > phrase.iTarget ? Math.Log((double)phrase.iSource / phrase.iTarget) : Math.Log((double)phrase.iTarget / phrase.iSource);
             if (dirFactor > this.PruneThreshold)
             {
                 return true;
