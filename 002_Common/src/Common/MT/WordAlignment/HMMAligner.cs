@@ -247,6 +247,7 @@ namespace Common.MT.WordAlignment
             lStart = sb.Position;
             m_iNullToken = sb.ReadInt();
             m_iwtm = new BinarySearchTTableStorage(sb);
+            m_imos = (ITTableStorage)m_iwtm;
             Logger.WriteLine("T-table           : {0}", sb.Position - lStart);
             lStart = sb.Position;
             m_ut = (UpdateType)sb.ReadInt();
@@ -954,7 +955,7 @@ namespace Common.MT.WordAlignment
                 int i = 0;
                 for (int j = 0; j < iStaC * 2; ++j)
                 {
-                    rgdDist[j] = mInitJump[0, j] * m_fm.FertilityProb(liState[j], 1) * mT[i, Math.Min(j, iStaC)] * mFinalJump[0, j];
+                    rgdDist[j] = mInitJump[0, j] * (j < iStaC ? m_fm.FertilityProb(liState[j], 1) : 1.0) * mT[i, Math.Min(j, iStaC)] * mFinalJump[0, j];
                 }
                 liStates[i] = SampleFromDistribution(rgdDist);
                 return;
@@ -1060,7 +1061,7 @@ namespace Common.MT.WordAlignment
                     dFertTerm /= m_fm.FertilityProb(liState[i], rgiFert[i]);
                     dFertTerm *= m_fm.FertilityProb(liState[i], rgiFert[i] + 1);
                 }
-                rgdDist[i] = mJump[liStates[iStateCur - 1], i] *
+                rgdDist[i] = mJump[liStates[iStateCur - 1], i] * dFertTerm *
                     mT[iStateCur, Math.Min(i, iStaC)] * mFinalJump[0, i];
             }
             liStates[iStateCur] = SampleFromDistribution(rgdDist);
@@ -1204,7 +1205,11 @@ namespace Common.MT.WordAlignment
                         Logger.WriteLine("primal = {0}", primal);
                         Logger.WriteLine("dual   = {0}", dual);
                     }
-                    if (dual > bestdual)
+                    if (dual < bestdual)
+                    {
+                        bestdual = dual;
+                    }
+                    else
                     {
                         ++stagnantIters;
                     }
@@ -1287,9 +1292,13 @@ namespace Common.MT.WordAlignment
         {
             for (int i = 0; i < liViterbi.Count; ++i)
             {
-                if (liViterbi[i] == nullPos && lliFertBest[i].Count != 0)
+                if (liViterbi[i] >= nullPos)
                 {
-                    return false;
+                    if (lliFertBest[i].Count != 0)
+                    {
+                        return false;
+                    }
+                    continue;
                 }
                 if (lliFertBest[i].Count != 1)
                 {
