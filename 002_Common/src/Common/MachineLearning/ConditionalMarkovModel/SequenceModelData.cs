@@ -218,8 +218,8 @@ namespace Common.MachineLearning.ConditionalMarkovModel
             sw.WriteLine("ConditionalMarkovModel_WithOutcomes");
             sw.WriteLine($"SkipOutcomeCache={this.SkipOutcomeCache}");
             sw.WriteLine(this.Order);
-            sw.WriteLine(this.TargetVocab.Count);
-            for (var i = 0; i < this.TargetVocab.Count; i++)
+            sw.WriteLine(this.Outcomes);
+            for (var i = 0; i < this.Outcomes; i++)
             {
                 sw.WriteLine(this.TargetVocab[i]);
             }
