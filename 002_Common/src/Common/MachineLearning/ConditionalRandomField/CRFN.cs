@@ -354,6 +354,7 @@ namespace Common.MachineLearning.ConditionalRandomField
                         //            p'(y) - E_theta[X] 
 
                         // learned stats
+                        if (i + 1 < obs.Count)
                         foreach (var pred in nodePreds[i])
                         {
                             int predIndex = outer.GetNodeFeatureIndex(t.Target, pred);
