@@ -94,7 +94,8 @@ namespace Common.MachineLearning
 
         public void EndGroup()
         {
-            if (m_dCorrect != m_ldGroupWeights[m_ldGroupWeights.Count - 1])
+            double dGroupWeight = m_ldGroupWeights[m_ldGroupWeights.Count - 1];
+            if (Math.Abs(m_dCorrect - dGroupWeight) > 1e-9 * Math.Max(1.0, Math.Abs(dGroupWeight)))
                 throw new Exception("invalid group -- correct answer weight does not sum to total group weight!" +
                     m_dCorrect.ToString() + " ... " + m_ldGroupWeights[m_ldGroupWeights.Count - 1].ToString());
 
