@@ -416,9 +416,12 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
                 Entity entity = instance.context.otherContext.GetTargetEntityByIndex(
                     instance.startPosition, instance.length);
 
-                var prob = entity.GetProb(instance.currentLabel);
+                if (entity != null)
+                {
+                    var prob = entity.GetProb(instance.currentLabel);
 
-                yield return new RealFeature(@"global-prob", prob);
+                    yield return new RealFeature(@"global-prob", prob);
+                }
 
                 yield return new RealFeature(@"Len", instance.length);
 
