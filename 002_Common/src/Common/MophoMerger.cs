@@ -106,7 +106,10 @@ namespace BelviNex
 						float.Parse(scores[3])		// p(e_stem|f)
 					};
                         }
-                        catch { }
+                        catch
+                        {
+                            continue;
+                        }
                     }
 
                     phrasePairToStemPhrasePair[phrasePairSegments[0]] = PhrPairStemSource;
@@ -123,6 +126,10 @@ namespace BelviNex
                     string[] phrasePairSegments = segmentsFromEntry[1].Split(new string[] { gv.wordAlignInfoSeparater }, StringSplitOptions.RemoveEmptyEntries);
                     string[] scores = segmentsFromEntry[2].Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                     if (scores.Length < 4)
+                    {
+                        continue;
+                    }
+                    if (!phrasePairToStemPhrasePair.ContainsKey(phrasePairSegments[0]))
                     {
                         continue;
                     }
