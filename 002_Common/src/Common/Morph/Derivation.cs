@@ -226,7 +226,7 @@ namespace Common.Morph
             Context currCont = new Context(iDefHistSize, iBegSymbol);
             foreach (String sElem in sElems)
             {
-                String[] sTgtParts = sElem.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                String[] sTgtParts = sElem.Split(new char[] { '|' }, StringSplitOptions.None);
                 String[] sLeftRight = sTgtParts[0].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 int iLeft = Int32.Parse(sLeftRight[0]);
