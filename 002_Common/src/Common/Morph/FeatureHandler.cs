@@ -73,6 +73,7 @@ namespace Common.Morph
 
         private int m_siWordUni;
         private List<Feature>[,] m_srcContextCache = null;
+        private Dictionary<IList<int>, List<Feature>[,]> m_altContextCaches = null;
 
         public FeatureHandler(String sLoadFile, IVocab v)
         {
@@ -556,10 +557,23 @@ namespace Common.Morph
         public void PrepForSentence(IList<int> liSource)
         {
             m_srcContextCache = new List<Feature>[liSource.Count, liSource.Count];
+            m_altContextCaches = new Dictionary<IList<int>, List<Feature>[,]>();
         }
         public void Clear()
         {
             m_srcContextCache = null;
+            m_altContextCaches = null;
+        }
+
+        private List<Feature>[,] GetAltCache(IList<int> altSeq)
+        {
+            List<Feature>[,] cache;
+            if (!m_altContextCaches.TryGetValue(altSeq, out cache))
+            {
+                cache = new List<Feature>[m_srcContextCache.GetLength(0), m_srcContextCache.GetLength(1)];
+                m_altContextCaches[altSeq] = cache;
+            }
+            return cache;
         }
 
         private IList<Feature> SrcContextPrefs(TransOp tOp)
@@ -583,9 +597,10 @@ namespace Common.Morph
             {
                 if (liSeq.Count != m_srcContextCache.GetLength(0))
                     throw new Exception("Cache and provided source don't match");
-                if (m_srcContextCache[left, right] != null)
-                    return m_srcContextCache[left, right];
-                fbag = m_srcContextCache[left, right] = new List<Feature>();
+                List<Feature>[,] altCache = GetAltCache(altSeq);
+                if (altCache[left, right] != null)
+                    return altCache[left, right];
+                fbag = altCache[left, right] = new List<Feature>();
             }
             else
             {
