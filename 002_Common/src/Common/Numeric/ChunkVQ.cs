@@ -267,6 +267,9 @@ namespace Common.Numeric
                 return false;
             }
 
+            if (fVerbose && (m_clus == null || m_clus.Count < m_VQSize)){
+                fVerbose = false;
+            }
             StreamWriter cw = new StreamWriter(filename);
             if (fVerbose){
                 cw.WriteLine("VQSize {0}", m_VQSize);
@@ -644,7 +647,7 @@ namespace Common.Numeric
             }
 
             long dataLength = -1;
-            if (m_SortedEnumerators == null){
+            if (m_SortedEnumerators == null && m_weight == null){
                 if (!m_sortedAlready){
                     Logger.WriteLine("Sorting {0:#,0} doubles in {1} chunks...", m_data.LongCount, m_data.NumChunks);
                     m_SortedEnumerators = m_data.SortChunks();
@@ -654,11 +657,14 @@ namespace Common.Numeric
                 }
             }
 
-            if (fastVQ){
+            if (m_SortedEnumerators == null){
+                // an earlier fast run merged m_data into weighted points (m_weight): use them as they are
+            }else if (fastVQ){
                 FastVQInitDataGivenEnum(m_SortedEnumerators);
             }else{
                 InitDataGivenEnum(m_SortedEnumerators);
             }
+            m_SortedEnumerators = null;
 
             for (long n2 = m_data.LongCount - 1; n2 >= 0; n2--)
             {
