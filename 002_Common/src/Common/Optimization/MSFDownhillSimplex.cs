@@ -63,6 +63,8 @@ namespace Common.Optimization
 
         protected PointValue Minimize(Point pStart, IFunction f)
         {
+            m_bestX = null;
+            m_bestY = double.MaxValue;
             Func<double[], double> del = (double[] x) => EvaluateWrapper(x, f);
             m_solveMethod.Invoke(null, new object[] { del, pStart.ToArray() });
             Console.WriteLine("{0} -> {1}", m_bestX, m_bestY);
