@@ -150,7 +150,8 @@ namespace Common.Parsing
 
             for (int i = 1; i < toks.Count; i += 3)
             {
-                DepTree.Node n = new DepTree.Node(toks[i], toks[i + 1], _Sequence.Count, int.Parse(toks[i + 2], System.Globalization.CultureInfo.InvariantCulture));
+                int sep = toks[i].LastIndexOf('_');
+                DepTree.Node n = new DepTree.Node(toks[i].Substring(0, sep), toks[i].Substring(sep + 1), _Sequence.Count, int.Parse(toks[i + 2], System.Globalization.CultureInfo.InvariantCulture));
                 _Sequence.Add(n);
             }
 
@@ -158,10 +159,10 @@ namespace Common.Parsing
 
             foreach (DepTree.Node n in _Sequence)
             {
-                if (n.parentIndex == 0)
+                if (n.parentIndex == n.Index)
                     n.AttachTo(_Root);
                 else
-                    n.AttachTo(_Sequence[n.parentIndex - 1]);
+                    n.AttachTo(_Sequence[n.parentIndex]);
             }
 
             if (_Root == null)
