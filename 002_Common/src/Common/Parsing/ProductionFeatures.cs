@@ -57,6 +57,10 @@ namespace Common.Parsing
             IExtractor extPreTerm = new ExtPreTerms(g.Vocab, ldStripUnary);
 
             m_selectedFeatures = "_prods_ _wordcl_";
+            m_extractors = new List<ProductionFeatures.IExtractor>();
+            m_extractors.Add(extProd);
+            m_extractors.Add(extPreTerm);
+            m_contextExtractors = new List<ProductionFeatures.IExtractor>();
 
             m_symbolCodes = g.Vocab;
             m_featureCodes = new Vocab();
@@ -232,7 +236,7 @@ namespace Common.Parsing
 
         public static string SelectAll()
         {
-            string sAll = "_prods_ _prods-p_ _wordcl_ _wordcl-p_ _unaryExp_ _unaryExp-p_ _ntcon_ _ntconfreq_ _word3gram_ _word2gram_ _word1gram_";
+            string sAll = "_prods_ _prods-p_ _wordcl_ _wordcl-p_ _unaryExp_ _unaryExp-p_ _ntcon_ _word3gram_ _word2gram_ _word1gram_";
             return sAll;
         }
         /// <summary>
