@@ -683,6 +683,11 @@ namespace Common.Parsing.SplitMerge
         /// </summary>
         public void ViterbiParse()
         {
+            foreach (Node nd in Nodes)
+            {
+                nd.BestScore = Double.NegativeInfinity;
+                nd.BestEdge = -1;
+            }
             for (int i = 0; i < Edges.Count; i++)
             {
                 Edge e = Edges[i];
@@ -908,7 +913,7 @@ namespace Common.Parsing.SplitMerge
                 {
                     eee = new List<ScoredItem<string>>();
                 }
-                Production p = g.GetProduction(e.ProdId);
+                Production p = e.GetProduction(g);
                 if (e.Children.Count == 0)
                 {
                     eee.Add(new ScoredItem<string>(g.Vocab[p.LeftChildLabel], e.Weight));
