@@ -21,6 +21,8 @@ namespace Common.Parsing.SplitMerge
             foreach (String s in FileEnum.GetLines(Config))
             {
                 String[] rgsSpl = s.Split(new String[] { "\t" }, StringSplitOptions.RemoveEmptyEntries);
+                if (rgsSpl.Length == 0)
+                    continue;
                 
                 try
                 {
@@ -48,6 +50,7 @@ namespace Common.Parsing.SplitMerge
                 {
                     Logger.WriteLine("Error in config file {0}", ex.Message);
                     Logger.WriteLine("Expecting: GRAMMAR_TYPE \t FILE_NAME \t THRESHOLD");
+                    throw;
                 }
             }
         }
