@@ -469,9 +469,9 @@ namespace Common.Parsing.SplitMerge
             int iSplit2 = iSplit1 + 1;
             double logDelta1, logDelta2;
             {
-                double logMass = Math.Log(rdSplitFreqs[iSplit1] + rdSplitFreqs[iSplit2]);
-                logDelta1 = Math.Log(rdSplitFreqs[iSplit1]) - logMass;
-                logDelta2 = Math.Log(rdSplitFreqs[iSplit2]) - logMass;
+                double logMass = Math.Log(rdSplitFreqs[iIndex * 2] + rdSplitFreqs[iIndex * 2 + 1]);
+                logDelta1 = Math.Log(rdSplitFreqs[iIndex * 2]) - logMass;
+                logDelta2 = Math.Log(rdSplitFreqs[iIndex * 2 + 1]) - logMass;
             }
 
             // loop over the prods
