@@ -70,10 +70,10 @@ namespace Common.Tagging
                         break;
 
                     case TagType.GibbsFinal:
-                        tags = ht.LastGibbs(lsTags, r, 100);
+                        tags = ht.LastGibbs(lsInputPairs, r, 100);
                         break;
                     case TagType.GibbsMPM:
-                        tags = ht.GibbsMPM(lsTags, r, 100, 100);
+                        tags = ht.GibbsMPM(lsInputPairs, r, 100, 100);
                         break;
                     default:
                         throw new Exception("Unknown tagger type!");
@@ -120,7 +120,7 @@ namespace Common.Tagging
             lsWords = new List<string>();
             lsTags = new List<string>();
 
-            foreach (string s_tok in s.Split(' '))
+            foreach (string s_tok in s.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] rgs_eachSplit = s_tok.Split('|');
                 lsWords.Add(rgs_eachSplit[0]);
