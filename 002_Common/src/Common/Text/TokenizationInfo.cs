@@ -62,6 +62,7 @@ namespace Microsoft.MT.Common.Tokenization
                     dependencies.Add(mb[i]);
                 var ci = global::Common.LanguageMapper.Mapper.Instance.FindLanguageByInternalAbbreviation(name).Culture;
                 tokInfo = new WBInfo(ci, name, t, dependencies, isDefault);
+                tokInfo.m_iFallbackName = fallback.ToUpper();
             }
             catch (Exception ee)
             {
