@@ -376,7 +376,7 @@ namespace Common.MachineLearning
             {
                 expected = addend;
                 newValue = expected + incrementValue;
-            } while (expected != Interlocked.CompareExchange(ref addend, newValue, expected));
+            } while (!expected.Equals(Interlocked.CompareExchange(ref addend, newValue, expected)));
         }
 
         #endregion

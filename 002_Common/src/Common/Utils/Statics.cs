@@ -32,7 +32,7 @@ namespace Common.Utils
                 fOld = location;
                 fNew = fOld + f;
             }
-            while (System.Threading.Interlocked.CompareExchange(ref location, fNew, fOld) != fOld);
+            while (!System.Threading.Interlocked.CompareExchange(ref location, fNew, fOld).Equals(fOld));
         }
 
         /// <summary>i with all but its cBits highest bits (from its highest set bit down) cleared.</summary>

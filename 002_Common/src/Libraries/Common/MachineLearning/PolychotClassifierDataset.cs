@@ -332,7 +332,7 @@ do
 {
 dStart = addend;
 dEnd = dStart + incrementValue;
-} while (dStart != Interlocked.CompareExchange(ref addend, dEnd, dStart));
+} while (!dStart.Equals(Interlocked.CompareExchange(ref addend, dEnd, dStart)));
 }
 }
 }

@@ -113,7 +113,7 @@ namespace Common.DependencyParsing {
                 do {
                     currentValue = Gradient[featureId];
                     newValue = currentValue + Multiplier;
-                } while (currentValue != Interlocked.CompareExchange(ref Gradient[featureId], newValue, currentValue));
+                } while (!currentValue.Equals(Interlocked.CompareExchange(ref Gradient[featureId], newValue, currentValue)));
             }
 
             public void AddRealFeature(int featureId, double value) {
@@ -121,7 +121,7 @@ namespace Common.DependencyParsing {
                 do {
                     currentValue = Gradient[featureId];
                     newValue = currentValue + Multiplier * value;
-                } while (currentValue != Interlocked.CompareExchange(ref Gradient[featureId], newValue, currentValue));
+                } while (!currentValue.Equals(Interlocked.CompareExchange(ref Gradient[featureId], newValue, currentValue)));
             }
         }
 
