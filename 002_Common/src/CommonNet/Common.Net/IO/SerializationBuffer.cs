@@ -109,6 +109,10 @@ namespace Common.IO
             get { return m_lPos + m_iOffset; }
             set
             {
+                if (m_fa == FileAccess.Write && m_iOffset > 0)
+                {
+                    m_stream.Write(m_buffer, 0, m_iOffset);
+                }
                 m_stream.Seek(value, SeekOrigin.Begin);
                 m_lPos = value;
                 m_iLen = 0;
