@@ -125,7 +125,10 @@ namespace Common.Indexing
                 {
                     for (TermInfo ti = m_lti[i]; ti != null; ti = ti.Next)
                     {
-                        ti.Score /= rgfVecLens[ti.Tag];
+                        if (rgfVecLens[ti.Tag] != 0)
+                        {
+                            ti.Score /= rgfVecLens[ti.Tag];
+                        }
                     }
                 }
             }
