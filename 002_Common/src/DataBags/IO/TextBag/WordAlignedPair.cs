@@ -864,6 +864,9 @@ namespace Common.MT.WordAlignment
                 pSrc = (i.Current).Source;
                 pTgt = (i.Current).Target;
 
+                if (pSrc < 0 || pTgt < 0)
+                    continue;
+
                 string sSrc = aFrom.Source((i.Current).Source);
                 string sTgt = aFrom.Target((i.Current).Target);
 
@@ -942,7 +945,9 @@ namespace Common.MT.WordAlignment
 
             foreach (Association asn in Associations)
             {
-                rgProcessed[(!fSrc) ? asn.Target : asn.Source] = true;
+                int iIdx = (!fSrc) ? asn.Target : asn.Source;
+                if (iIdx >= 0)
+                    rgProcessed[iIdx] = true;
             }
 
             foreach (bool b in rgProcessed)
@@ -1733,6 +1738,7 @@ namespace Common.MT.WordAlignment
         }
         void FireChanged()
         {
+            m_fComputedIdentical = false;
             ComputeIdenticalAssocs();
             if (Changed != null)
                 Changed(this, new EventArgs());
