@@ -86,6 +86,9 @@ namespace Common.MT.PhrasalDecoder
 			Regex swearEn = new Regex(@"(^| )fuck", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 			SwearWords["ENU"] = swearEn;
 			SwearWords["CHS"] = swearCh;
+			// Pruning rules
+			s_Rules.Add(typeof(PhrasalDecoderHooks).GetMethod("IsGoodPair"));
+			s_Rules.Add(typeof(PhrasalDecoderHooks).GetMethod("NonKoreanGoodEntry"));
 		}
 		static readonly HashSet<string> ThaQuestionMarks = new HashSet<string>(
 			new string[] { 
@@ -468,7 +471,7 @@ namespace Common.MT.PhrasalDecoder
 			string firstsrc = srcwds[0];
 			// Just an experiement seeing if "que" somehow was deleted incorrectly.
 			// Course, que doesn't exist in a ton of things where we want to use this model.
-			if (firstsrc == "que")
+			if (firstsrc == "que" && m_tgt_xml != null)
 			{
 				switch (WordToPosType(this.m_tgt_xml, tgtwds[0]))
 				{
