@@ -36,7 +36,7 @@ namespace Common.DependencyParsing {
 
                 Console.WriteLine("Found {0} feature types", dim);
 
-                DatasetLikelihood f_likelihood = new DatasetLikelihood { m_data = dataset, m_f = f, m_featureMap = featureMap };
+                DatasetLikelihood f_likelihood = new DatasetLikelihood { m_data = dataset, m_f = f, m_ff = ff, m_featureMap = featureMap };
                 IDifferentiableFunction func = f_likelihood;
 
                 if (AddL2Norm)
@@ -127,6 +127,7 @@ namespace Common.DependencyParsing {
 
         internal class DatasetLikelihood : IDifferentiableFunction {
             internal IFeaturizer m_f;
+            internal Func<IFeaturizer> m_ff;
             internal CompactRangeMap m_featureMap;
             internal IEnumerable<Tuple<Sentence, int[], string[]>> m_data;
             LogSemiring m_sr = new LogSemiring();
@@ -156,7 +157,7 @@ namespace Common.DependencyParsing {
                 Matrix<double> posterior = null;
 
                 FeatureCompactor featureCompactor = new FeatureCompactor(m_featureMap);
-                McDonaldFeatures f = new McDonaldFeatures();
+                IFeaturizer f = m_ff != null ? m_ff() : new McDonaldFeatures();
 
                 int lasttime = Environment.TickCount;
                 int time;
