@@ -29,12 +29,21 @@ namespace Common.GraphTheory
       double[,] slack = new double[n, n];
 
       UnweightedAdjBipartiteGraph L = new UnweightedAdjBipartiteGraph(n, n);
-      for (int i = 0; i < n; i++)
+      for (int i = 0; i < W.SizeOfX; i++)
         foreach (var edge in W.EdgesFromX(i))
           y1[i] = Math.Max(y1[i], edge.Weight);
 
       while (true)
       {
+        L = new UnweightedAdjBipartiteGraph(n, n);
+        for (int x = 0; x < n; x++)
+          for (int y = 0; y < n; y++)
+            if (x >= W.SizeOfX || y >= W.SizeOfY)
+            {
+              slack[x, y] = y1[x] + y2[y];
+              if (slack[x, y] <= cdTol) L.Add(x, y);
+            }
+
         foreach (var edge in W.Edges)
         {
           var slackValue = y1[edge.X] + y2[edge.Y] - edge.Weight;
