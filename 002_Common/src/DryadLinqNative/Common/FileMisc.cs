@@ -43,7 +43,7 @@ namespace Common.IO
 
             foreach (string file in Directory.GetFiles(path, String.Format("{0}*{1}", prefix, postfix)))
             {
-                string sVer = file.ToLowerInvariant().Replace(prefix, "").Replace(postfix, "");
+                string sVer = Path.GetFileName(file).ToLowerInvariant().Replace(prefix, "").Replace(postfix, "");
                 int nCurrVersion = -1;
                 if (sVer.Length > 1) // version was inserted
                 {
