@@ -52,7 +52,7 @@ namespace Common.IO
 
                             // capture the values
                             GroupCollection groups = match.Groups;
-                            string key = groups[1].Value;
+                            string key = groups[1].Value.TrimEnd();
                             string value = groups[2].Value;
 
                             if (currentSection != null)
