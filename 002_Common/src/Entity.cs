@@ -114,7 +114,7 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
 			{
 				string[] parts = GetSplitPair(ws[i]); // separate word into its tag if it has
 				words[i - iBegin] = parts[0];
-				tags[i - iBegin] = parts[1];
+				tags[i - iBegin] = (parts.Length > 1) ? parts[1] : "";
 				positions[i - iBegin] = i;
 				tagsByWiki[i - iBegin] = wikitags[i].Replace("B-", ""); // trim whatever prefix if exists
 			}

@@ -116,7 +116,7 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
 			{
 				string[] tokens = Entity.GetSplitPair(tagged[i]);
 				m_words[i] = tokens[0];
-				rawTags[i] = tokens[1];
+				rawTags[i] = (tokens.Length > 1) ? tokens[1] : "";
 			}
 
 			// Extract gold entities (no overlaps)
