@@ -1010,7 +1010,7 @@ namespace Common.Text.SentSep
 						return false;
 					if (ch == '/' && pchOrig[i + 1] == '>')
 					{
-						pcch = i + 2 - ich;
+						pcch = i + 2 - ichStart;
 						return true;
 					}
 					if (ch == '>')
