@@ -96,6 +96,8 @@ namespace Common.MT.PhraseExtraction
             else if (m_param.DiscountType == PhraseDiscountingType.GTDiscount ||
                      m_param.DiscountType == PhraseDiscountingType.ModifiedGTDiscount)
             {
+                if (count >= m_param.DiscountLimit)
+                    return count;
                 int CountOfCount, NextCountOfCount;
                 getCountsOfCounts(count, length, out CountOfCount, out NextCountOfCount);
 
