@@ -256,7 +256,7 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField{
 
 			int cnt = 0;
 			
-			using (StreamWriter sw = new StreamWriter(File.OpenWrite(outtaggedfile))) {
+			using (StreamWriter sw = new StreamWriter(File.Create(outtaggedfile))) {
 				foreach (Pair<List<Segment<L>>, SemiCRFGlobalContext<O, C>> testEx in testData) {
 					cnt++;
 					try {
@@ -405,18 +405,26 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField{
 			for (int i = 0; i < this._constraintBounds.Length; ++i) {
 				cfeatgradients[i] = -this._constraintBounds[i];
 			}
+			int exampleSetsIndex = 0;
 			foreach (List<Pair<int, List<FeaturizedExample>>> exampleSets in this.m_allConstraintExamples) {
+				int exampleSetIndex = 0;
 				foreach (Pair<int, List<FeaturizedExample>> exampleSet in exampleSets) {
+					List<FeaturizedExample> emExampleSet = this.m_allExamples[exampleSetsIndex][exampleSetIndex].Second;
+					int exampleIndex = 0;
 					foreach (FeaturizedExample example in exampleSet.Second) {
 						double eval = this.logAlphasTransWC[example.startPosition][example.labelId] + example.Score +
+							emExampleSet[exampleIndex].Score +
 							this.logBetasTransWC[example.endPosition + 1][example.labelId];
 						double prob = Math.Exp(eval - currentLogZWC);
 						for (int i = 0; i < example.realFeatureIndices.Count; ++i) {
 							cfeatgradients[example.realFeatureIndices[i]] +=
 								example.realFeatureValues[i] * prob;
 						}
+						++exampleIndex;
 					}
+					++exampleSetIndex;
 				}
+				++exampleSetsIndex;
 			}
 			Console.Error.WriteLine("Difference " + cfeatgradients[0]);
 		}
