@@ -71,14 +71,14 @@ namespace Common.MachineLearning.ConditionalRandomField
             }
 
             Transition other = obj as Transition;
-            return other.Index == this.Index ||
-                other.Source == this.Source ||
+            return other.Index == this.Index &&
+                other.Source == this.Source &&
                 other.Target == this.Target;
         }
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Index.GetHashCode();
         }
     }
 
