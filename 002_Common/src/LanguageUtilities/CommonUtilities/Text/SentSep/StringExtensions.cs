@@ -15,9 +15,9 @@ namespace Common.Text
         public static IEnumerable<string> SubstringsLimitLength(this string source, int minMax, int maxMax, int index, int length)
         {
             // optimization
-            if (source.Length <= minMax)
+            if (length <= minMax)
             {
-                yield return source;
+                yield return source.Substring(index, length);
             }
             else
             {
@@ -30,7 +30,7 @@ namespace Common.Text
                         continue;
                     }
                     // allow future scanning to be bounded to the string
-                    int charactersLeft = Math.Min(maxMax, source.Length - current);
+                    int charactersLeft = Math.Min(maxMax, index + length - current);
                     int sampleLeft = Math.Min(minMax, charactersLeft);
                     // already at a nice stopping point? We're done! Note: Only whitespace is whitespace for this algorithm
                     if (sampleLeft < charactersLeft && !Char.IsWhiteSpace(source[current + sampleLeft]))
