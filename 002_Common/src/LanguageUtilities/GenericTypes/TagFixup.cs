@@ -227,6 +227,10 @@ namespace Common.TagFixup
                 {
                     TagNode newParent = new TagNode(strTag, -1, i, curr);
                     newParent.Children = curr.Children;
+                    foreach (TagNode child in newParent.Children)
+                    {
+                        child.Parent = newParent;
+                    }
                     curr.Children = new List<TagNode>();
                     curr.Children.Add(newParent);
                     tree.UnmatchedAtStart.Add(strTag);
