@@ -193,6 +193,7 @@ else if (f2.Index < f1.Index)
 {
 Feat fNew = new Feat(f2);
 fNew.Value *= dScalar2;
+fNew.Next = f1;
 if (last == null)
 {
 m_featFirst = fNew;
