@@ -386,8 +386,8 @@ namespace Common.MachineLearning.ConditionalRandomField
                 for (int i = 0; i < weights.Length; ++i)
                 {
                     double weight = weights[i];
-                    retVal += weight * weight * outer.SigmaSquared / 2.0;
-                    gradient[i] += weight * outer.SigmaSquared;
+                    retVal += weight * weight / outer.SigmaSquared / 2.0;
+                    gradient[i] += weight / outer.SigmaSquared;
                 }
                 return retVal;
             }

@@ -202,7 +202,7 @@ namespace Common.MachineLearning.ConditionalRandomField
                         foreach (Predicate pred in nodePreds[t])
                         {
                             int featInd = outer.GetNodeFeatureIndex(trans.Target, pred);
-                            gradient[featInd] += 1.0;
+                            if (featInd != -1 && t + 1 < obs.Count) gradient[featInd] += 1.0;
                         }
                         foreach (Predicate pred in edgePreds[t])
                         {
@@ -231,8 +231,8 @@ namespace Common.MachineLearning.ConditionalRandomField
                 foreach (int i in Enumerable.Range(0, weights.Length))
                 {
                     double weight = weights[i];
-                    logProb += (weight * weight) * outer.SigmaSquared / 2.0;
-                    gradient[i] += weight * outer.SigmaSquared;
+                    logProb += (weight * weight) / outer.SigmaSquared / 2.0;
+                    gradient[i] += weight / outer.SigmaSquared;
                 }
                 /* Return stuff */
 				return logProb;
