@@ -139,7 +139,7 @@ namespace Common.MT.BLEU
         /// include this, though not necessarily tokenized)</param>
         /// <param name="sRef">The single reference sentence</param>
         public BleuFeatures(int iLen, string sLine, string sRef, ReferenceLength rl)
-            : this(iLen)
+            : this(iLen, rl)
         {
             ComputeFeats(sLine, new string[] { sRef }, rl, true, false);
         }
@@ -152,7 +152,7 @@ namespace Common.MT.BLEU
         /// include this, though not necessarily tokenized)</param>
         /// <param name="rgsRefs">Set of reference translations</param>
         public BleuFeatures(int iLen, string sLine, string[] rgsRefs, ReferenceLength rl)
-            : this(iLen)
+            : this(iLen, rl)
         {
             ComputeFeats(sLine, rgsRefs, rl, true, false);
         }
@@ -165,7 +165,7 @@ namespace Common.MT.BLEU
         /// include this, though not necessarily tokenized)</param>
         /// <param name="rgsRefs">Set of reference translations</param>
         public BleuFeatures(int iLen, string sLine, string[] rgsRefs, ReferenceLength rl, bool fLowercase, bool fIgnorePunctuation=false)
-            : this(iLen)
+            : this(iLen, rl)
         {
             ComputeFeats(sLine, rgsRefs, rl, fLowercase, fIgnorePunctuation);
         }
