@@ -65,7 +65,7 @@ namespace Common.MT.BLEU
                                 Console.WriteLine(" ... [{0}] x {1} -> [{2}]", sStart.Label, v[token], sEnd.Label);
                             if (!sStart.Trans.ContainsKey(token))
                             {
-                                sEnd.Backoff = GetState(np == N ? hashcode[np - 3, withi] : (np == 1 ? ht.Root : hashcode[np - 2, withi]));
+                                sEnd.Backoff = GetState(np == N ? (np <= 2 ? ht.Root : hashcode[np - 3, withi]) : (np == 1 ? ht.Root : hashcode[np - 2, withi]));
                                 ArcActions actions = new ArcActions()
                                 {
                                     NGrams = new int[np],
