@@ -170,8 +170,8 @@ namespace Common.MachineLearning
 					iLeft = iMiddle + 1;
 			}
 
-			// this will assign the point based on both the left-over left and right markers.
-			return iLeft;
+			// the left-over right marker is the feature whose range contains the point.
+			return iRight;
 		}
 		public int TargetFromIndex(int iIndex)
 		{
@@ -228,6 +228,8 @@ namespace Common.MachineLearning
 			foreach (string sFeat in isFeats)
 			{
 				int iFeat = m_vocabFeatures[sFeat];
+				if (iFeat + 1 >= m_liTargetsForFeature.Count)
+					continue;
 				for (int i = m_liTargetsForFeature[iFeat]; i < m_liTargetsForFeature[iFeat + 1]; i++)
 				{
 					int iTarget = m_liTargets[i];
