@@ -416,7 +416,7 @@ namespace Common.BRARATIA.Numeric
             int startIndex = System.Array.BinarySearch(indices, start);
             if (startIndex < 0) startIndex = ~startIndex;
             // Estimate twice the share of values expected if the vector was perfectly dispersed.  Round up.
-            int capacity = (2 * Count * len) / Length + 1;
+            int capacity = Length == 0 ? 1 : (int)((2L * Count * len) / Length + 1);
             List<int> newIndices = new List<int>(capacity);
             if (IsBinary)
             {
