@@ -132,7 +132,7 @@ namespace Common.Tagging
                 sb.Append(" ");
             }
 
-            return sb.ToString(0, sb.Length - 1);
+            return sb.ToString(0, Math.Max(0, sb.Length - 1));
         }
 
         /// <summary>

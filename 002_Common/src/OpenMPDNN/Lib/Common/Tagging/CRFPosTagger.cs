@@ -15,6 +15,8 @@ namespace Common.Tagging
         public string TagSentence(string sIn, string sSeparator)
         {
             string[] rgTokens = Common.Text.WhitespaceTokenize.TokenizeToArray(sIn);
+            if (rgTokens.Length == 0)
+                return string.Empty;
             string[] rgTags = TagSequence(rgTokens);
 
             if (rgTokens.Length != rgTags.Length)
