@@ -51,7 +51,10 @@ namespace Common.Text
 
         public void Flush()
         {
-            m_Map.Clear();
+            lock (m_Map)
+            {
+                m_Map.Clear();
+            }
         }
 
     	public int TargetToSource(int i)
