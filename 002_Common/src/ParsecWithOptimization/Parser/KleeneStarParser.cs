@@ -25,6 +25,8 @@ namespace Common.ParserGenerator
 				}
 				currOccurrences++;
 				olist.Add(o);
+				if (l.Position == oldpos && currOccurrences >= MinOccurrences)
+					break;
 			}
 			if (currOccurrences < MinOccurrences) 
 			{
@@ -60,6 +62,8 @@ namespace Common.ParserGenerator
 				}
 				currOccurrences++;
 				oaccum = Accum(oaccum, o);
+				if (l.Position == oldpos && currOccurrences >= MinOccurrences)
+					break;
 			}
 			if (currOccurrences < MinOccurrences) 
 			{
