@@ -39,7 +39,11 @@ namespace Common.DependencyParsing
             {
                 var l = e.Current;
                 if (string.IsNullOrEmpty(l))
+                {
+                    if (s == null)
+                        continue;
                     break;
+                }
 
                 if (s == null)
                 {
