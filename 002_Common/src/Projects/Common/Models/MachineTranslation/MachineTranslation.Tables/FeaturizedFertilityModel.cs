@@ -35,7 +35,7 @@ namespace Common.MT.WordAlignment
 
 		public FeaturizedFertilityModel(SerializationBuffer sb)
 		{
-			Debugger.Break();
+			if (Debugger.IsAttached) Debugger.Break();
 			dPoissonMean = sb.ReadDouble();
 			rgdPoissonProb = sb.ReadDoubleArray();
 			int c = sb.ReadInt();
@@ -46,6 +46,7 @@ namespace Common.MT.WordAlignment
 				c1.rgdProbs = sb.ReadDoubleArray();
 				m_lc.Add(c1);
 			}
+			fInit = true;
 		}
 		public void SaveBinary(SerializationBuffer sb)
 		{
