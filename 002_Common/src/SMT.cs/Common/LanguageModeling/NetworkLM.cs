@@ -249,7 +249,7 @@ namespace Common.LanguageModeling
 
             int cb = (m_batchipc ? 4 : 8);
             rgb = new byte[cb];
-            stream.Read(rgb, 0, cb);
+            recvAll(stream, rgb, cb, 0);
             m_iBytesRead += cb;
 
             m_iNGramsRequested++;
