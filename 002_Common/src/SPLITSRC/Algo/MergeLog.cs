@@ -133,6 +133,8 @@ namespace Common.Parsing.SplitMerge
 					}
 				}
 			}
+			if(fInCycle)
+				curRecord.Freeze(m_cycles[m_cycles.Count-2]);
 		}
 
 		public MergeRecord GetRecord(int p)
