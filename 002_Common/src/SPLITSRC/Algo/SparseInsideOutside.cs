@@ -220,6 +220,8 @@ namespace Common.Parsing.SplitMerge
 						SparseVector<double> qpd  = chart[e.Root];
 						SparseVector<double> qc0  = chart[e.Children[0]];
 						SparseVector<double> qin0 = rdInChart[e.Children[0]];
+						if(qin0 == null)
+							continue;
 						
 						foreach(Pair<int,double>pp in qpd.KeyValuePairs)
 						{
@@ -306,6 +308,7 @@ namespace Common.Parsing.SplitMerge
 			foreach (HyperGraph.Edge hge in h.Edges)
 			{
 				double edge_ec = double.NegativeInfinity;
+				double dEdgeWeight = hge.Weight;
 				hge.Weight = edge_ec;
 				if(hge.ProdId == -1)
 				{
@@ -339,7 +342,7 @@ namespace Common.Parsing.SplitMerge
 							foreach(Pair<int,double> plower in qinlower.KeyValuePairs)
 							{
 								edge_ec = Accumulate(edge_ec,
-									pupper.Second+plower.Second-dRoot);
+									pupper.Second+dEdgeWeight+plower.Second-dRoot);
 							}
 						}
 					}
@@ -356,7 +359,7 @@ namespace Common.Parsing.SplitMerge
 								foreach(Pair<int,double> pother in qinother.KeyValuePairs)
 								{
 									edge_ec = Accumulate(edge_ec,
-										pupper.Second+plower.Second+pother.Second-dRoot);
+										pupper.Second+dEdgeWeight+plower.Second+pother.Second-dRoot);
 								}
 							}
 						}
