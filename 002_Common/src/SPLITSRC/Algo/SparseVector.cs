@@ -43,7 +43,7 @@ namespace Common.Parsing.SplitMerge
 			get
 			{
 				for(int i=0; i<m_list.Count; i++)
-					if(!m_list[i].Equals(m_default))
+					if(!EqualityComparer<T>.Default.Equals(m_list[i], m_default))
 						yield return new Pair<int, T>(i, m_list[i]);
 			}
 		}
@@ -59,7 +59,7 @@ namespace Common.Parsing.SplitMerge
 			{
 				int iRet = 0;
 				for(int i=0; i<m_list.Count; i++)
-					if(!m_list[i].Equals(m_default))
+					if(!EqualityComparer<T>.Default.Equals(m_list[i], m_default))
 						iRet++;
 				return iRet;
 			}
