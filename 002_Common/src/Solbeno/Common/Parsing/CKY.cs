@@ -237,8 +237,13 @@ namespace Common.Parsing
         var newNodes = new List<Node>(n);
         for (int i = 0; i < n; i++) newNodes.Add(null);
         for (int i = 0; i < n; i++)
+        {
           newNodes[newid[i]] = Nodes[i];
+          Nodes[i].ID = newid[i];
+        }
         Nodes = newNodes;
+        if (Top != -1)
+          Top = newid[Top];
         foreach (Hyperedge h in Edges)
         {
           if (h.LeftChild != -1)
