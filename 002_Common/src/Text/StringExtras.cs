@@ -24,10 +24,10 @@ namespace Common.Text {
             foreach (Match m in sent_mc) {
                 string val = m.Groups[1].Value;
 
-                if (string.IsNullOrEmpty(val)) {
-                    // No CloseTagMarker below
+                if (!string.IsNullOrEmpty(val)) {
+                    // CloseTagMarker below
                     if (lvl == 0) {
-                        // Start-tag right after some end-tag
+                        // End-tag without a matching start-tag
                         n = -2;
                         return sInput;
                     }
