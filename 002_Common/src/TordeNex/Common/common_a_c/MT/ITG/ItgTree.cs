@@ -52,7 +52,7 @@ namespace Common.MT.ITG
 								double dblPhrase = Math.Log(c[iRowMid, iRowEnd, iColMid, iColEnd, 0]) + dblLogEmit;
 
 								//cost of concatenating with the previous best partition
-								if (iRowMid > 0 || iRowEnd > 0)
+								if (iRowMid > 0 || iColMid > 0)
 									dblPhrase += dblLogConcat;
 
 								//consider concatenating them
