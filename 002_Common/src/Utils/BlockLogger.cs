@@ -180,7 +180,9 @@ namespace Common.Utils
       string[] parts = Regex.Split(str, @"\r?\n");
       foreach (string s in parts)
       {
-        string line = GetIndentPrefix() + s + Environment.NewLine;
+        string line = GetIndentPrefix() + s;
+        if (sb.Length > 0)
+          sb.Append(Environment.NewLine);
         sb.Append(line);
       }
       return sb.ToString();
