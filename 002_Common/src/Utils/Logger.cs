@@ -46,7 +46,7 @@ namespace Common.Utils
       if (timestamp)
       {
         string str = System.DateTime.Now.ToString("o");
-        str = str.Remove(str.LastIndexOf("-"));
+        str = str.Remove(str.LastIndexOfAny(new char[] { '+', '-' }));
         s = str + "\t|" + s;
       }
 
@@ -65,7 +65,7 @@ namespace Common.Utils
       if (WriteTimestamp)
       {
         string str = System.DateTime.Now.ToString("o");
-        str = str.Remove(str.LastIndexOf("-"));
+        str = str.Remove(str.LastIndexOfAny(new char[] { '+', '-' }));
         str = "\t" + str;
 
         if (s_fWriteToConsole)
