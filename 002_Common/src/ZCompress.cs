@@ -37,7 +37,9 @@ namespace Common.LanguageModeling
 		public static uint uncompressBytesInto(byte [] buf, byte[] outbuf)
 		{
 			uint uTmpLen = (uint)outbuf.Length;
-			uncompress(outbuf, out uTmpLen, buf, (uint)buf.Length);
+			int rc = uncompress(outbuf, out uTmpLen, buf, (uint)buf.Length);
+			if (rc != Z_OK)
+				throw new InvalidOperationException("zlib uncompress returned error code " + rc);
            
 			return uTmpLen;
 		}
@@ -46,7 +48,9 @@ namespace Common.LanguageModeling
 			public static uint uncompressBytesInto(byte [] buf, uint uSourceLength, byte[] outbuf)
 		{
 			uint uTmpLen = (uint)outbuf.Length;
-			uncompress(outbuf, out uTmpLen, buf, uSourceLength );
+			int rc = uncompress(outbuf, out uTmpLen, buf, uSourceLength );
+			if (rc != Z_OK)
+				throw new InvalidOperationException("zlib uncompress returned error code " + rc);
            
 			return uTmpLen;
 		}
