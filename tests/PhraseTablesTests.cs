@@ -100,7 +100,7 @@ public class PhraseTablesTests
             .ToDictionary(f => f[0] + " ||| " + f[1], f => f[3]);
         Assert.Equal("3 3 3", disc["das X ist ||| the X is"]);
         Assert.Equal("2 2 3", disc["das X klein ||| the X small"]);
-        Assert.Equal("1 1 3", disc["das X klein ||| that X small"]);
+        Assert.Equal("1 2 3", disc["das X klein ||| that X small"]);
         Assert.Equal("4 4 5", disc["das ||| the"]);
         Assert.Equal("1 1 1", disc["ich X gern ||| i like"]);
         // with the links of the pair's own words, counted from the first word of each side

@@ -288,7 +288,7 @@ namespace Common.MT.DiscPhrases
                 i &= (i - 1);
                 Cnt++;
             }
-            return (Cnt > 1 && Cnt < m_PhraseLength);
+            return (Cnt > 1 && Cnt <= m_PhraseLength);
         }
 
         private static RawPhrasePair GetPhrasePair(WordAlignedPair wap, List<int>[] llAlignments, PhraseStructure ps)
@@ -352,7 +352,7 @@ namespace Common.MT.DiscPhrases
             foreach (int i in phrase)
             {
                 if (i > Prev + 1 && Prev != -1) GapsCnt++;
-                else Prev = i;
+                Prev = i;
             }
 
             if ((GapsCnt == 0 && !sub) || GapsCnt > m_MaxGaps) return false;
