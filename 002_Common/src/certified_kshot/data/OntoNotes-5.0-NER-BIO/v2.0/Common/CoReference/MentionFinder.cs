@@ -369,7 +369,7 @@ namespace Common
                         }
                         break;
                     case "NNPS":
-                        np.Nbr = Number.sg;
+                        np.Nbr = Number.pl;
                         break;
                 }
                 if (firstNameGenderLex.TryGetValue(tools.GetHead(np.node.Children[0]).Lex.ToLowerInvariant(), out outGdr))
