@@ -53,6 +53,8 @@ namespace Common
                     var curNP = NPs[i];
                     if (curNP.appositionTo>=0)
                     {
+                        if (AddToExistingSet(assigned, MentionSets, NP2MentionSet, curNP, id2NP[curNP.appositionTo]))
+                            continue;
                         List<NP> set = new List<NP>();
                         set.Add(curNP);
                         set.Add(id2NP[curNP.appositionTo]);
@@ -73,6 +75,8 @@ namespace Common
                     var curNP = NPs[i];
                     if (curNP.PrednomTo >= 0)
                     {
+                        if (AddToExistingSet(assigned, MentionSets, NP2MentionSet, curNP, id2NP[curNP.PrednomTo]))
+                            continue;
                         List<NP> set = new List<NP>();
                         set.Add(curNP);
                         set.Add(id2NP[curNP.PrednomTo]);
@@ -135,6 +139,29 @@ namespace Common
                 MentionSets.Add(curSet);
             }
 
+            private static bool AddToExistingSet(HashSet<int> assigned, List<List<NP>> MentionSets, Dictionary<int, List<NP>> NP2MentionSet, NP NP1, NP NP2)
+            {
+                List<NP> set1, set2;
+                NP2MentionSet.TryGetValue(NP1.id, out set1);
+                NP2MentionSet.TryGetValue(NP2.id, out set2);
+                if (set1 == null && set2 == null) return false;
+                List<NP> target = set2 ?? set1;
+                List<NP> incoming = set1 ?? new List<NP>() { NP1 };
+                if (set2 == null) incoming = new List<NP>() { NP2 };
+                if (incoming != target)
+                {
+                    foreach (NP np in incoming)
+                    {
+                        if (!target.Contains(np)) target.Add(np);
+                        NP2MentionSet[np.id] = target;
+                        assigned.Add(np.id);
+                    }
+                    MentionSets.Remove(incoming);
+                    tools.SetFeatures(target);
+                }
+                return true;
+            }
+
             private static void Merge(HashSet<int> assigned, Dictionary<int, List<NP>> NP2MentionSet, NP NP1, NP NP2)
             {
                 NP2MentionSet[NP2.id].Add(NP1);
@@ -171,7 +198,8 @@ namespace Common
 
                         subjCheckedForAntecedent = FindSubjAntecedent(NPs, assigned, MentionSets, NP2MentionSet, id2NP, subjCheckedForAntecedent, i, curPron, curSent);
 
-                        FindAnyPronAntecedent(NPs, assigned, MentionSets, NP2MentionSet, id2NP, subjCheckedForAntecedent, i, curPron);
+                        if (!assigned.Contains(curPron.id))
+                            FindAnyPronAntecedent(NPs, assigned, MentionSets, NP2MentionSet, id2NP, subjCheckedForAntecedent, i, curPron);
                     }
                 }
             }
