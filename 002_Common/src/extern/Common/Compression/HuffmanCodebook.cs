@@ -34,6 +34,32 @@ namespace Common.Compression
             BitStreamReader bsr = new BitStreamReader(sb);
             m_nRoot = ReadTreeStructure(bsr);
             ReadLabels(sb, m_nRoot, reader);
+            BuildCodes();
+        }
+
+        private void BuildCodes()
+        {
+            m_dict = new Dictionary<T, Node>();
+            Queue<Node> q = new Queue<Node>();
+            m_nRoot.Length = 0;
+            m_nRoot.bitmask = new Bitmask();
+            q.Enqueue(m_nRoot);
+            while (q.Count > 0)
+            {
+                Node n = q.Dequeue();
+                if (n.nLeft == null)
+                {
+                    m_dict[n.tObject] = n;
+                    continue;
+                }
+                n.nLeft.bitmask = new Bitmask(n.bitmask);
+                n.nLeft.Length = n.Length + 1;
+                q.Enqueue(n.nLeft);
+                n.nRight.bitmask = new Bitmask(n.bitmask);
+                n.nRight.bitmask[n.Length] = true;
+                n.nRight.Length = n.Length + 1;
+                q.Enqueue(n.nRight);
+            }
         }
 
         public HuffmanCodebook(Counter<T> c)
