@@ -220,7 +220,7 @@ namespace Common.CorpusAnalysis
                 m_rgiNGramTypesMatched[i] = m_rgiIndexNGramTokensMatched[i] = 0;
             }
 
-            m_iTypesMatched = m_iQueryTokensMatched = m_iIndexTokensMatched = 0;
+            m_iTypesMatched = m_iQueryTokensMatched = m_iIndexTokensMatched = m_iLinesMatched = 0;
         }
 
         public string DetailedStats()
