@@ -81,6 +81,7 @@ namespace Common.PerceptronUtil
 
                 if (rtnCode)
                 {
+                    while (m_totalFeatWeights.Count <= f) { m_totalFeatWeights.Add(0); m_lastUpdated.Add(0); }
                     m_featureWeights[f] = 0.0;
                     m_totalFeatWeights[f] = 0.0;
                     m_lastUpdated[f] = 0;
