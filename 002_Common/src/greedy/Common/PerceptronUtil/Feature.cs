@@ -12,40 +12,46 @@ namespace Common.PerceptronUtil
         public Feature() { iCount = 0; }
         public Feature(int iTok)
         {
-            iToks[IncCount] = iTok;
+            int iIdx = IncCount;
+            iToks[iIdx] = iTok;
         }
         public Feature(string s, IVocab v)
         {
             int[] tok = VocabUtils.TokenizeToArray(s, v);
             for (int i = 0; i < tok.Length; i++)
             {
-                iToks[IncCount] = tok[i];
+                int iIdx = IncCount;
+                iToks[iIdx] = tok[i];
             }
         }
         public Feature(Feature f)
         {
             for (int i = 0; i < f.iCount; i++)
             {
-                iToks[IncCount] = f.iToks[i];
+                int iIdx = IncCount;
+                iToks[iIdx] = f.iToks[i];
             }
         }
         public void Append(Feature f)
         {
             for (int i = 0; i < f.Count; i++)
             {
-                iToks[IncCount] = f.iToks[i];
+                int iIdx = IncCount;
+                iToks[iIdx] = f.iToks[i];
             }
         }
         public void Append(IList<int> p)
         {
             for (int i = 0; i < p.Count; i++)
             {
-                iToks[IncCount] = p[i];
+                int iIdx = IncCount;
+                iToks[iIdx] = p[i];
             }
         }
         public void Append(int iTok)
         {
-            iToks[IncCount] = iTok;
+            int iIdx = IncCount;
+            iToks[iIdx] = iTok;
         }
         public void Reset() { iCount = 0; }
         private const int iInit = 20;
