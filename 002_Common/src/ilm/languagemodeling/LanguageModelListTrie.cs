@@ -422,7 +422,7 @@ P(w1w2*) = ------------------- + --------------- P(w2*)
 
                 // get the node for the context w1...wn
                 int iCtxt = iCur;
-                for (int i = k; i < iLength - 1; i++)
+                for (int i = k; i < iOffset + iLength - 1; i++)
                 {
                     iCtxt = m_ht.Walk(iCtxt, rgi[i]);
                 }
@@ -432,13 +432,13 @@ P(w1w2*) = ------------------- + --------------- P(w2*)
 
                 if (iCtxt == m_ht.Nil || m_lc[iCtxt].Denom == 0)
                 {
-                    tw.WriteLine("Couldn't find context {0}; exiting loop.", PrintTokens(rgi, k, iLength - k - 1));
+                    tw.WriteLine("Couldn't find context {0}; exiting loop.", PrintTokens(rgi, k, iOffset + iLength - k - 1));
                     break;
                 }
 
-                string sCtxt = PrintTokens(rgi, k, iLength - k - 1);
-                string sBackoffCtxt = PrintTokens(rgi, k + 1, iLength - k - 2);
-                string sBackoff = PrintTokens(rgi, k, iLength - k);
+                string sCtxt = PrintTokens(rgi, k, iOffset + iLength - k - 1);
+                string sBackoffCtxt = PrintTokens(rgi, k + 1, iOffset + iLength - k - 2);
+                string sBackoff = PrintTokens(rgi, k, iOffset + iLength - k);
                 string sW = m_vocab[rgi[iOffset + iLength - 1]];
 
                 double dSpuriouslyNonZeroW1 = 0;
