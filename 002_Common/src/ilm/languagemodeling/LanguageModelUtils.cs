@@ -340,7 +340,7 @@ namespace Common.LanguageModeling
                 for (int i = 1; i < ilm1.NGramOrder; i++)
                 {
                     lNg1[i] = ilm1.BeginBoundaryMarkerID;
-                    lNg2[i] = ilm1.BeginBoundaryMarkerID;
+                    lNg2[i] = ilm2.BeginBoundaryMarkerID;
                 }
                 foreach (string w in WhitespaceTokenize.Tokens(s))
                 {
