@@ -39,7 +39,7 @@ namespace Syllabify
 			using (StreamWriter writer = new StreamWriter (modelfile)) {
 				writer.WriteLine (weights.Length);
 				for (int i = 0; i < weights.Length; i++) {
-					writer.WriteLine (weights [i]);
+					writer.WriteLine (weights [i].ToString (CultureInfo.InvariantCulture));
 				}
 			}
 		}
@@ -464,7 +464,7 @@ namespace Syllabify
                 if (s_accentMap == null)
                     lock (s_accentMapLock) if (s_accentMap == null)
                     {
-                        s_accentMap = new Dictionary<char, char>();
+                        var map = new Dictionary<char, char>();
                         for (char c = (char)1; c < (char)32768; c++)
                         {
                             var s = c.ToString();
@@ -472,10 +472,11 @@ namespace Syllabify
                             {
                                 var d = s.Normalize(NormalizationForm.FormD)[0];
                                 if (d != c)
-                                    s_accentMap[c] = d;
+                                    map[c] = d;
                             }
                             catch(Exception) {}
                         }
+                        s_accentMap = map;
                     }
                 char res;
                 if(s_accentMap.TryGetValue(ch, out res))
