@@ -25,7 +25,12 @@ namespace LearningTools.ContentHosts
             get
             {
                 var element = GetCurrentPageContent();
-                string pageTitle = element.Descendants().FirstOrDefault(d => d.Name.LocalName == "Title").Value.Replace("\n", " ");
+                var titleElement = element.Descendants().FirstOrDefault(d => d.Name.LocalName == "Title");
+                if (titleElement == null)
+                {
+                    return Resources.DefaultPageName;
+                }
+                string pageTitle = titleElement.Value.Replace("\n", " ");
 
                 ITextSanitizer textSanitizer = new TextSanitizer();
                 pageTitle = textSanitizer.Sanitize(pageTitle);
