@@ -94,10 +94,20 @@ namespace LearningTools
         /// </summary>
         public void OpenReader(object control)
         {
-            var pageReader = new PageReader(ReadingLanguage, _sentenceService, _constituencyTreeService, _grammarReady.Result);
             var content = new OneNoteContentProvider(_loggingHelper) { OneNoteApplication = _oneNote };
             var thread = new Thread(() =>
             {
+                PageReader pageReader;
+                try
+                {
+                    pageReader = new PageReader(ReadingLanguage, _sentenceService, _constituencyTreeService, _grammarReady.Result);
+                }
+                catch (AggregateException ex)
+                {
+                    _loggingHelper.LogException(ex);
+                    content.Dispose();
+                    return;
+                }
                 _reader = new ReaderForm(content, pageReader);
                 System.Windows.Forms.Application.Run(_reader);
                 _reader = null;
