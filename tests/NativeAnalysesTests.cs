@@ -80,11 +80,11 @@ public class NativeAnalysesTests
     [Fact]
     public void ChunkerWithoutItsWordListGivesNoChunks()
     {
-        // Init fails (the analyzer does not look), then every sentence fails and is left out
+        // Init fails (the analyzer does not look), then every sentence fails and keeps its place with no chunks
         string dir = NewModelDir("Chunker", null);
         var bag = HostFactory.CreateHost(dir).CreateAnalysis("en", Text);
 
-        Assert.Empty(StringSerialization.Deserialize<List<string>>(bag.Demand(new AnalysisName("Chunker"))));
+        Assert.Equal(new[] { "", "" }, StringSerialization.Deserialize<List<string>>(bag.Demand(new AnalysisName("Chunker"))));
     }
 
     [Fact]

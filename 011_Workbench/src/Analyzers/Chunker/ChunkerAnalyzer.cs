@@ -66,11 +66,13 @@ namespace Microsoft.Research.Nlp.Analyzers
                     else
                     {
                         Common.Utils.Logger.WriteLine("Error occurred when getting chunks for sentence: " + toks);
+                        analysis.Add(string.Empty);
                     }
                 }
                 catch (Exception e)
                 {
                     Common.Utils.Logger.WriteLine(e.Message);
+                    analysis.Add(string.Empty);
                 }
             }
             b.Provide(name, StringSerialization.Serialize(analysis));
