@@ -70,7 +70,7 @@ namespace Microsoft.Research.Nlp.Analyzers
                         continue;
                     }
 
-                    if (curTok == null)
+                    if (curTok == null || curTok.NormalizedToken != tag.ToString())
                     {
                         curTok = new Tokenization.TokenInfo();
                         curTok.NormalizedToken = tag.ToString();
