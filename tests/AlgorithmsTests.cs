@@ -139,6 +139,10 @@ public class AlgorithmsTests
         // X0 and X1 both want Y0 most; the best total (9 + 8 + 6 = 23) gives Y0 to X1
         var w = new WeightedAdjBipartiteGraph(new double[,] { { 8, 7, 1 }, { 9, 2, 1 }, { 2, 8, 6 } });
         Assert.Equal(new[] { 1, 0, 2 }, new WeightedMatcher().Match(w));
+        // the best total 7 + 4 + 5 = 16, not 14 through an edge that was tight in an earlier round
+        Assert.Equal(new[] { 0, 1, 2 }, new WeightedMatcher().Match(new WeightedAdjBipartiteGraph(new double[,] { { 7, 4, 2 }, { 5, 4, 0 }, { 9, 4, 5 } })));
+        // two rows, three columns: X0-Y2 and X1-Y0, the padding row takes Y1
+        Assert.Equal(new[] { 2, 0, 1 }, new WeightedMatcher().Match(new WeightedAdjBipartiteGraph(new double[,] { { 1, 2, 3 }, { 3, 1, 2 } })));
     }
 
     class Hull2D : ConvexHull

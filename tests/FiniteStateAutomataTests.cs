@@ -97,6 +97,8 @@ public class FiniteStateAutomataTests
         // a string through the composition, and one that it rejects
         Assert.Equal("yyb", Operations.StringRecognizer("aab").Compose(both).PrintSinglePath());
         Assert.Null(Operations.StringRecognizer("aba").Compose(both).PrintSinglePath());
+        // a path that first goes round a loop of the star
+        Assert.Equal("abc", Operations.StringSetRecognizer("ab").KleeneStar().Concatenate(Operations.StringRecognizer("c")).PrintSinglePath());
     }
 
     [Fact]

@@ -141,6 +141,7 @@ public class LanguageModelingTests
             Logger.OnLog -= onLog;
         }
         string perplexity = log.ToString().Split('\n').Single(l => l.Contains("|Perplexity: "));
+        Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d+\t\|Perplexity: ", perplexity);
         Assert.Equal(Math.Pow(10, -total / 11), double.Parse(perplexity.Substring(perplexity.IndexOf(": ") + 2)), 6);
     }
 

@@ -41,6 +41,16 @@ public class OneNoteAddinTests
         Assert.Equal("The dog slept in the garden.\n", provider.PageText);
         provider.CurrentPage = Page(5);
         Assert.Equal("Untitled page", provider.PageTitle);
+
+        // a page with no title element at all has the default name too
+        string notebook = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Directory.CreateDirectory(notebook);
+        foreach (var file in Directory.GetFiles(Notebook))
+            File.WriteAllLines(Path.Combine(notebook, Path.GetFileName(file)), File.ReadAllLines(file).Where(l => !l.Contains("one:Title")));
+        provider = Provider(new Application(notebook));
+        provider.CurrentPage = Page(5);
+        Assert.Equal("Untitled page", provider.PageTitle);
+        Directory.Delete(notebook, true);
     }
 
     [Fact]

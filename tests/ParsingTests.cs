@@ -102,6 +102,8 @@ public class ParsingTests
         Assert.Equal(new[] { "x", "SBJ", "ROOT" }, sentences[0].Item3);
         Assert.Equal(lines.Take(3), ConllSerializer.ConllLinesFromSentence(sentences[0].Item1, sentences[0].Item2, sentences[0].Item3));
         Assert.Equal("1\tGo\t_\t_\tVB\t_\t0\t_\t_\t_", ConllSerializer.ConllLinesFromSentence(sentences[1].Item1, sentences[1].Item2).First());
+        // a blank line before the first sentence, and two between sentences
+        Assert.Equal(2, ConllSerializer.SentencesFromConllStream(new[] { "" }.Concat(lines.Take(3)).Concat(lines.Skip(2))).Count());
 
         // one head of four wrong, then the punctuation left out
         var accuracy = new DepAccuracy();

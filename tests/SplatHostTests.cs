@@ -41,6 +41,11 @@ public class SplatHostTests
         {
             Assert.Equal(text.Substring(token.Offset, token.Len), token.RawToken);
         }
+
+        // a self-closing tag stays whole with the sentence it ends
+        const string tagged = "A line.<br/>Another line here.";
+        tokens = StringSerialization.Deserialize<Tokenization>(HostFactory.CreateHost(ModelDir).CreateAnalysis("en", tagged).Demand(new AnalysisName("Tokens")));
+        Assert.Equal(new[] { 0, tagged.IndexOf("Another") }, tokens.Select(s => s.Offset));
     }
 
     [Fact]

@@ -79,6 +79,10 @@ public class TextResourcesTests
         Assert.Equal(new[] { "cats", "dogs" }, found.Select(p => p.First));
         Assert.True(found[0].Second > found[1].Second);
         Assert.Empty(index.QueryFromString("the a in", 3));
+        // TF-IDF, where each word of the short document is in every document
+        var tfidf = new IndexedDocSet<string>(new List<Pair<string, string>> { new Pair<string, string>("short", "red apple"),
+            new Pair<string, string>("long", "red apple pie") }, null, null, IndexedDocSet<string>.RankingFunction.TF_IDF);
+        Assert.Equal(new[] { "long" }, tfidf.QueryFromString("red apple pie", 5).Select(p => p.First));
 
         var checker = new NGramOverlapChecker(NewFile("the cat sat on the mat", "a dog ran in the park"), Encoding.UTF8, false);
         checker.AddQueryLine("the cat sat on the mat", false);

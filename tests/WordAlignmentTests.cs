@@ -109,6 +109,9 @@ public class WordAlignmentTests
         var loaded = new HMMAligner(output + ".bin");
         loaded.AlignFile(de, en, output + ".align2", 1e-4, 1e-4f);
         Assert.Equal(File.ReadAllText(output + ".align"), File.ReadAllText(output + ".align2"));
+        // and trains on
+        double reloaded = loaded.Iterate(de, en, null, 1e-4, 1e-4f, false, null, 0.0);
+        Assert.True(reloaded < 0 && !double.IsInfinity(reloaded));
     }
 
     [Fact]
