@@ -1,6 +1,6 @@
 // Makes en_dependency.conll, the CoNLL-X corpus of the dependency parser, from dependency_patterns.txt and SplitMerge.mrg.
 // Run from the root of the repository after the build:
-//   csharp -r:002_Common/bin/Debug/Common.dll models/corpora/make_dependency_corpus.cs < /dev/null
+//   csharp -r:Common/bin/Debug/Common.dll models/corpora/make_dependency_corpus.cs < /dev/null
 // 13 rounds over the patterns (each @NAME filled with the next word of its list), then the treebank's trees.
 // Heads: CollinsHeads and DepTree. Labels, in the way of Penn2Malt, from the phrase a word attaches in:
 // ROOT, P (punctuation), SBJ (a clause's noun phrase before its head), OBJ, PRD (an adjective phrase of a verb),
