@@ -12,7 +12,7 @@ using Common.ParserGenerator;
 using Common.Utils;
 using Xunit;
 
-// Common's algorithms (area A3, beside the automata): optimizers, graphs, matchings, convex hulls and the
+// Common's algorithms (beside the automata): optimizers, graphs, matchings, convex hulls and the
 // parser combinators.
 public class AlgorithmsTests
 {

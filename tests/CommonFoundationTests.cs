@@ -15,7 +15,7 @@ using Common.Utils;
 using Xunit;
 using static TestFiles;
 
-// Common's foundations (area A1): sorting files, binary files, linear algebra, Huffman coding and
+// Common's foundations: sorting files, binary files, linear algebra, Huffman coding and
 // quantization, command lines and configs, sampling, the interactive shell and the controller/leaf drivers.
 public class CommonFoundationTests
 {

@@ -14,7 +14,7 @@ using Common.Utils;
 using Xunit;
 using static TestFiles;
 
-// Language modeling (area A6): training n-gram models and writing them out, ARPA models and the scores of
+// Language modeling: training n-gram models and writing them out, ARPA models and the scores of
 // sentences, n-gram counts, sampling, ordering words, and the native, remote and cached models.
 public class LanguageModelingTests
 {

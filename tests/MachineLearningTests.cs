@@ -12,7 +12,7 @@ using Microsoft.Research.Nlp;
 using Xunit;
 using static TestFiles;
 
-// Common's machine learning and sequence labeling (area A4): maximum entropy, HMMs, CRFs, taggers,
+// Common's machine learning and sequence labeling: maximum entropy, HMMs, CRFs, taggers,
 // perceptrons and clustering; and the Sentiment and Named_Entities analyses over them.
 public class MachineLearningTests
 {

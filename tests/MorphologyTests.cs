@@ -10,7 +10,7 @@ using Microsoft.Research.Nlp;
 using Xunit;
 using static TestFiles;
 
-// Morphology, transliteration and letter-to-phoneme (area A9): the katakana transliterator (models/corpora/katakana)
+// Morphology, transliteration and letter-to-phoneme: the katakana transliterator (models/corpora/katakana)
 // and the Katakana_Transliterator analysis, the morphological analyzer and letter-to-phoneme decoding (MorphologyData),
 // the monotone phrase decoder and the gradient that trains its weights.
 public class MorphologyTests

@@ -10,7 +10,7 @@ using Microsoft.Research.Nlp;
 using Xunit;
 using static TestFiles;
 
-// Common's parsing, dependency parsing and coreference (area A5), and the Splat analyses over them:
+// Common's parsing, dependency parsing and coreference, and the Splat analyses over them:
 // Dependency_Tree, Triples, Labeled_Dependency_Tree, CoRef and Semantic_Roles.
 public class ParsingTests
 {

@@ -15,7 +15,7 @@ using Common.MT.WordAlignment;
 using Common.Text;
 using Xunit;
 
-// Common's phrase tables and MT tools (area A8) on six word-aligned German-English sentence pairs: phrase extraction and
+// Common's phrase tables and MT tools on six word-aligned German-English sentence pairs: phrase extraction and
 // counting, lexical and Model 1 scores, count discounting and reordering counts, pruning, BLEU and minimum Bayes risk,
 // and the MT system's configuration files, model server, decoder hooks and treelet tables.
 public class PhraseTablesTests

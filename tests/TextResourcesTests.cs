@@ -14,7 +14,7 @@ using Microsoft.Research.Nlp.Analyzers;
 using Xunit;
 using static TestFiles;
 
-// Common's text and language resources (area A2), and the Splat analyses over them:
+// Common's text and language resources, and the Splat analyses over them:
 // ContentWords, Base Forms, Lemmas, Stemmer, and the summarizer.
 public class TextResourcesTests
 {

@@ -9,7 +9,7 @@ using Common.MT.WordAlignment;
 using Common.Text;
 using Xunit;
 
-// Common's word alignment (area A7) on a dozen German-English sentence pairs: IBM Model 1, the HMM and paired HMM
+// Common's word alignment on a dozen German-English sentence pairs: IBM Model 1, the HMM and paired HMM
 // aligners, ITG phrase alignment, symmetrizing and scoring word alignments, and splitting a corpus for HMM training.
 public class WordAlignmentTests
 {
