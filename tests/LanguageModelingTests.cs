@@ -83,7 +83,7 @@ public class LanguageModelingTests
             Assert.Equal(lm.NGramProbability(new[] { "the", "cat" }), back.NGramProbability(new[] { "the", "cat" }));
         }
 
-        // the list-trie model smooths as LanguageModel does, and saves its vocab, trie and counts
+        // the list-trie model smooths as LanguageModel does, and saves its vocab, trie and counts, which read back with the same probabilities
         var lt = new LanguageModelListTrie { Order = 2 };
         lt.TrainFromFile(Corpus.Value);
         Assert.Equal(lm.NGramProbability(new[] { "the", "cat" }), lt.NGramProbability(new[] { "the", "cat" }), 10);
@@ -97,6 +97,10 @@ public class LanguageModelingTests
         int nodes = Enumerable.Reverse(rgs).TakeWhile(l => l.Split(' ').Length == 3).Count();
         Assert.Equal(nodes.ToString(), rgs[rgs.Length - 1 - nodes]);
         Assert.Equal(66, nodes); // the root, 21 words and 44 bigrams
+        var loaded = new LanguageModelListTrie { Order = 2 };
+        loaded.LoadLM(saved);
+        Assert.Equal(lt.NGramProbability(new[] { "the", "cat" }), loaded.NGramProbability(new[] { "the", "cat" }), 10);
+        Assert.Equal(lt.NGramProbability(new[] { "cat", "mat" }), loaded.NGramProbability(new[] { "cat", "mat" }), 10);
     }
 
     [Fact]

@@ -59,6 +59,12 @@ namespace Common.Collections
             return iChild;
         }
 
+        /// <summary>The label iNode was added with.</summary>
+        public int Label(int iNode)
+        {
+            return m_labels[iNode];
+        }
+
         /// <summary>The first child of iNode, or Nil.</summary>
         public int FirstChild(int iNode)
         {

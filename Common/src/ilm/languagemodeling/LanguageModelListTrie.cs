@@ -211,31 +211,33 @@ P(w1w2*) = ------------------- + --------------- P(w2*)
                 }
 
                 // write out trie
-                WriteTrie(sw, m_ht.Root);
+                List<int> liNodes = new List<int>();
+                WriteTrie(sw, m_ht.Root, liNodes);
 
-                // write out list of counts
+                // write out list of counts, in the order LoadLM adds the nodes
                 sw.WriteLine(m_lc.Count);
                 for (int i = 0; i < m_lc.Count; i++)
                 {
-                    Counts c = m_lc[i];
+                    Counts c = m_lc[liNodes[i]];
                     sw.WriteLine("{0} {1} {2}", c.Num, c.Denom, c.Zero);
                 }
             }
         }
 
-        private void WriteTrie(StreamWriter sw, int iCur)
+        private void WriteTrie(StreamWriter sw, int iCur, List<int> liNodes)
         {
             if (iCur == m_ht.Nil)
             {
                 return;
             }
 
-            sw.WriteLine(iCur);
+            sw.WriteLine(iCur == m_ht.Root ? iCur : m_ht.Label(iCur));
+            liNodes.Add(iCur);
 
-            WriteTrie(sw, m_ht.FirstChild(iCur));
+            WriteTrie(sw, m_ht.FirstChild(iCur), liNodes);
             sw.WriteLine();
 
-            WriteTrie(sw, m_ht.NextSibling(iCur));
+            WriteTrie(sw, m_ht.NextSibling(iCur), liNodes);
         }
 
         #endregion
