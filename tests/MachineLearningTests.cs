@@ -71,6 +71,27 @@ public class MachineLearningTests
         // 0.5 * 0.8 * 0.9 * 0.8 * 0.5 along the path 0, 0 for "0 0"
         hmm.ViterbiHidden(new List<int> { 0, 0 }, out logprob);
         Assert.Equal(Math.Log(0.5 * 0.8 * 0.9 * 0.8 * 0.5), logprob, 9);
+        // the data's probability sums all four paths, and stays above the best path's on a long run
+        Assert.Equal(Math.Log(0.25 * (0.8 * 0.9 * 0.8 + 0.8 * 0.1 * 0.2 + 0.2 * 0.1 * 0.8 + 0.2 * 0.9 * 0.2)), hmm.DataLogprob(new List<int> { 0, 0 }), 9);
+        var longRun = Enumerable.Range(0, 1000).Select(i => i % 2).ToList();
+        hmm.ViterbiHidden(longRun, out logprob);
+        Assert.InRange(hmm.DataLogprob(longRun), logprob, 0);
+        // the posterior of state 0 first in "0 0": 0.5 * 0.8 * (0.9 * 0.8 + 0.1 * 0.2) * 0.5 of all, and none is lost on the long run
+        Matrix<double> posterior;
+        hmm.MaxPosteriorModeDecoder(new List<int> { 0, 0 }, out posterior);
+        Assert.Equal(0.8 * 0.74 / (0.8 * 0.74 + 0.2 * 0.26), posterior[0, 0], 9);
+        hmm.MaxPosteriorModeDecoder(longRun, out posterior);
+        Assert.Equal(1, posterior[500, 0] + posterior[500, 1], 9);
+        // a model normalized up to rounding is consistent: 0.6 + 0.3 + 0.1 is 0.9999999999999999
+        var three = new SimpleHMM
+        {
+            HiddenStates = 3, VisibleStates = 3,
+            InitialProbs = new List<double> { 0.6, 0.3, 0.1 }, FinalProbs = new List<double> { 0.6, 0.3, 0.1 },
+            TransitionProbs = new Matrix<double>(3, 3), EmissionProbs = new Matrix<double>(3, 3),
+        };
+        for (int i = 0; i < 9; i++)
+            three.TransitionProbs[i / 3, i % 3] = three.EmissionProbs[i / 3, i % 3] = new[] { 0.6, 0.3, 0.1 }[(i % 3 - i / 3 + 3) % 3];
+        three.CheckConsistency();
 
         // a determiner is followed by a noun; "run" is a noun or a verb, "the" only a determiner
         string trans = NewFile("\tDT\tNN\tVB", "DT\t0.05\t0.9\t0.05", "NN\t0.3\t0.2\t0.5", "VB\t0.6\t0.3\t0.1");

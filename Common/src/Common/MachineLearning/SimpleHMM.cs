@@ -104,7 +104,7 @@ namespace Common.MachineLearning
             {
                 dSum += dValue;
             }
-            if (dSum != 1.0)
+            if (Math.Abs(dSum - 1.0) > 1e-9)
             {
                 throw new Exception("Initial prob occupation vector is "
                     + "not normalized.");
@@ -122,7 +122,7 @@ namespace Common.MachineLearning
                 {
                     dSum += TransitionProbs[i, j];
                 }
-                if (dSum != 1.0)
+                if (Math.Abs(dSum - 1.0) > 1e-9)
                 {
                     throw new Exception("Transition probability matrix "
                         + "is not normalized.");
@@ -138,7 +138,7 @@ namespace Common.MachineLearning
             {
                 dSum += dValue;
             }
-            if (dSum != 1.0)
+            if (Math.Abs(dSum - 1.0) > 1e-9)
             {
                 throw new Exception("Final prob occupation vector is "
                     + "not normalized.");
@@ -156,7 +156,7 @@ namespace Common.MachineLearning
                 {
                     dSum += EmissionProbs[i, j];
                 }
-                if (dSum != 1.0)
+                if (Math.Abs(dSum - 1.0) > 1e-9)
                 {
                     throw new Exception("Emission probability matrix "
                         + "is not normalized.");
@@ -282,25 +282,25 @@ namespace Common.MachineLearning
             {
                 for (int j = 0; j < HiddenStates; ++j)
                 {
-                    double dSum = 0;
+                    double dSum = Double.NegativeInfinity;
                     for (int k = 0; k < HiddenStates; ++k)
                     {
-                        dSum += Math.Exp(mF[i - 1, k] + Math.Log(TransitionProbs[k, j]));
+                        dSum = MyMath.SoftMax(dSum, mF[i - 1, k] + Math.Log(TransitionProbs[k, j]));
                     }
-                    mF[i, j] = Math.Log(dSum)
+                    mF[i, j] = dSum
                         + Math.Log(EmissionProbs[j, liVisible[i]]);
                 }
             }
 
             // sum at the last column and sequence
-            double dFinal = 0;
+            double dFinal = Double.NegativeInfinity;
             for (int i = 0; i < HiddenStates; ++i)
             {
-                dFinal += Math.Exp(mF[liVisible.Count - 1, i]
+                dFinal = MyMath.SoftMax(dFinal, mF[liVisible.Count - 1, i]
                     + Math.Log(FinalProbs[i]));
             }
 
-            return Math.Log(dFinal);
+            return dFinal;
         }
 
 
@@ -365,6 +365,8 @@ namespace Common.MachineLearning
             // fill out F and B matrices
             for (int i = 1; i < liVisible.Count; ++i)
             {
+                double dSumF = 0;
+                double dSumB = 0;
                 for (int j = 0; j < HiddenStates; ++j)
                 {
                     double dValueF = 0;
@@ -377,6 +379,15 @@ namespace Common.MachineLearning
                     }
                     mF[i, j] = dValueF * EmissionProbs[j, liVisible[i]];
                     mB[liVisible.Count - i - 1, j] = dValueB;
+                    dSumF += mF[i, j];
+                    dSumB += dValueB;
+                }
+
+                // normalize F and B at this time step, so that they don't underflow
+                for (int j = 0; j < HiddenStates; ++j)
+                {
+                    mF[i, j] = mF[i, j] / dSumF;
+                    mB[liVisible.Count - i - 1, j] = mB[liVisible.Count - i - 1, j] / dSumB;
                 }
             }
 
