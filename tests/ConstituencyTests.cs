@@ -74,6 +74,10 @@ public class ConstituencyTests
 
             Assert.Equal("(TOP (S (NP (DT The) (NN girl)) (VP (VBD stayed) (ADVP (RB home)) (SBAR (IN because) (S (NP (PRP she)) (VP (VBD was) (ADJP (JJ sick)))))) (. .)))",
                 result.BestParse.ToString());
+            // the packed forest's top spans the sentence, and no node is empty
+            HyperGraph forest = result.PackedForest;
+            Assert.Equal(new[] { 0, 9 }, new[] { forest.Nodes[forest.Top].Left, forest.Nodes[forest.Top].Right });
+            Assert.All(forest.Nodes, n => Assert.True(n.Right > n.Left));
         }
         finally
         {

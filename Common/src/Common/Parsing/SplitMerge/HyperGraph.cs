@@ -171,7 +171,7 @@ namespace Common.Parsing.SplitMerge
             foreach (CKY.Node node in c.Nodes)
             {
                 i = m_nodes.Count;
-                m_nodes.Add(new Node(node.Left, node.Left + node.Left, v[node.Label], i));
+                m_nodes.Add(new Node(node.Left, node.Left + node.Len, v[node.Label], i));
             }
 
             foreach (CKY.Hyperedge edge in c.Edges)
