@@ -90,6 +90,13 @@ public class TextResourcesTests
         // (7/12 * 5/10 * 4/8 * 3/6)^(1/4)
         Assert.Equal(Math.Pow(7.0 / 12 * 5 / 10 * 4 / 8 * 3 / 6, 0.25), checker.Score(), 9);
 
+        // a query's words against a document's: "haus" is matched, "katze" (twice) has no translation
+        var translator = new QueryTranslator(NewFile("1 haus", "2 katze"), NewFile("1 house", "2 cat"), NewFile("1 1 0.9"), null, Encoding.UTF8, null, 0.1, false);
+        Assert.Equal(" house", translator.TransateQuery("haus katze"));
+        int srcMatches, tgtMatches, tgtContentMatches;
+        translator.VocabOverlap(new[] { 1, 2, 2 }, new[] { 1 }, out srcMatches, out tgtMatches, out tgtContentMatches, false);
+        Assert.Equal(new[] { 1, 1, 1 }, new[] { srcMatches, tgtMatches, tgtContentMatches });
+
         string dict = Path.GetTempFileName();
         File.Delete(dict);
         Assert.True(new SrcFileFormat(dict).Write(new ArrayList { "house", "house", "green house" }, new ArrayList { "Haus", "Gebäude", "Gewächshaus" }));

@@ -164,8 +164,8 @@ namespace Common.Indexing
                     }
                     if (fSrcMatched)
                         iSrcMatches++;
-                    fLastSrcMatched = fSrcMatched;
                 }
+                fLastSrcMatched = fSrcMatched;
             }
         }
 
