@@ -28,8 +28,8 @@ namespace Common.Morph
 		{
 			m_featureHandler = fh;
 
-			m_ldTrain = BuildTrainingSetAndTTable(sTrain, iMaxPhrase, fh);
 			m_voc = fh.SymbolVoc;
+			m_ldTrain = BuildTrainingSetAndTTable(sTrain, iMaxPhrase, fh);
 
 			m_forback = new MonoForBack(iMaxPhrase, m_ttable, fh, iBeam, m_voc);
 		}
