@@ -244,6 +244,13 @@ public class CommonFoundationTests
         Assert.Equal(new[] { "5", "hello big world" }, Calculator.Said);
         Assert.Contains("Did you mean one of the following:", log.ToString());
         Assert.Contains("  Greet", log.ToString());
+
+        // a block log goes on at the end of its file, outside clobber mode
+        string blockLog = NewFile("earlier");
+        BlockLogger.LogFileName = blockLog;
+        BlockLogger.WriteLine("later");
+        BlockLogger.LogFileName = null;
+        Assert.Equal(new[] { "earlier", "later" }, File.ReadAllLines(blockLog));
     }
 
     // A program over Common's drivers and argument parser, which end their process when done.

@@ -104,7 +104,7 @@ namespace Common.Utils
         //if non-empty, open the new log file
         if (value != null && value.Length > 0)
         {
-          FileMode mode = ClobberMode ? FileMode.Append : FileMode.Create;
+          FileMode mode = ClobberMode ? FileMode.Create : FileMode.Append;
           s_twLog = new StreamWriter(new FileStream(s_strLogfile, mode, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
         }
       }
