@@ -149,6 +149,12 @@ public class ParsingTests
         tree.UnLeftBinarize();
         Assert.Equal("(TOP (S (NP (DT The) (NN dog)) (VP (VBD chased) (NP (DT the) (NN cat))) (. .)))", tree.ToString());
         Assert.Null(new AstarParser(grammar).Parse(words(". .")).Root);
+        // a preterminal production added last may bring a new nonterminal: its list of unaries is there, empty
+        var vocab = new Common.Text.Vocab();
+        var standard = new StandardGrammar(vocab, vocab["TOP"]);
+        standard.AddPreterminalProduction(new Production(0, vocab["NN"], vocab["dog"], -1, 0, true));
+        standard.FinishGrammar();
+        Assert.Empty(standard.UnaryProductions(vocab["NN"]));
 
         // the feature grammar of the MLE grammar's features scores each binary production as the MLE grammar does
         string features = Path.GetTempFileName();

@@ -120,8 +120,8 @@ namespace Common.Parsing
             if (p.LeftChildLabel == -1 || p.ParentLabel == -1 || p.RightChildLabel != -1)
                 throw new Exception("bad preterm production!");
 
-            AddProduction(p);
             m_iMaxNonterm = Math.Max(m_iMaxNonterm, p.ParentLabel + 1);
+            AddProduction(p);
 
             while (m_llPreterms.Count <= p.LeftChildLabel)
                 m_llPreterms.Add(new List<Production>());
