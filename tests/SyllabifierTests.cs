@@ -24,8 +24,8 @@ public class SyllabifierTests
         var syllabifier = new Syllabifier(dir);
 
         Assert.Equal("ba·na·na", syllabifier.Syllabify("banana"));
-        Assert.Equal("win∙ter", syllabifier.Syllabify("winter"));
-        Assert.Equal("\"pa∙per,\"", syllabifier.Syllabify("\"paper,\""));
+        Assert.Equal("win·ter", syllabifier.Syllabify("winter"));
+        Assert.Equal("\"pa·per,\"", syllabifier.Syllabify("\"paper,\""));
         Assert.Equal("(sys·tem)", syllabifier.Syllabify("(system)"));
         Assert.Equal("42", syllabifier.Syllabify("42"));
         Directory.Delete(dir, true);

@@ -89,7 +89,7 @@ namespace Syllabify
             cdt = cdt.Prefix; // ignore the initial concatenation
             for (; cdt != null; cdt = cdt.Prefix) {
                 if (cdt.Split)
-                    sb.Append ('∙');
+                    sb.Append ('·');
                 sb.Append (word [cdt.Pos]);
             }
             return new string(sb.ToString().Reverse().ToArray());
