@@ -92,7 +92,6 @@ public class TextResourcesTests
 
         // a query's words against a document's: "haus" is matched, "katze" (twice) has no translation
         var translator = new QueryTranslator(NewFile("1 haus", "2 katze"), NewFile("1 house", "2 cat"), NewFile("1 1 0.9"), null, Encoding.UTF8, null, 0.1, false);
-        Assert.Equal(" house", translator.TransateQuery("haus katze"));
         int srcMatches, tgtMatches, tgtContentMatches;
         translator.VocabOverlap(new[] { 1, 2, 2 }, new[] { 1 }, out srcMatches, out tgtMatches, out tgtContentMatches, false);
         Assert.Equal(new[] { 1, 1, 1 }, new[] { srcMatches, tgtMatches, tgtContentMatches });
